@@ -264,9 +264,9 @@ namespace DisplaySettings
         private void addScenarioMode()
         {
             comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("standardMode"));
-            comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("motionMode"));
-            comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("gamingMode"));
             comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("movieMode"));
+            comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("gamingMode"));
+            comboBoxScenarioMode.Items.Add(ResourceCulture.GetString("motionMode"));
         }
         
         //Set strings to color mode.

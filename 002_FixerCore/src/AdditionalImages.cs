@@ -89,7 +89,7 @@ namespace Fixer.Core {
    output=partial?bytes.Take(offset+rows*stride).ToArray():(byte[])bytes.Clone();output[0]=0x42;output[1]=0x4D;Put(output,2,(uint)output.Length);Put(output,10,(uint)offset);Put(output,22,(uint)(heightValue<0?-rows:rows));Put(output,34,(uint)(rows*stride));using(ImageRepair.Decode(output)){}SafeFiles.EnsureSpace(request,output.Length+64L*1024*1024);File.WriteAllBytes(candidate,output);
    // A bottom-up BMP stores the bottom rows first, so a truncated file keeps the bottom of the
    // picture, while a top-down one keeps the top.
-   result.State=partial?RecoveryState.RecoveredPartially:RecoveryState.RecoveredReadable;result.Method=partial?"BMP readable rows":"BMP header structure";result.Message=partial?"已另存完整可读像素行，缺失行未补画。":"BMP 头部已修复并重新读取。";if(partial)result.Warnings.Add("原高度 "+height+"，恢复 "+rows+" 行；保留原图"+(heightValue<0?"顶部":"底部")+"，其余行缺失，完整性未知。");
+   result.State=partial?RecoveryState.Partial:RecoveryState.RecoveredReadable;result.Method=partial?"BMP readable rows":"BMP header structure";result.Message=partial?"已另存完整可读像素行，缺失行未补画。":"BMP 头部已修复并重新读取。";if(partial)result.Warnings.Add("原高度 "+height+"，恢复 "+rows+" 行；保留原图"+(heightValue<0?"顶部":"底部")+"，其余行缺失，完整性未知。");
   }
   static void RepairTiff(RepairRequest request,RepairResult result,byte[] bytes,string candidate){
    if(bytes.Length<8)throw new InvalidDataException();bool little=bytes[0]==73&&bytes[1]==73;if(!little&&(bytes[0]!=77||bytes[1]!=77))throw new InvalidDataException();if(Number(bytes,2,little,2)!=42)throw new NotSupportedException("当前支持经典 TIFF，BigTIFF 未开放恢复。");

@@ -150,12 +150,12 @@ namespace Fixer.Core {
    if(doc.Animation)try{Validate(doc,doc.Default,request);}catch(InvalidDataException){doc.Default.Info.Error="pixels-unreadable";}
    bool complete=frames.Count==result.Sequence.DeclaredFrames&&frames.All(frame=>frame.Info.Verified)&&doc.Default.Info.Verified&&doc.SequenceValid&&!doc.Incomplete;
    bool decodedAny=frames.Any(frame=>frame.Info.Verified);
-   result.Verified=decodedAny;result.State=complete?(doc.Changed?RecoveryState.Repaired:RecoveryState.Intact):decodedAny?RecoveryState.Partial:RecoveryState.Failed;
+   result.Verified=decodedAny;result.State=complete?(doc.Changed?RecoveryState.RecoveredReadable:RecoveryState.Healthy):decodedAny?RecoveryState.Partial:RecoveryState.Failed;
    result.Method=doc.Animation?(complete?"APNG structure":"APNG verified rectangles"):"PNG structure";
    result.Message=doc.Animation?"逐帧验证 "+frames.Count(frame=>frame.Info.Verified)+"/"+doc.Declared+"；帧矩形含位置、透明及处置记录，原始完整性未知。":"PNG原位深与全部扫描行校验完成；压缩像素不转换或补画。";
    result.Warnings.Add("16位结果保留原位深，显示预览可能降精度；未知完整性不以可读取替代。APNG独立帧是原编码矩形，需按位置、混合和处置规则合成，不称完整动画画面。");
    if(!complete && request.Mode==RepairMode.StructureOnly && request.Operation=="repair"){result.Verified=false;result.State=RecoveryState.Failed;result.Message="仅结构模式未取得可保留的完整动画；可切换平衡模式或显式导出独立可读帧。";}
-   if(request.Operation=="diagnose" || (result.State==RecoveryState.Intact && request.Operation!="animation-frames") || !result.Verified){source.AssertUnchanged();return result;}
+   if(request.Operation=="diagnose" || (result.State==RecoveryState.Healthy && request.Operation!="animation-frames") || !result.Verified){source.AssertUnchanged();return result;}
    var outputs=new List<string>();
    try{using(var work=new JobWorkspace(request.OutputDirectory,request.WorkspaceId)){
     SafeFiles.EnsureSpace(request,bytes.Length*4L+64L*1024*1024);

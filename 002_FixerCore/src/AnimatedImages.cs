@@ -298,7 +298,7 @@ namespace Fixer.Core
                         bool complete = document.Complete && document.OrderingKnown && !document.Limited && document.Frames.Count > 0 && document.Frames.All(frame => frame.Info.Verified);
                         result.Verified = document.Frames.Any(frame => frame.Info.Verified);
                         // A complete, unchanged animation needs no repair and gets state None.
-                        result.State = complete ? document.Changed ? RecoveryState.Recovered : RecoveryState.None : result.Verified ? RecoveryState.Partial : RecoveryState.Failed;
+                        result.State = complete ? document.Changed ? RecoveryState.RecoveredReadable : RecoveryState.Healthy : result.Verified ? RecoveryState.Partial : RecoveryState.Failed;
                         result.Message = "动画独立帧读取通过 " + document.Frames.Count(frame => frame.Info.Verified) + "/" + document.Frames.Count + "；总帧数及原始完整性未知。";
                         result.Message += document.Complete ? "容器结束检查通过。" : "未完整读到容器末尾；后续帧数未知。";
                         result.Warnings.Add("独立PNG帧保存读取到的RGBA矩形，非完整动画合成画面；位置、延时、透明、混合和处置记录需一并保留。未读到的尾部和缺帧不补造。");
@@ -307,7 +307,7 @@ namespace Fixer.Core
                         if (!complete && request.Mode == RepairMode.StructureOnly && request.Operation == "repair") { result.Verified = false; result.State = RecoveryState.Failed; result.Message = "仅结构模式未取得完整动画候选；可切换平衡模式或显式导出独立帧。"; }
                         // Nothing is written when diagnosing, when there is nothing to repair
                         // (unless frames were asked for), or when no frame verified.
-                        if (request.Operation == "diagnose" || ((result.State == RecoveryState.None && request.Operation != "animation-frames") || !result.Verified)) { identity.AssertUnchanged(); return result; }
+                        if (request.Operation == "diagnose" || ((result.State == RecoveryState.Healthy && request.Operation != "animation-frames") || !result.Verified)) { identity.AssertUnchanged(); return result; }
                         if (complete && request.Operation != "animation-frames")
                         {
                             // GIF is cut at the trailer. WebP keeps every byte, and only the RIFF

@@ -196,7 +196,7 @@ namespace Fixer.Core
                 result.Verified = true;
                 // Only a header rewrite that kept every sample counts as Repaired. Cropping or
                 // re-extraction is Partial.
-                result.State = (headerChanged && !cropped) ? RecoveryState.Repaired : RecoveryState.Partial;
+                result.State = (headerChanged && !cropped) ? RecoveryState.RecoveredReadable : RecoveryState.Partial;
                 result.Message = "声音候选已全程解码验证并另存。";
                 if (cropped || !headerChanged)
                     result.Warnings.Add("只保留可读取声音，缺失样本与原始时长未知；未补声音或证明录音完整。");

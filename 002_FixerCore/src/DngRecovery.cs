@@ -371,8 +371,8 @@ namespace Fixer.Core {
             previous = Tiff.SetTagExtender(image => {
                 if (previous != null) previous(image);
                 image.MergeFieldInfo(new[] {
-                    new TiffFieldInfo((TiffTag)33421, 2, 2, TiffType.SHORT, 65, false, false, "CFARepeatPatternDim"),
-                    new TiffFieldInfo((TiffTag)33422, 4, 4, TiffType.BYTE, 65, false, false, "CFAPattern")
+                    new TiffFieldInfo((BitMiracle.LibTiff.Classic.TiffTag)33421, 2, 2, TiffType.SHORT, 65, false, false, "CFARepeatPatternDim"),
+                    new TiffFieldInfo((BitMiracle.LibTiff.Classic.TiffTag)33422, 4, 4, TiffType.BYTE, 65, false, false, "CFAPattern")
                 }, 2);
             });
             try {
@@ -380,8 +380,8 @@ namespace Fixer.Core {
                 using (FileStream expected = File.OpenRead(samples)) {
                     // The independent reader must see the same width, height and 16 bits, with
                     // exactly 2 bytes per sample per scanline, before rows are compared.
-                    if (image == null || image.GetField(TiffTag.IMAGEWIDTH)[0].ToInt() != width || image.GetField(TiffTag.IMAGELENGTH)[0].ToInt() != height
-                        || image.GetField(TiffTag.BITSPERSAMPLE)[0].ToInt() != 16 || image.ScanlineSize() != width * 2) {
+                    if (image == null || image.GetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGEWIDTH)[0].ToInt() != width || image.GetField(BitMiracle.LibTiff.Classic.TiffTag.IMAGELENGTH)[0].ToInt() != height
+                        || image.GetField(BitMiracle.LibTiff.Classic.TiffTag.BITSPERSAMPLE)[0].ToInt() != 16 || image.ScanlineSize() != width * 2) {
                         throw new InvalidDataException("独立TIFF解码器未能读取重建DNG的采样布局。");
                     }
                     byte[] decoded = new byte[width * 2], sample = new byte[width * 2];

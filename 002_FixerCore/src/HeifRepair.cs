@@ -233,7 +233,7 @@ namespace Fixer.Core
                     // Diagnose stops here without writing any output; only the partial state is
                     // reported.
                     if(item.Changed&&request.Operation=="diagnose") { result.State=RecoveryState.Partial; result.Message="HEIF末尾媒体块长度异常，完整条目载荷仍存在，可尝试修正。"; identity.AssertUnchanged(); return result; }
-                    identity.AssertUnchanged(); SafeFiles.CheckOperation(request); result.Verified=true; result.State=item.Changed?RecoveryState.Recovered:RecoveryState.NoChange;
+                    identity.AssertUnchanged(); SafeFiles.CheckOperation(request); result.Verified=true; result.State=item.Changed?RecoveryState.RecoveredReadable:RecoveryState.Healthy;
                     result.Message=item.Changed?"HEIF媒体块长度已修正，保留原压缩载荷并验证主图。":"已读取pitm指定主图；未发现受支持范围内的结构错误。";
                     // Only a changed file is promoted; when nothing changed, OutputPath stays
                     // unset.

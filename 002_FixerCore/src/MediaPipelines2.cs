@@ -45,7 +45,7 @@ namespace Fixer.Core
             // RecommendedStrategy always has an element.
             if (result.Diagnosis.Findings.Count == 0)
             {
-                if (result.State == RecoveryState.NoRepair)
+                if (result.State == RecoveryState.Healthy)
                     Add(result, "INPUT_READABLE", "本次读取检查通过", "在当前检查范围内未发现错误；不证明文件与原始版本完全一致。", "无需修复，可直接使用并保留备份。", "confirmed", "info", "original");
                 else if (result.State == RecoveryState.Cancelled)
                     Add(result, "CHECK_CANCELLED", "检查或修复已取消", "当前操作未完成，无法据此确定损坏类型。", "需要时重新执行诊断。", "confirmed", "info", "original");
@@ -56,7 +56,7 @@ namespace Fixer.Core
             }
             // Repair is offered only for partial, reference-needed or recovered-readable states.
             result.Diagnosis.CanAttemptRepair = result.State == RecoveryState.Partial || result.State == RecoveryState.NeedsReference || result.State == RecoveryState.RecoveredReadable;
-            result.Diagnosis.RecommendedStrategy = result.State == RecoveryState.NoRepair ? "当前无需修复；读取检查不能证明与原始版本完全一致。" :
+            result.Diagnosis.RecommendedStrategy = result.State == RecoveryState.Healthy ? "当前无需修复；读取检查不能证明与原始版本完全一致。" :
                 result.State == RecoveryState.NeedsReference ? (result.MediaType == "image" ? "提供同设备同设置的正常 JPEG，尝试补入缺失编码表，原始表一致性仍未知。" : "提供同设备、同拍摄参数的正常 MP4/MOV 视频，尝试重建索引。") :
                 result.Verified ? "恢复结果已通过读取验证，请检查缺失区域、播放时长和声音。" :
                 result.Diagnosis.CanAttemptRepair ? (request?.Mode == RepairMode.StructureOnly ? "先尝试仅结构修复；无法保留可读内容时再选择平衡修复。" : "先保留编码修复结构，必要时抢救可读像素或视频帧。") : result.Diagnosis.Findings.First().SuggestedAction;

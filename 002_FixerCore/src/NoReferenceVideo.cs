@@ -43,6 +43,7 @@ namespace Fixer.Core
         public string NoReferenceCodec { get; set; } = "h264";
         public int TimeoutSeconds { get; set; } = 1800;
         public string WorkspaceId { get; set; } = "";
+        public string SourceFingerprint { get; set; } = "";
         public ToolSettings Tools { get; set; } = ToolSettings.Bundled();
     }
     public sealed class ToolSettings

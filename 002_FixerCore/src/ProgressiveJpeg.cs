@@ -228,7 +228,7 @@ namespace Fixer.Core
             if (!EmbeddedPhotos.StrictJpeg(candidate, request)) { result.State = RecoveryState.Failed; result.Message = "渐进JPEG编码内容未通过严格解码，未导出容错填充区域。"; return result; }
             using (Bitmap image = ImageRepair.Decode(candidate)) { result.Width = image.Width; result.Height = image.Height; }
             // Unchanged bytes count as Clean, so only changed candidates are written.
-            bool changed = !candidate.SequenceEqual(bytes); result.State = changed ? RecoveryState.RecoveredPartial : RecoveryState.Clean; result.Verified = true;
+            bool changed = !candidate.SequenceEqual(bytes); result.State = changed ? RecoveryState.Partial : RecoveryState.Healthy; result.Verified = true;
             result.Message = changed ? "渐进JPEG结构与扫描已修复并严格重读；原始完整性未知。" : "渐进JPEG全部扫描可严格读取，无需修复。";
             source.AssertUnchanged();
             if (changed)

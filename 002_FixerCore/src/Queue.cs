@@ -48,9 +48,9 @@ namespace Fixer.Core
             Result = result;
             // Cancellation wins first. A diagnose that did not end Unsupported stops at Diagnosed
             // even when unverified. Otherwise only a verified result counts as Succeeded.
-            Stage = result.State == RecoveryState.Cancelled ? QueueStage.Cancelled
+            Stage = result.State == RecoveryState.Cancelled ? QueueStage.Paused
                 : LastOperation == "diagnose" && result.State != RecoveryState.Unsupported ? QueueStage.Diagnosed
-                : result.Verified ? QueueStage.Succeeded : QueueStage.Attention;
+                : result.Verified ? QueueStage.Completed : QueueStage.Attention;
         }
         public void Retry() { Stage = QueueStage.Pending; }
     }

@@ -34,7 +34,7 @@ namespace Fixer.Core
                 // ReportDetails 的防御清洗写回原结果对象。
                 var validatedResult = new RepairResult
                 {
-                    State = Enum.IsDefined(typeof(RecoveryState), result.State) ? result.State : RecoveryState.Error,
+                    State = Enum.IsDefined(typeof(RecoveryState), result.State) ? result.State : RecoveryState.Failed,
                     Verified = Enum.IsDefined(typeof(RecoveryState), result.State)
                         ? result.Verified
                         : false,
@@ -81,7 +81,7 @@ namespace Fixer.Core
                 {
                     Id = "file-" + (report.Items.Count + 1).ToString("D3", CultureInfo.InvariantCulture),
                     State = Enum.IsDefined(typeof(RecoveryState), validatedResult.State)
-                        ? validatedResult.State : RecoveryState.Error,
+                        ? validatedResult.State : RecoveryState.Failed,
                     MediaType = validatedResult.MediaType == "image"
                         || validatedResult.MediaType == "video"
                         || validatedResult.MediaType == "audio"
@@ -427,7 +427,7 @@ namespace Fixer.Core
                             TrialRepair.KnownCode(candidate.DuplicateOf),
                         Recommended = label == result.RecommendedTrialCode,
                         State = Enum.IsDefined(typeof(RecoveryState), candidateResult.State)
-                            ? candidateResult.State : RecoveryState.Error,
+                            ? candidateResult.State : RecoveryState.Failed,
                         Verified = candidateResult.Verified,
                         Width = Math.Max(0, candidateResult.Width),
                         Height = Math.Max(0, candidateResult.Height),

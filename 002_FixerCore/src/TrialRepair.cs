@@ -15,7 +15,7 @@ namespace Fixer.Core
         {
             get {
                 // A missing Result means the strategy never ran.
-                if (Result != null) switch (Result.State) { case RecoveryState.Intact: return "原件可读"; case RecoveryState.RecoveredReadable: return "恢复可读"; case RecoveryState.Partial: return "部分恢复"; case RecoveryState.NeedsReference: return "需要参考"; case RecoveryState.Cancelled: return "已取消"; case RecoveryState.Unsupported: return "暂不支持"; default: return "未通过"; }
+                if (Result != null) switch (Result.State) { case RecoveryState.Healthy: return "原件可读"; case RecoveryState.RecoveredReadable: return "恢复可读"; case RecoveryState.Partial: return "部分恢复"; case RecoveryState.NeedsReference: return "需要参考"; case RecoveryState.Cancelled: return "已取消"; case RecoveryState.Unsupported: return "暂不支持"; default: return "未通过"; }
                 return "未执行";
             }
         }
@@ -101,7 +101,7 @@ namespace Fixer.Core
             if (diagnostic.State == RecoveryState.Cancelled) throw new OperationCanceledException();
             // An intact file with no forced repair or timing change gets the diagnostic back as
             // the only "original" candidate, and no repair is run.
-            if (diagnostic.State == RecoveryState.Intact && !request.ForceRepair && request.AudioOffsetSeconds == 0 && !request.RebuildContinuousTiming)
+            if (diagnostic.State == RecoveryState.Healthy && !request.ForceRepair && request.AudioOffsetSeconds == 0 && !request.RebuildContinuousTiming)
             {
                 RepairResult originalOnly = Clone(diagnostic);
                 originalOnly.Trials.Add(new TrialCandidate { Code = "original", Result = diagnostic });
@@ -115,9 +115,9 @@ namespace Fixer.Core
             // everything else structure plus balanced in Recover mode.
             if (RawPhotos.IsRaw(request.InputPath)) plans.Add("raw-preview");
             else if (request.AudioOffsetSeconds != 0 || request.RebuildContinuousTiming) plans.Add("timing");
-            else { plans.Add("structure"); if (request.Mode == RepairMode.Recover) plans.Add("balanced"); }
+            else { plans.Add("structure"); if (request.Mode == RepairMode.Balanced) plans.Add("balanced"); }
             // Thumbnail salvage applies only to JPEGs in Recover mode whose diagnosis failed.
-            if (plans.Count < 3 && request.Mode == RepairMode.Recover && new[] { ".jpg", ".jpeg" }.Contains(Path.GetExtension(request.InputPath).ToLowerInvariant()) && diagnostic.State == RecoveryState.Failed) plans.Add("thumbnail");
+            if (plans.Count < 3 && request.Mode == RepairMode.Balanced && new[] { ".jpg", ".jpeg" }.Contains(Path.GetExtension(request.InputPath).ToLowerInvariant()) && diagnostic.State == RecoveryState.Failed) plans.Add("thumbnail");
             // Space estimate is input length times (plans + 1) times 4, plus 64 MiB; a 10 MB input
             // with 2 plans needs 120 MB plus 64 MiB. checked throws on overflow.
             SafeFiles.EnsureSpace(request, checked(new FileInfo(request.InputPath).Length * (plans.Count + 1L) * 4 + 67108864));
@@ -137,7 +137,7 @@ namespace Fixer.Core
                 string code = plans[order]; string directory = workspace.FilePath("candidate-" + order);
                 string operation = code == "thumbnail" || code == "raw-preview" ? code : "repair";
                 // Only the structure plan runs in Preserve mode.
-                RepairRequest item = Copy(request, operation, directory, code == "structure" ? RepairMode.Preserve : RepairMode.Recover, seconds);
+                RepairRequest item = Copy(request, operation, directory, code == "structure" ? RepairMode.StructureOnly : RepairMode.Balanced, seconds);
                 int candidateOrder = order;
                 // Each attempt gets an equal share of 10–85%; with 2 plans, the second at 50%
                 // reports 10 + 37.5 + 18.75 = 66.25.

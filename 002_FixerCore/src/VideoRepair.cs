@@ -22,7 +22,7 @@ namespace Fixer.Core
                 args = new[] { "-max_alloc", "268435456", "-threads", "2" }.Concat(args);
             // limit only narrows the timeout, and a tool never gets more than the job's remaining
             // time. A limit of 0 means the whole remaining budget.
-            var result = ProcessRunner.Run(executable, args, limit > 0 ? Math.Min(limit, timeout) : timeout, cancellationFile: request.CancellationFile, workingDirectory: cwd, heartbeat: () => SafeFiles.CheckOperation(request));
+            var result = ProcessRunner.Run(executable, args, limit > 0 ? Math.Min(limit, timeout) : timeout, cancellationFile: request.CancellationFile, workingDirectory: cwd, monitor: () => SafeFiles.CheckOperation(request));
             if (request.Resources != null) request.Resources.Usage.ToolPeakWorkingSetBytes = Math.Max(request.Resources.Usage.ToolPeakWorkingSetBytes, result.PeakWorkingSetBytes);
             if (result.Cancelled) throw new OperationCanceledException();
             if (result.TimedOut) throw new TimeoutException();

@@ -16,7 +16,7 @@ namespace Fixer.Worker
             {
                 // Only the bitness is read from the running process; the runtime and OS values are
                 // fixed text.
-                Console.WriteLine(Json.Serialize(new { ok = true, clr = ".NET Framework 4.8", windows = "Windows 7 SP1", bits = Environment.Is64BitProcess ? 64 : 32 }));
+                Console.WriteLine(Json.Serialize(new { ready = true, clr = ".NET Framework 4.8", windows = "Windows 7 SP1", bitness = Environment.Is64BitProcess ? 64 : 32 }));
                 return 0;
             }
             // Exit code 2 means bad arguments, 1 means the repair threw, 0 means a result was
@@ -30,14 +30,14 @@ namespace Fixer.Worker
             {
                 RepairRequest request = Json.Deserialize<RepairRequest>(File.ReadAllText(args[1], Encoding.UTF8));
                 RepairResult result = RepairEngine.Execute(request,
-                    progress => Console.WriteLine(Json.Serialize(new { type = "progress", progress = progress })));
-                Console.WriteLine(Json.Serialize(new { type = "result", result = result }));
+                    progress => Console.WriteLine(Json.Serialize(new { kind = "progress", progress = progress })));
+                Console.WriteLine(Json.Serialize(new { kind = "result", result = result }));
                 return 0;
             }
             catch (Exception ex)
             {
                 // Failures still emit a result line, so readers always get one final JSON object.
-                Console.WriteLine(Json.Serialize(new { type = "result", result = new RepairResult { State = RecoveryState.Failed, Message = ex.Message } }));
+                Console.WriteLine(Json.Serialize(new { kind = "result", result = new RepairResult { State = RecoveryState.Failed, Message = ex.Message } }));
                 return 1;
             }
         }

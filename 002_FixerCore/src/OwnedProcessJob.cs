@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Fixer.Core
+{
+    /// <summary>
+    /// Owns a started tool and every process it starts. On Windows the tool joins a job object that
+    /// ends the whole tree (and holds the memory limit); on Linux a watcher records the tool's
+    /// descendants from /proc every 20 ms, so a child that outlives its parent is still ended.
+    /// </summary>
+    public sealed class OwnedProcessJob : IDisposable
+    {
+        readonly Process process;
+        readonly IntPtr job;
+        readonly HashSet<int> owned = new HashSet<int>();
+        readonly Timer watcher;
+        public bool IsAssigned { get; }
+
+        public OwnedProcessJob(Process started, long memoryLimitBytes)
+        {
+            process = started; owned.Add(started.Id);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                job = CreateJobObject(IntPtr.Zero, null);
+                var limits = new ExtendedLimits { Basic = new BasicLimits { LimitFlags = 0x2000 | (memoryLimitBytes > 0 ? 0x200u : 0) }, JobMemoryLimit = (UIntPtr)(ulong)Math.Max(0, memoryLimitBytes) };
+                IsAssigned = job != IntPtr.Zero && SetInformationJobObject(job, 9, ref limits, Marshal.SizeOf(typeof(ExtendedLimits))) && AssignProcessToJobObject(job, started.Handle);
+            }
+            else
+            {
+                // No per-tree memory limit is applied here, so a requested limit is reported as not
+                // assigned.
+                IsAssigned = memoryLimitBytes <= 0;
+                Collect();
+                watcher = new Timer(delegate { Collect(); }, null, 20, 20);
+            }
+        }
+
+        void Collect()
+        {
+            lock (owned)
+                try
+                {
+                    for (bool found = true; found; )
+                    {
+                        found = false;
+                        foreach (string directory in Directory.GetDirectories("/proc"))
+                        {
+                            int id, parent;
+                            if (!int.TryParse(Path.GetFileName(directory), out id) || owned.Contains(id)) continue;
+                            try
+                            {
+                                string stat = File.ReadAllText(Path.Combine(directory, "stat"));
+                                string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+                                if (int.TryParse(fields[1], out parent) && owned.Contains(parent)) { owned.Add(id); found = true; }
+                            }
+                            catch (IOException) { }
+                            catch (UnauthorizedAccessException) { }
+                        }
+                    }
+                }
+                catch (IOException) { }
+        }
+
+        public void Terminate()
+        {
+            if (job != IntPtr.Zero && IsAssigned) { TerminateJobObject(job, 1); return; }
+            if (watcher != null) Collect();
+            int[] ids; lock (owned) ids = new List<int>(owned).ToArray();
+            foreach (int id in ids)
+                try { if (id == process.Id) { if (!process.HasExited) process.Kill(); } else using (var other = Process.GetProcessById(id)) other.Kill(); }
+                catch (ArgumentException) { }
+                catch (InvalidOperationException) { }
+                catch (System.ComponentModel.Win32Exception) { }
+        }
+
+        public void Dispose()
+        {
+            if (watcher != null) { watcher.Dispose(); Terminate(); }
+            if (job != IntPtr.Zero) CloseHandle(job);
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct BasicLimits { public long PerProcessUserTimeLimit, PerJobUserTimeLimit; public uint LimitFlags; public UIntPtr MinimumWorkingSetSize, MaximumWorkingSetSize; public uint ActiveProcessLimit; public UIntPtr Affinity; public uint PriorityClass, SchedulingClass; }
+        [StructLayout(LayoutKind.Sequential)]
+        struct ExtendedLimits { public BasicLimits Basic; public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount, ReadTransferCount, WriteTransferCount, OtherTransferCount; public UIntPtr ProcessMemoryLimit, JobMemoryLimit, PeakProcessMemoryUsed, PeakJobMemoryUsed; }
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern IntPtr CreateJobObject(IntPtr attributes, string name);
+        [DllImport("kernel32.dll", SetLastError = true)] static extern bool SetInformationJobObject(IntPtr job, int infoClass, ref ExtendedLimits info, int length);
+        [DllImport("kernel32.dll", SetLastError = true)] static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
+        [DllImport("kernel32.dll", SetLastError = true)] static extern bool TerminateJobObject(IntPtr job, uint exitCode);
+        [DllImport("kernel32.dll", SetLastError = true)] static extern bool CloseHandle(IntPtr handle);
+    }
+}
