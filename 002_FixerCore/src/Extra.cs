@@ -190,7 +190,7 @@ namespace Fixer.Core
             foreach (string file in listing.Files)
             {
                 string relative = FolderScan.Relative(directory, file);
-                if (!known.Contains(relative)) findings.Add(new IntegrityFinding { RelativePath = relative, State = "新增", Detail = "基线中没有此文件" });
+                if (!known.Contains(relative.Replace('/', '\\'))) findings.Add(new IntegrityFinding { RelativePath = relative, State = "新增", Detail = "基线中没有此文件" });
             }
             foreach (string error in listing.Errors)
             {

@@ -49,6 +49,17 @@ namespace Fixer.Core {
    }
    return results;
   }
+  /// <summary>Fixer.Worker.exe beside the running program, where the build places it.</summary>
+  public static string DefaultWorker(){return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Fixer.Worker.exe");}
+  /// <summary>--real-cases/--synthetic-cases &lt;清单&gt; &lt;结果目录&gt;：逐案经工作进程执行并输出证据；全部通过才返回0。</summary>
+  public static int Command(string[] args){
+   try{if(args.Length!=3)throw new ArgumentException("用法："+args[0]+" <清单JSON> <结果目录>");var manifest=Json.Deserialize<SampleManifest>(File.ReadAllText(args[1],System.Text.Encoding.UTF8));
+    // Synthetic runs take only generated cases, real runs the others.
+    manifest.Cases=manifest.Cases.Where(item=>item!=null&&(item.Origin=="synthetic")==(args[0]=="--synthetic-cases")).ToList();
+    var evidence=Run(manifest,args[2],DefaultWorker(),CancellationToken.None,item=>Console.WriteLine(Json.Serialize(item)));
+    foreach(var gap in (args[0]=="--synthetic-cases"?SyntheticCoverageGaps(evidence):CoverageGaps(evidence)))Console.WriteLine("覆盖缺口："+gap);
+    return evidence.All(item=>item.Passed)?0:1;}
+   catch(Exception error) when(error is IOException||error is ArgumentException||error is InvalidOperationException||error is UnauthorizedAccessException){Console.Error.WriteLine("样本回归失败："+error.Message);return 2;}}
   /// <summary>由排序后的预期状态与案例属性生成稳定的SHA-256指纹。</summary>
   public static string Fingerprint(SampleCase item){return TextHash(Json.Serialize(new{Expected=item.ExpectedStates.OrderBy(x=>x).ToArray(),item.ExpectedVerified,item.Origin,item.Scenario,item.MediaType,item.TimeoutSeconds,item.Damage,item.BaselineSha256}));}
   public static string TextHash(string value){using(var sha=System.Security.Cryptography.SHA256.Create())return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant();}

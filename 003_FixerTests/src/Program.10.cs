@@ -19,7 +19,7 @@ namespace Fixer.Tests
                 {
                     InputPath = Path.Combine(root, "missing.jpg"),
                     ReferencePath = "reference.mov",
-                    Mode = RepairMode.MotionPhoto,
+                    Mode = RepairMode.StructureOnly,
                     ForceRepair = true,
                     AudioOffsetSeconds = -0.5,
                     RebuildContinuousTiming = true
@@ -36,7 +36,7 @@ namespace Fixer.Tests
                 QueuePersistence.Save(file, new QueueSnapshot
                 {
                     OutputDirectory = "输出",
-                    DefaultMode = RepairMode.MotionPhoto,
+                    DefaultMode = RepairMode.StructureOnly,
                     Items = { pending, active }
                 });
                 bool recovered;
@@ -44,7 +44,7 @@ namespace Fixer.Tests
                 // False means the primary file was read, not the backup.
                 True(!recovered);
                 Equal("输出", restored.OutputDirectory);
-                Equal(RepairMode.MotionPhoto, restored.DefaultMode);
+                Equal(RepairMode.StructureOnly, restored.DefaultMode);
                 Equal("reference.mov", restored.Items[0].ReferencePath);
                 True(restored.Items[0].ForceRepair);
                 Equal(-0.5, restored.Items[0].AudioOffsetSeconds);
@@ -60,14 +60,14 @@ namespace Fixer.Tests
             {
                 QueueEntry completed = new QueueEntry();
                 completed.Begin("repair");
-                completed.Finish(new RepairResult { State = RecoveryState.SuccessfulRepair, Verified = true });
+                completed.Finish(new RepairResult { State = RecoveryState.RecoveredReadable, Verified = true });
                 // A verified success is skipped even when the second argument asks for failed
                 // items to run again.
                 True(!completed.ShouldRun("repair", false));
                 True(!completed.ShouldRun("repair", true));
                 QueueEntry failed = new QueueEntry();
                 failed.Begin("repair");
-                failed.Finish(new RepairResult { State = RecoveryState.RepairFailedTool });
+                failed.Finish(new RepairResult { State = RecoveryState.Failed });
                 // A tool failure runs again only when the second argument is true, or after Retry.
                 True(!failed.ShouldRun("repair", false));
                 True(failed.ShouldRun("repair", true));
@@ -76,13 +76,13 @@ namespace Fixer.Tests
                 failed.Begin("repair");
                 // A cancelled run pauses instead of failing, so it runs again without the retry
                 // flag; each Begin counts as an attempt, giving 2.
-                failed.Finish(new RepairResult { State = RecoveryState.RepairFailedCancelled });
+                failed.Finish(new RepairResult { State = RecoveryState.Cancelled });
                 Equal(QueueStage.Paused, failed.Stage);
                 True(failed.ShouldRun("repair", false));
                 Equal(2, failed.Attempts);
                 QueueEntry diagnosed = new QueueEntry();
                 diagnosed.Begin("diagnose");
-                diagnosed.Finish(new RepairResult { State = RecoveryState.PartialRecovery });
+                diagnosed.Finish(new RepairResult { State = RecoveryState.Partial });
                 // Completion is tracked per operation, so a finished diagnose still leaves repair
                 // to run.
                 True(diagnosed.ShouldRun("repair", false));
@@ -275,7 +275,7 @@ namespace Fixer.Tests
                 RepairRequest invalid = Request(Path.Combine(root, "sample.jpg"));
                 invalid.TimeoutSeconds = 0;
                 Equal("REQUEST_INVALID", RepairEngine.Execute(invalid, null).Details.ErrorCode);
-                Equal("CHECK_CANCELLED", ReportDetails.Complete(null, new RepairResult { State = RecoveryState.RepairFailedCancelled }, "").Details.ErrorCode);
+                Equal("CHECK_CANCELLED", ReportDetails.Complete(null, new RepairResult { State = RecoveryState.Cancelled }, "").Details.ErrorCode);
             });
 
             Test("detailed image report preserves state and records only reached stages", delegate
@@ -336,7 +336,7 @@ namespace Fixer.Tests
                     Message = "private-credential-73",
                     Method = "private-credential-73",
                     MediaType = "private-credential-73",
-                    State = RecoveryState.NotRepairable
+                    State = RecoveryState.Failed
                 };
                 result.Warnings.Add("private-credential-73");
                 result.Diagnosis = new DiagnosisInfo
@@ -378,7 +378,7 @@ namespace Fixer.Tests
                 string file = Path.Combine(root, "report-atomic.json");
                 // A record without Details takes its error code from State and reports no steps
                 // and "unknown" completeness.
-                RepairResult old = new RepairResult { InputPath = @"C:\private\legacy.jpg", State = RecoveryState.PartialRecovery, Verified = true, MediaType = "image" };
+                RepairResult old = new RepairResult { InputPath = @"C:\private\legacy.jpg", State = RecoveryState.Partial, Verified = true, MediaType = "image" };
                 RecoveryReports.Save(file, new[] { old });
                 RecoveryReport saved = Json.Deserialize<RecoveryReport>(File.ReadAllText(file));
                 Equal("PARTIAL_RECOVERY", saved.Items[0].ErrorCode);
@@ -438,7 +438,7 @@ namespace Fixer.Tests
                 // upper-case .JPG still matches, leaving exactly one file.
                 ScanListing listing = FolderScan.List(folder, CancellationToken.None, new[] { results }, true, 10000);
                 Equal(1, listing.Files.Count);
-                Equal("nested\\坏图.JPG", FolderScan.Relative(folder, listing.Files[0]));
+                Equal(Path.Combine("nested", "坏图.JPG"), FolderScan.Relative(folder, listing.Files[0]));
                 File.WriteAllText(Path.Combine(nested, "video.mp4"), "broken");
                 // With two media files and a limit of 1, the listing must report that it was cut
                 // short.
@@ -461,8 +461,8 @@ namespace Fixer.Tests
                 File.WriteAllBytes(Path.Combine(folder, "empty.jpg"), new byte[0]);
                 // The diagnose operation may report states but must create no repair outputs.
                 RecoveryState[] states = FolderScan.List(folder, CancellationToken.None, null, true, 10000).Files.Select(file => RepairEngine.Execute(new RepairRequest { InputPath = file, OutputDirectory = Path.Combine(root, "scan-out"), Operation = "diagnose" }, null).State).ToArray();
-                True(states.Contains(RecoveryState.Diagnosed));
-                True(states.Contains(RecoveryState.NotRepairable));
+                True(states.Contains(RecoveryState.Healthy));
+                True(states.Contains(RecoveryState.Failed));
                 // Passes when the output folder was never created or holds no files.
                 True(!Directory.Exists(Path.Combine(root, "scan-out")) || Directory.GetFiles(Path.Combine(root, "scan-out")).Length == 0);
             });

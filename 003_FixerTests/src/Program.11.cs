@@ -12,7 +12,6 @@ namespace Fixer.Tests
 {
     internal static partial class Program
     {
-        private static string root;
         private static byte[] ProgressiveFixture()
         {
             return Convert.FromBase64String("/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDAAUDBAQEAwUEBAQFBQUGBwwIBwcHBw8LCwkMEQ8SEhEPERETFhwXExQaFRERGCEYGh0dHx8fExciJCIeJBweHx7/2wBDAQUFBQcGBw4ICA4eFBEUHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh4eHh7/wgARCAAYACADASIAAhEBAxEB/8QAFwABAQEBAAAAAAAAAAAAAAAABQAEB//EABcBAAMBAAAAAAAAAAAAAAAAAAMFBgf/2gAMAwEAAhADEAAAAeYIqolAUiqixqMKNKcqR30ap//EABcQAQEBAQAAAAAAAAAAAAAAAAMAAQL/2gAIAQEAAQUCMYxjGMYxjGMYxjGMYxsLOc//xAAYEQADAQEAAAAAAAAAAAAAAAAAAQQCA//aAAgBAwEBPwGS8kvJO2iLrptI/8QAGREAAwEBAQAAAAAAAAAAAAAAAAIDAQQx/9oACAECAQE/AZMSYmdN2hzvRfcw/8QAFxAAAwEAAAAAAAAAAAAAAAAAAAERMP/aAAgBAQAGPwLOs//EABYQAQEBAAAAAAAAAAAAAAAAAABhQf/aAAgBAQABPyGKKKKKKKKKKLID/9oADAMBAAIAAwAAABDHD3//xAAXEQADAQAAAAAAAAAAAAAAAAAAASEx/9oACAEDAQE/EMqZUlo6jP/EABgRAQEBAQEAAAAAAAAAAAAAAAERABAx/9oACAECAQE/EOA3SrqS+UN//8QAGxABAQEAAgMAAAAAAAAAAAAAADEBEcEhUWH/2gAIAQEAAT8QixYsWLHqixYsWPVxH4x887vrH//Z");
@@ -28,13 +27,13 @@ namespace Fixer.Tests
                 File.WriteAllBytes(source, fixture);
                 Func<string, RepairRequest> make = delegate(string input)
                 {
-                    return new RepairRequest { InputPath = input, OutputDirectory = Path.Combine(root, "progressive-out"), Tools = ExpansionTools() };
+                    return new RepairRequest { InputPath = input, OutputDirectory = Path.Combine(root, "progressive-out"), Tools = TestTools() };
                 };
                 // Baseline: the intact fixture must verify on its own before the stripped variant
                 // is tested against it.
                 RepairResult exact = RepairEngine.Execute(make(source), null);
                 if (!exact.Verified) throw new Exception(exact.Message);
-                Equal(RecoveryState.RecoveredStrong, exact.State);
+                Equal(RecoveryState.RecoveredReadable, exact.State);
                 using (MemoryStream mutable = new MemoryStream())
                 {
                     // 通过删除源码表改变合法文件的度量，生成需要参考图恢复的变体。
@@ -61,12 +60,12 @@ namespace Fixer.Tests
                 RepairRequest without = make(broken);
                 // Without a reference the stripped file must stop at ReferenceRequired rather than
                 // guess the tables.
-                Equal(RecoveryState.ReferenceRequired, RepairEngine.Execute(without, null).State);
+                Equal(RecoveryState.NeedsReference, RepairEngine.Execute(without, null).State);
                 without.ReferencePath = source;
                 string before = Hash(broken);
                 RepairResult repaired = RepairEngine.Execute(without, null);
                 if (!repaired.Verified) throw new Exception(repaired.Message);
-                Equal(RecoveryState.RecoveredHighFidelity, repaired.State);
+                Equal(RecoveryState.RecoveredReadable, repaired.State);
                 // Repair must leave the broken input byte-for-byte unchanged.
                 Equal(before, Hash(broken));
                 // Every pixel of the 32x24 image must match the reference exactly, so the restored
@@ -170,7 +169,7 @@ namespace Fixer.Tests
                         request.Operation = "raw-sensor";
                         RepairResult exported = RepairEngine.Execute(request, null);
                         True(exported.Verified);
-                        Equal(RecoveryState.RecoveredHighFidelity, exported.State);
+                        Equal(RecoveryState.RecoveredReadable, exported.State);
                         // The export must be exactly the source strip bytes, with no conversion.
                         True(File.ReadAllBytes(exported.OutputPath).SequenceEqual(bytes.Skip(bytes.Length - 32)));
                         for (int i = 0; i < 16; i += 1) Equal((ushort)(1000 + i * 257), BitConverter.ToUInt16(File.ReadAllBytes(exported.OutputPath), i * 2));
@@ -229,14 +228,14 @@ namespace Fixer.Tests
                 foreach (string extension in new[] { ".cr2", ".nef", ".arw", ".dng" })
                 {
                     string file = Path.Combine(root, "synthetic-preview" + extension); File.WriteAllBytes(file, PreviewTiff(jpeg)); string before = Hash(file);
-                    RepairRequest diagnose = new RepairRequest { InputPath = file, OutputDirectory = Path.Combine(root, "raw-out"), Tools = ExpansionTools(), Operation = "diagnose" };
-                    RepairResult assessment = RepairEngine.Execute(diagnose, null); True(assessment.Verified); Equal(RecoveryState.RecoveredHighFidelity, assessment.State); Equal("", assessment.OutputPath);
+                    RepairRequest diagnose = new RepairRequest { InputPath = file, OutputDirectory = Path.Combine(root, "raw-out"), Tools = TestTools(), Operation = "diagnose" };
+                    RepairResult assessment = RepairEngine.Execute(diagnose, null); True(assessment.Verified); Equal(RecoveryState.RecoveredReadable, assessment.State); Equal("", assessment.OutputPath);
                     diagnose.Operation = "repair"; RepairResult result = RepairEngine.Execute(diagnose, null);
                     // The extracted preview must equal the embedded JPEG byte-for-byte.
                     True(result.Verified); True(jpeg.SequenceEqual(File.ReadAllBytes(result.OutputPath))); Equal(before, Hash(file)); True(result.Message.Contains("传感器"));
                 }
                 string bad = Path.Combine(root, "bad-raw.nef"); byte[] bytes = PreviewTiff(jpeg); BitConverter.GetBytes((uint)0xffffffff).CopyTo(bytes, 18); File.WriteAllBytes(bad, bytes);
-                True(!RepairEngine.Execute(new RepairRequest { InputPath = bad, OutputDirectory = root, Tools = ExpansionTools() }, null).Verified);
+                True(!RepairEngine.Execute(new RepairRequest { InputPath = bad, OutputDirectory = root, Tools = TestTools() }, null).Verified);
                 byte[] other; using (MemoryStream stream = new MemoryStream()) { using (Bitmap bitmap = new Bitmap(16, 12)) bitmap.Save(stream, ImageFormat.Jpeg); other = stream.ToArray(); }
                 // The value written at offset 34 equals the start of the directory appended right
                 // after these bytes, which chains a second IFD.
@@ -249,7 +248,7 @@ namespace Fixer.Tests
                     writer.Write((ushort)0x202); writer.Write((ushort)4); writer.Write(1u); writer.Write((uint)jpeg.Length); writer.Write(0u);
                     writer.Write(jpeg); File.WriteAllBytes(bad, stream.ToArray());
                 }
-                RepairResult ambiguous = RepairEngine.Execute(new RepairRequest { InputPath = bad, OutputDirectory = root, Tools = ExpansionTools() }, null);
+                RepairResult ambiguous = RepairEngine.Execute(new RepairRequest { InputPath = bad, OutputDirectory = root, Tools = TestTools() }, null);
                 // With two previews present, the 48-wide one must be chosen and returned intact.
                 True(ambiguous.Verified); Equal(48, ambiguous.Width); True(jpeg.SequenceEqual(File.ReadAllBytes(ambiguous.OutputPath)));
             });

@@ -96,7 +96,7 @@ namespace Fixer.Tests
                 store.Save(manifest);
                 var run = store.Execute(manifest,
                     Path.Combine(root, "library-results"),
-                    RealSampleRegression.DefaultWorker(), CancellationToken.None);
+                    SampleRegression.DefaultWorker(), CancellationToken.None);
                 var pass = Single(run.Cases);
                 True(pass.Passed && pass.Completed && pass.OriginalsUnchanged);
                 Equal(referenceHash, pass.ReferenceSha256);
@@ -106,7 +106,7 @@ namespace Fixer.Tests
                 store.Save(manifest);
                 var unknown = store.Execute(manifest,
                     Path.Combine(root, "library-results"),
-                    RealSampleRegression.DefaultWorker(), CancellationToken.None);
+                    SampleRegression.DefaultWorker(), CancellationToken.None);
                 True(!Single(unknown.Cases).Passed);
                 True(!Single(unknown.Cases).ExpectationDefined);
                 True(Single(unknown.Cases).OriginalsUnchanged);
@@ -349,7 +349,7 @@ namespace Fixer.Tests
                     var request = requestFor(file);
                     request.Operation = "diagnose";
                     var result = RepairEngine.Execute(request);
-                    if (result.State != RecoveryState.Verified)
+                    if (result.State != RecoveryState.Healthy)
                         throw new Exception("TIFF case big=" + big
                             + " little=" + little + " " + result.Message + " "
                             + Json.Serialize(result.Sequence));
@@ -378,7 +378,7 @@ namespace Fixer.Tests
                 request.Operation = "tiff-pages";
                 var result = RepairEngine.Execute(request);
                 // The broken page 1 must not stop page 2 from being exported.
-                Equal(RecoveryState.RecoveredPartial, result.State);
+                Equal(RecoveryState.Partial, result.State);
                 Equal(2, result.Exports.Count);
                 True(!result.Sequence.Frames[1].Verified);
                 True(result.Sequence.Frames[2].Verified);

@@ -31,7 +31,7 @@ namespace Fixer.Tests
                 var request = Request(normal);
                 request.Operation = "trial";
                 RepairResult result = RepairEngine.Execute(request);
-                Equal(RecoveryState.NoRepairNeeded, result.State);
+                Equal(RecoveryState.Healthy, result.State);
                 Equal("", result.OutputPath);
                 Equal(1, result.Trials.Count);
                 Equal("original", result.RecommendedTrialCode);
@@ -88,7 +88,7 @@ namespace Fixer.Tests
                 var request = Request(input);
                 request.Operation = "trial";
                 RepairResult result = RepairEngine.Execute(request);
-                Equal(RecoveryState.NeedsMoreInformation, result.State);
+                Equal(RecoveryState.NeedsReference, result.State);
                 True(!result.Verified);
                 Equal("", result.OutputPath);
                 True(result.Trials.All(item => !item.Verified));
@@ -217,7 +217,7 @@ namespace Fixer.Tests
                     }, new string[0], _ =>
                     {
                         Interlocked.Increment(ref checks);
-                        return Task.FromResult(new RepairResult { State = RecoveryState.PartialRepair, Message = "synthetic bad image" });
+                        return Task.FromResult(new RepairResult { State = RecoveryState.Partial, Message = "synthetic bad image" });
                     }, (path, result) => cts.Cancel(), cts.Token);
                     // 1.5 s exceeds StableSeconds, so a zero count proves the open writer blocked
                     // processing.

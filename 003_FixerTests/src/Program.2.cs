@@ -22,7 +22,7 @@ namespace Fixer.Tests
                 request.Tools = tools;
                 request.Operation = "diagnose";
                 var report = RepairEngine.Execute(request, null);
-                Equal(RecoveryState.Verified, report.State);
+                Equal(RecoveryState.Healthy, report.State);
                 Equal(3, report.Sequence.Frames.Count(frame => frame.Verified));
                 // Diagnose only inspects the file, so no output path is produced even when every
                 // frame verifies.
@@ -31,7 +31,7 @@ namespace Fixer.Tests
                 report = RepairEngine.Execute(request, null);
                 using (var stream = File.OpenRead(gif))
                 {
-                    var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                    var decoder = IndependentDecoder.Create(stream);
                     Equal(3, decoder.Frames.Count);
                     for (var index = 0; index < 3; index += 1)
                     {
@@ -39,7 +39,7 @@ namespace Fixer.Tests
                         {
                             // Converting to Bgra32 fixes the byte layout. PreservePixelFormat
                             // would otherwise keep the GIF's indexed format.
-                            var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(decoder.Frames[index], System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                            var converted = decoder.Frames[index];
                             var pixels = new byte[converted.PixelWidth * converted.PixelHeight * 4];
                             converted.CopyPixels(pixels, converted.PixelWidth * 4, 0);
                             Equal(static_.Width, converted.PixelWidth);
@@ -91,7 +91,7 @@ namespace Fixer.Tests
                 }
                 using (var stream = File.OpenRead(gif))
                 {
-                    var metadata = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
+                    var metadata = IndependentDecoder.Create(stream);
                     Equal(2, metadata.Frames.Count);
                 }
             });
@@ -171,7 +171,7 @@ namespace Fixer.Tests
                 var repairRequest = Request(repairable);
                 repairRequest.Tools = tools;
                 report = RepairEngine.Execute(repairRequest, null);
-                Equal(RecoveryState.Recovered, report.State);
+                Equal(RecoveryState.RecoveredReadable, report.State);
                 True(report.Verified);
                 // Everything after the RIFF tag and size must come through byte-for-byte, so the
                 // compressed frames are never re-encoded.
@@ -202,7 +202,7 @@ namespace Fixer.Tests
                         File.WriteAllText(request.CancellationFile, "cancel");
                     }
                 });
-                Equal(RecoveryState.Canceled, report.State);
+                Equal(RecoveryState.Cancelled, report.State);
                 // Only prior.txt may remain. It existed before the run, and every frame this run
                 // wrote must be gone.
                 Equal(1, Directory.GetFiles(output).Length);
@@ -220,7 +220,7 @@ namespace Fixer.Tests
                     // Minimal mode is structure-only and must export nothing from these damaged
                     // animations. The Balanced trial afterwards is expected to be the recommended
                     // one.
-                    request.Mode = RepairMode.Minimal;
+                    request.Mode = RepairMode.StructureOnly;
                     var report = RepairEngine.Execute(request, null);
                     True(!report.Verified);
                     Equal("", report.OutputPath);
@@ -306,7 +306,7 @@ namespace Fixer.Tests
                 using (var stream = File.OpenRead(path))
                 {
                     // An independent decode confirms the handcrafted file is well-formed at 9x9.
-                    var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
+                    var frame = IndependentDecoder.Create(stream).Frames[0];
                     Equal(9, frame.PixelWidth);
                     Equal(9, frame.PixelHeight);
                 }
@@ -317,7 +317,7 @@ namespace Fixer.Tests
         {
             Test("standalone WAV and AAC normal decode bad length and truncation repair preserve samples", () =>
             {
-                var tools = ExpansionTools();
+                var tools = TestTools();
                 var wav = Path.Combine(root, "normal-audio.wav");
                 var aac = Path.Combine(root, "normal-audio.aac");
                 Equal(0, ProcessRunner.Run(tools.FfmpegPath, new[] { "-v", "error", "-f", "lavfi", "-i", "sine=frequency=500:sample_rate=16000", "-t", "1", "-c:a", "pcm_s16le", wav }, 20).ExitCode);
@@ -329,14 +329,14 @@ namespace Fixer.Tests
                     Tools = tools,
                 };
                 var report = RepairEngine.Execute(request(wav), null);
-                Equal(RecoveryState.Verified, report.State);
+                Equal(RecoveryState.Healthy, report.State);
                 // The scope has to show the whole stream was decoded, both in the report and in
                 // the envelope item.
                 Equal("audio-full-decode", report.Details.VerificationScope);
                 var envelope = RecoveryReports.Create(new[] { report });
                 Equal("audio", envelope.Items[0].MediaType);
                 Equal("audio-full-decode", envelope.Items[0].VerificationScope);
-                Equal(RecoveryState.Verified, RepairEngine.Execute(request(aac), null).State);
+                Equal(RecoveryState.Healthy, RepairEngine.Execute(request(aac), null).State);
                 var original = File.ReadAllBytes(wav);
                 var bad = (byte[])original.Clone();
                 // This zeroes the RIFF size field of the WAV. The repair must rebuild the exact
@@ -347,7 +347,7 @@ namespace Fixer.Tests
                 var original_hash = Hash(defective);
                 var repaired = RepairEngine.Execute(request(defective), null);
                 True(repaired.Verified);
-                Equal(RecoveryState.Recovered, repaired.State);
+                Equal(RecoveryState.RecoveredReadable, repaired.State);
                 True(original.SequenceEqual(File.ReadAllBytes(repaired.OutputPath)));
                 Equal(original_hash, Hash(defective));
                 // Cutting 4001 bytes from the tail leaves the declared data length larger than the

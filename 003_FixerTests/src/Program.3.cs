@@ -7,7 +7,7 @@ using System.IO; using System.IO.Compression;
 using Fixer.Core;
 using System.Linq;
 using System.Text;
-using System.Threading; using System.Threading.Tasks; using SWMedia = System.Windows.Media; using SWMediaImaging = System.Windows.Media.Imaging;
+using System.Threading; using System.Threading.Tasks;
 
 namespace Fixer.Tests
 {
@@ -61,25 +61,25 @@ namespace Fixer.Tests
                 string input=AuditBrokenWav("invalid-request.wav"),output=Path.Combine(root,"audit-invalid-out");
                 // A null, empty or misspelled operation must be rejected outright. It must never
                 // be treated as a default repair.
-                foreach(var operation in new[]{(string)null,"","repaiir"}){var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Tools=ExpansionTools(),Operation=operation},null);
-                    Equal(RecoveryState.Unrepairable,result.State);Equal("REQUEST_INVALID",result.Details.ErrorCode);Equal(String.Empty,result.OutputPath);}
+                foreach(var operation in new[]{(string)null,"","repaiir"}){var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Tools=TestTools(),Operation=operation},null);
+                    Equal(RecoveryState.Failed,result.State);Equal("REQUEST_INVALID",result.Details.ErrorCode);Equal(String.Empty,result.OutputPath);}
                 // An undefined enum value for the mode is rejected the same way.
-                Equal("REQUEST_INVALID",RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Tools=ExpansionTools(),Mode=(RepairMode)99},null).Details.ErrorCode);
+                Equal("REQUEST_INVALID",RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Tools=TestTools(),Mode=(RepairMode)99},null).Details.ErrorCode);
                 var missing=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Tools=null},null);
                 // A request that fails validation must not even create the output directory.
-                Equal(RecoveryState.Unrepairable,missing.State);Equal(String.Empty,missing.OutputPath);True(!Directory.Exists(output));
+                Equal(RecoveryState.Failed,missing.State);Equal(String.Empty,missing.OutputPath);True(!Directory.Exists(output));
             });
             safe("RAW preview on damaged audio cannot invoke audio repair",()=>{
                 // The hash taken before the call proves the input bytes stay untouched.
                 string input=AuditBrokenWav("raw-request.wav");string original=Hash(input);string output=Path.Combine(root,"audit-raw-out");
-                var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Operation="raw-preview",Tools=ExpansionTools()},null);
-                Equal(RecoveryState.Diagnosable,result.State);Equal(String.Empty,result.OutputPath);True(!result.Verified);Equal(original,Hash(input));
+                var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=output,Operation="raw-preview",Tools=TestTools()},null);
+                Equal(RecoveryState.Unsupported,result.State);Equal(String.Empty,result.OutputPath);True(!result.Verified);Equal(original,Hash(input));
                 True(!Directory.Exists(output));
             });
             safe("unsupported metadata returns a structured result",()=>{
                 string input=Path.Combine(root,"audit-metadata.bmp");using(Bitmap probe=new Bitmap(8,8))probe.Save(input,ImageFormat.Bmp);
                 var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=root,Operation="metadata-info"},null);
-                Equal(RecoveryState.Diagnosable,result.State);Equal("FORMAT_UNSUPPORTED",result.Details.ErrorCode);Equal(String.Empty,result.OutputPath);
+                Equal(RecoveryState.Unsupported,result.State);Equal("FORMAT_UNSUPPORTED",result.Details.ErrorCode);Equal(String.Empty,result.OutputPath);
             });
             foreach(var progressive in new[]{false,true})safe("location removal covers all JPEG scans and trailer "+(progressive?"progressive":"baseline"),()=>AuditLateMetadata(progressive));
             safe("date organization uses main photo metadata instead of thumbnail metadata",()=>{
@@ -101,7 +101,7 @@ namespace Fixer.Tests
                 // segments.
                 byte[] fixture=baseTiff.Take(baseTiff.Length-2).Concat(fullImage.Skip(2)).ToArray();
                 string path=Path.Combine(root,"audit-primary-date.jpg");File.WriteAllBytes(path,fixture);string before=Hash(path);
-                var result=RepairEngine.Execute(new RepairRequest{InputPath=path,OutputDirectory=Path.Combine(root,"audit-primary-date-out"),Operation="metadata-organize",Tools=ExpansionTools()},null);
+                var result=RepairEngine.Execute(new RepairRequest{InputPath=path,OutputDirectory=Path.Combine(root,"audit-primary-date-out"),Operation="metadata-organize",Tools=TestTools()},null);
                 // The output folder is named after the main capture date in yyyy-MM-dd form.
                 True(result.Verified);Equal("2024-05-06",Path.GetFileName(Path.GetDirectoryName(result.OutputPath)));Equal(before,Hash(path));
             });
@@ -151,7 +151,7 @@ namespace Fixer.Tests
             // Stripping must leave the decoded pixels identical to the unmodified image.
             using(var oldImage=new System.Drawing.Bitmap(new MemoryStream(baseline))) using(var newImage=new System.Drawing.Bitmap(new MemoryStream(stripped))){for(int y=0;y<oldImage.Height;y++)for(int x=0;x<oldImage.Width;x++)Equal(oldImage.GetPixel(x,y),newImage.GetPixel(x,y));}
             string input=Path.Combine(root,"audit-location-"+progressive+".jpg");File.WriteAllBytes(input,withPhotoshop);string source=Hash(input);
-            var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=Path.Combine(root,"audit-location-out"),Operation="metadata-strip",Tools=ExpansionTools()},null);
+            var result=RepairEngine.Execute(new RepairRequest{InputPath=input,OutputDirectory=Path.Combine(root,"audit-location-out"),Operation="metadata-strip",Tools=TestTools()},null);
             if(!result.Verified)throw new Exception(result.Message);Equal("metadata-strip",result.Details.Operation);
             Equal("metadata-strip",RecoveryReports.Create(new[]{result}).Items[0].Operation);True(!PhotoMetadata.Read(File.ReadAllBytes(result.OutputPath)).HasGps);
             Equal(source,Hash(input));
@@ -164,10 +164,10 @@ namespace Fixer.Tests
         {
             Test("batch priority and concurrency survive restart without rerunning completed files",()=>{
                 string file=Path.Combine(root,"batch-queue.json");var completed=new QueueEntry{InputPath=Path.Combine(root,"a.jpg")};
-                completed.Begin("repair");completed.Finish(new RepairResult{Verified=true,State=RecoveryState.Success});
+                completed.Begin("repair");completed.Finish(new RepairResult{Verified=true,State=RecoveryState.RecoveredReadable});
                 var pending=new QueueEntry{InputPath=Path.Combine(root,"b.jpg"),Priority=2};pending.Begin("repair");
                 QueuePersistence.Save(file,new QueueSnapshot{Concurrency=2,Items={completed,pending}});bool corrupt;var restored=QueuePersistence.Load(file,out corrupt);
-                Equal(2,restored.Concurrency);Equal(2,restored.Items[1].Priority);Equal(QueueStage.Verifying,restored.Items[1].Stage);
+                Equal(2,restored.Concurrency);Equal(2,restored.Items[1].Priority);Equal(QueueStage.Paused,restored.Items[1].Stage);
                 // The finished entry must not run again. Order must put the priority-2 pending
                 // entry first.
                 True(!restored.Items[0].ShouldRun("repair",false));Equal(pending.InputPath,BatchMetrics.Order(restored.Items).First().InputPath);

@@ -11,8 +11,6 @@ namespace Fixer.Tests
 {
     internal static partial class Program
     {
-        private static string root;
-
         private static void RunCheckpointTests()
         {
             var tools = TestTools();

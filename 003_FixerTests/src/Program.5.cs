@@ -69,7 +69,7 @@ namespace Fixer.Tests
         {
             Test("audio frames and clip exports strictly reread and preserve original", delegate
             {
-                ToolSettings settings = ExpansionTools();
+                ToolSettings settings = TestTools();
                 string input = Path.Combine(root, "extraction.mkv");
                 Equal(0, ProcessRunner.Run(settings.FfmpegPath, new[] {
                     "-v", "error", "-f", "lavfi", "-i", "testsrc2=size=64x48:rate=8",
@@ -91,7 +91,7 @@ namespace Fixer.Tests
                     if (!result.Verified) throw new Exception(operation + ": " + result.Message + " " + String.Join(" ", result.Warnings.ToArray()));
                     True(result.Exports.Count > 0);
                     True(File.Exists(result.OutputPath));
-                    Equal(RecoveryState.Extracted, result.State);
+                    Equal(RecoveryState.RecoveredReadable, result.State);
                 }
                 // All three exports must leave the source byte-for-byte unchanged.
                 Equal(before, Hash(input));
@@ -123,7 +123,7 @@ namespace Fixer.Tests
                 RepairResult healthy = RepairEngine.Execute(diagnose, null);
                 // The file decodes fine, so an Undecodable complaint yields inspection advice
                 // only, never a repair.
-                RepairGuidePlan healthyPlan = RepairGuide.Plan(RepairSymptom.Undecodable, healthy);
+                RepairGuidePlan healthyPlan = RepairGuide.Plan(RepairSymptom.CannotOpen, healthy);
                 True(!healthyPlan.CanRepair); True(healthyPlan.CanInspect);
                 True(healthyPlan.Steps.Any(text => text.Contains("查看器")));
                 byte[] bytes = File.ReadAllBytes(original);
@@ -135,48 +135,48 @@ namespace Fixer.Tests
                 RepairResult partial = RepairEngine.Execute(diagnose, null);
                 // Diagnose writes no output and leaves the damaged source untouched, yet still
                 // offers repair.
-                Equal("", partial.OutputPath); True(RepairGuide.Plan(RepairSymptom.Incomplete, partial).CanRepair);
-                Equal(before, Hash(damaged)); True(RepairGuide.Plan(RepairSymptom.Incomplete, partial).Steps.Any(text => text.Contains("原始范围未知")));
+                Equal("", partial.OutputPath); True(RepairGuide.Plan(RepairSymptom.MissingContent, partial).CanRepair);
+                Equal(before, Hash(damaged)); True(RepairGuide.Plan(RepairSymptom.MissingContent, partial).Steps.Any(text => text.Contains("原始范围未知")));
                 diagnose.Operation = "repair";
                 RepairResult repaired = RepairEngine.Execute(diagnose, null);
                 // Once the repair is verified, the same symptom no longer offers another repair.
-                True(repaired.Verified); True(!RepairGuide.Plan(RepairSymptom.Incomplete, repaired).CanRepair);
+                True(repaired.Verified); True(!RepairGuide.Plan(RepairSymptom.MissingContent, repaired).CanRepair);
                 Equal(before, Hash(damaged));
             });
             Test("guide distinguishes required photo reference from unavailable environment", delegate
             {
-                RepairResult needs = new RepairResult { State = RecoveryState.NeedsInput, MediaType = "image" };
-                RepairGuidePlan needsPlan = RepairGuide.Plan(RepairSymptom.Undecodable, needs);
+                RepairResult needs = new RepairResult { State = RecoveryState.NeedsReference, MediaType = "image" };
+                RepairGuidePlan needsPlan = RepairGuide.Plan(RepairSymptom.CannotOpen, needs);
                 // An image waiting on input asks for a reference photo first and still counts as
                 // repairable.
                 True(needsPlan.NeedsReference); True(needsPlan.CanRepair); True(needsPlan.Steps[0].Contains("JPEG"));
-                RepairResult unavailable = new RepairResult { State = RecoveryState.DependencyUnavailable };
+                RepairResult unavailable = new RepairResult { State = RecoveryState.Failed };
                 unavailable.Diagnosis.Findings.Add(new DiagnosticFinding { Code = "VIDEO_TOOLS_MISSING" });
-                RepairGuidePlan unavailablePlan = RepairGuide.Plan(RepairSymptom.Undecodable, unavailable);
+                RepairGuidePlan unavailablePlan = RepairGuide.Plan(RepairSymptom.CannotOpen, unavailable);
                 // Missing tools block both repair and audio adjustment.
                 True(!unavailablePlan.CanRepair); True(!unavailablePlan.CanAdjustAudio); True(unavailablePlan.Steps[0].Contains("不能据此"));
             });
             Test("guide never offers audio correction for a missing audio track", delegate
             {
-                RepairResult video = new RepairResult { State = RecoveryState.Recovered, Verified = true, MediaType = "video" };
+                RepairResult video = new RepairResult { State = RecoveryState.RecoveredReadable, Verified = true, MediaType = "video" };
                 // A verified video with no findings can be offered audio correction.
-                True(RepairGuide.Plan(RepairSymptom.AudioMismatch, video).CanAdjustAudio);
+                True(RepairGuide.Plan(RepairSymptom.AudioProblem, video).CanAdjustAudio);
                 video.Diagnosis.Findings.Add(new DiagnosticFinding { Code = "VIDEO_NO_AUDIO_TRACK" });
-                RepairGuidePlan missing = RepairGuide.Plan(RepairSymptom.AudioMismatch, video);
+                RepairGuidePlan missing = RepairGuide.Plan(RepairSymptom.AudioProblem, video);
                 True(!missing.CanAdjustAudio); True(!missing.CanRepair);
                 True(missing.Steps.Any(text => text.Contains("不补造")));
                 // Audio-only media never gets audio correction for this symptom.
-                video.MediaType = "audio"; True(!RepairGuide.Plan(RepairSymptom.AudioMismatch, video).CanAdjustAudio);
+                video.MediaType = "audio"; True(!RepairGuide.Plan(RepairSymptom.AudioProblem, video).CanAdjustAudio);
             });
             Test("guide refuses unsupported cancelled and uninitialized actions", delegate
             {
-                foreach (RecoveryState state in new[] { RecoveryState.Unsupported, RecoveryState.Cancelled, RecoveryState.DependencyUnavailable })
+                foreach (RecoveryState state in new[] { RecoveryState.Unsupported, RecoveryState.Cancelled, RecoveryState.Failed })
                 {
-                    RepairGuidePlan plan = RepairGuide.Plan(RepairSymptom.Undecodable, new RepairResult { State = state, MediaType = "image" });
+                    RepairGuidePlan plan = RepairGuide.Plan(RepairSymptom.CannotOpen, new RepairResult { State = state, MediaType = "image" });
                     True(!plan.CanRepair); True(!plan.CanAdjustAudio);
                 }
                 // A null result offers nothing, not even inspection.
-                True(!RepairGuide.Plan(RepairSymptom.Undecodable, null).CanInspect);
+                True(!RepairGuide.Plan(RepairSymptom.CannotOpen, null).CanInspect);
                 // 99 is outside the defined symptoms and must be rejected.
                 Throws<ArgumentException>(delegate { RepairGuide.Plan((RepairSymptom)99, null); });
             });

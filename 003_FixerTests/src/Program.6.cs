@@ -268,7 +268,7 @@ namespace Fixer.Tests
     // The flag file is written when the "validate" stage is reported, so cancellation lands before
     // any output is published.
     var result = RepairEngine.Execute(request, progress => { if (progress.Stage == "validate") File.WriteAllText(request.CancellationFile, "cancel"); });
-    Equal(RecoveryState.Canceled, result.State); Equal("", result.OutputPath); Equal(original, Hash(input));
+    Equal(RecoveryState.Cancelled, result.State); Equal("", result.OutputPath); Equal(original, Hash(input));
     True(!Directory.EnumerateFiles(request.OutputDirectory, "tile.heic", SearchOption.AllDirectories).Any());
    });
   }
@@ -287,11 +287,11 @@ namespace Fixer.Tests
    {
     string fixture = HeicFixture();
     byte[] original = File.ReadAllBytes(fixture);
-    var tools = ExpansionTools();
+    var tools = TestTools();
     Func<string, RepairRequest> request = input => new RepairRequest { InputPath = input, OutputDirectory = Path.Combine(root, "heif-out"), Tools = tools };
     var inspected = RepairEngine.Execute(request(fixture));
     if (!inspected.Verified) throw new Exception(inspected.Message);
-    Equal(RecoveryState.Verified, inspected.State); Equal(1280, inspected.Width); Equal(854, inspected.Height);
+    Equal(RecoveryState.Healthy, inspected.State); Equal(1280, inspected.Width); Equal(854, inspected.Height);
     // The repaired file must equal the original byte for byte, so this single altered byte must be
     // restored exactly.
     byte[] changed = (byte[])original.Clone(); changed[original.Length - 16 + 2] = 1;
@@ -299,7 +299,7 @@ namespace Fixer.Tests
     string damaged = Hash(input);
     inspected = RepairEngine.Execute(request(input));
     if (!inspected.Verified) throw new Exception(inspected.Message);
-    Equal(RecoveryState.RepairedLocal, inspected.State);
+    Equal(RecoveryState.RecoveredReadable, inspected.State);
     True(original.SequenceEqual(File.ReadAllBytes(inspected.OutputPath))); Equal(damaged, Hash(input));
     File.WriteAllBytes(input, original.Take(1000).ToArray());
     True(!RepairEngine.Execute(request(input)).Verified);

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Media;
 using Fixer.Core;
 
 namespace Fixer.Tests;
@@ -25,7 +24,7 @@ internal static partial class Program {
         if (args.Length == 2 && args[0] == "--make-dng-cases") { MakeDngCases(args[1]); return 0; }
         if (args.Length == 2 && args[0] == "--make-heif-grid-cases") { MakeHeifGridCases(args[1]); return 0; }
         if (args.Length >= 1 && (args[0] == "--real-cases" || args[0] == "--synthetic-cases"))
-            return RealSampleRegression.Command(args);
+            return SampleRegression.Command(args);
         if (args.Length >= 1 && args[0] == "--make-damaged-cases")
             return SyntheticSamples.Command(args);
         if (args.Length >= 1 && args[0] == "--resource-cases")
@@ -217,7 +216,7 @@ internal static partial class Program {
                     File.WriteAllText(source, "new and changed");
                 });
                 var result = RepairEngine.Execute(request);
-                Equal(RecoveryState.NoConfidentBytes, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 False(result.Verified);
                 Equal("", result.OutputPath);
             });
@@ -313,7 +312,7 @@ internal static partial class Program {
             File.WriteAllBytes(damaged, healthy.Take(healthy.Length - 2).ToArray());
             string sourceHash = Hash(damaged);
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.PartialRecovered, result.State);
+            Equal(RecoveryState.Partial, result.State);
             True(result.Verified);
             Equal(sourceHash, Hash(damaged));
             using (var image = System.Drawing.Image.FromFile(result.OutputPath)) {
@@ -329,7 +328,7 @@ internal static partial class Program {
             File.WriteAllBytes(damaged, healthy.Take(healthy.Length - 12).ToArray());
             string sourceHash = Hash(damaged);
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.RecoveredVerified, result.State);
+            Equal(RecoveryState.RecoveredReadable, result.State);
             True(result.Verified);
             Equal(sourceHash, Hash(damaged));
             using (var before = new System.Drawing.Bitmap(png))
@@ -351,7 +350,7 @@ internal static partial class Program {
                 var request = Request(damaged);
                 request.ReferencePath = jpeg;
                 var result = RepairEngine.Execute(request);
-                Equal(RecoveryState.PartialRecovered, result.State);
+                Equal(RecoveryState.Partial, result.State);
                 True(result.Verified);
                 Equal("JPEG reference tables", result.Method);
                 Equal(sourceHash, Hash(damaged));
@@ -388,7 +387,7 @@ internal static partial class Program {
                 string sourceHash = Hash(damaged);
                 string referenceHash = Hash(reference);
                 var result = RepairEngine.Execute(request);
-                Equal(RecoveryState.NoSafeResult, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 True(!result.Verified);
                 Equal("", result.OutputPath);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "JPEG_REFERENCE_MISMATCH"));
@@ -403,7 +402,7 @@ internal static partial class Program {
             string invalid = Path.Combine(root, "invalid-table.jpg");
             File.WriteAllBytes(invalid, bytes);
             var tableResult = RepairEngine.Execute(Request(invalid));
-            Equal(RecoveryState.NoSafeResult, tableResult.State);
+            Equal(RecoveryState.Failed, tableResult.State);
             Equal("", tableResult.OutputPath);
 
             bytes = File.ReadAllBytes(jpeg);
@@ -418,7 +417,7 @@ internal static partial class Program {
             File.WriteAllBytes(localDamage, bytes);
             string sourceHash = Hash(localDamage);
             var scanResult = RepairEngine.Execute(Request(localDamage));
-            Equal(RecoveryState.NoSafeResult, scanResult.State);
+            Equal(RecoveryState.Failed, scanResult.State);
             True(!scanResult.Verified);
             Equal(sourceHash, Hash(localDamage));
             True(scanResult.Diagnosis.Findings.Any(item => item.Code == "JPEG_SCAN_DAMAGED"));
@@ -437,7 +436,7 @@ internal static partial class Program {
             string damaged = Path.Combine(root, "crc.png");
             File.WriteAllBytes(damaged, bytes);
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.RecoveredVerified, result.State);
+            Equal(RecoveryState.RecoveredReadable, result.State);
             True(result.Verified);
         });
         Test("PNG broken signature recovers verified pixels", () => {
@@ -448,7 +447,7 @@ internal static partial class Program {
             File.WriteAllBytes(damaged, bytes);
             string sourceHash = Hash(damaged);
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.RecoveredVerified, result.State);
+            Equal(RecoveryState.RecoveredReadable, result.State);
             True(result.Verified);
             Equal(sourceHash, Hash(damaged));
         });
@@ -469,7 +468,7 @@ internal static partial class Program {
             string damaged = Path.Combine(root, "partial.png");
             File.WriteAllBytes(damaged, PartialPng(false));
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.PartialRecovered, result.State);
+            Equal(RecoveryState.Partial, result.State);
             True(result.Verified);
             Equal(2, result.Width);
             Equal(2, result.Height);
@@ -477,8 +476,8 @@ internal static partial class Program {
                 Equal(System.Drawing.Color.FromArgb(255, 255, 0, 0), image.GetPixel(0, 0));
             // Filling missing rows would invent pixels, so that mode must be refused outright.
             var fill = Request(damaged);
-            fill.Mode = RepairMode.FillMissingPixels;
-            Equal(RecoveryState.NoSafeResult, RepairEngine.Execute(fill).State);
+            fill.Mode = (RepairMode)99;
+            Equal(RecoveryState.Failed, RepairEngine.Execute(fill).State);
         });
         Test("zero and random data fail without output", () => {
             // Both an empty file and plain text reuse one path. Neither may yield output.
@@ -486,7 +485,7 @@ internal static partial class Program {
                 string damaged = Path.Combine(root, "unrecoverable.jpg");
                 File.WriteAllBytes(damaged, bytes);
                 var result = RepairEngine.Execute(Request(damaged));
-                Equal(RecoveryState.NoSafeResult, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 Equal("", result.OutputPath);
             }
         });
@@ -496,14 +495,14 @@ internal static partial class Program {
             var request = Request(Path.Combine(root, "partial.png"));
             request.Operation = "diagnose";
             var result = RepairEngine.Execute(request);
-            Equal(RecoveryState.PartialRecovered, result.State);
+            Equal(RecoveryState.Partial, result.State);
             Equal("", result.OutputPath);
         });
         Test("partial PNG retains transparent RGB pixels", () => {
             string damaged = Path.Combine(root, "transparent-partial.png");
             File.WriteAllBytes(damaged, PartialPng(true));
             var result = RepairEngine.Execute(Request(damaged));
-            Equal(RecoveryState.PartialRecovered, result.State);
+            Equal(RecoveryState.Partial, result.State);
             True(result.Verified);
             using var image = new System.Drawing.Bitmap(result.OutputPath);
             // The transparent first pixel must keep alpha 0 rather than be flattened to opaque.

@@ -8,7 +8,7 @@ namespace Fixer.Tests
     internal static partial class Program
     {
         /// <summary>
-        /// Every case here goes through RealSampleRegression.Run with the default worker and writes
+        /// Every case here goes through SampleRegression.Run with the default worker and writes
         /// its results under root.
         /// </summary>
         private static void RunRegressionTests()
@@ -24,15 +24,15 @@ namespace Fixer.Tests
                 // A second Generate into an existing corpus directory must throw IOException
                 // rather than overwrite the recorded baselines.
                 Throws<IOException>(() => SyntheticSamples.Generate(directory));
-                var evidence = RealSampleRegression.Run(manifest, Path.Combine(root, "generated-results"), RealSampleRegression.DefaultWorker());
+                var evidence = SampleRegression.Run(manifest, Path.Combine(root, "generated-results"), SampleRegression.DefaultWorker());
                 foreach (var item in evidence)
                 {
                     if (!item.Passed) throw new Exception(item.Id + ": " + item.State + "/" + item.Verified + " " + item.Error);
                 }
                 // The synthetic corpus must close every synthetic gap yet still leave exactly four
                 // overall gaps, so generated samples alone never read as full coverage.
-                Equal(0, RealSampleRegression.SyntheticCoverageGaps(evidence).Length);
-                Equal(4, RealSampleRegression.CoverageGaps(evidence).Length);
+                Equal(0, SampleRegression.SyntheticCoverageGaps(evidence).Length);
+                Equal(4, SampleRegression.CoverageGaps(evidence).Length);
             });
 
             Test("regression harness uses isolated worker and anonymous evidence", delegate
@@ -48,7 +48,7 @@ namespace Fixer.Tests
                     ExpectedStates = new[] { "RecoveredReadable" },
                     ExpectedVerified = true
                 });
-                var evidence = RealSampleRegression.Run(manifest, Path.Combine(root, "regression"), RealSampleRegression.DefaultWorker());
+                var evidence = SampleRegression.Run(manifest, Path.Combine(root, "regression"), SampleRegression.DefaultWorker());
                 True(evidence.Single().Passed);
                 True(evidence.Single().OriginalsUnchanged);
                 var json = Json.Serialize(evidence);
@@ -56,7 +56,7 @@ namespace Fixer.Tests
                 // results can be shared without private paths.
                 True(!json.Contains(root));
                 True(!json.Contains("lost-end.png"));
-                True(RealSampleRegression.CoverageGaps(evidence).Length > 0);
+                True(SampleRegression.CoverageGaps(evidence).Length > 0);
             });
 
             // A case with no ExpectedStates or ExpectedVerified counts as an observation: it is
@@ -69,7 +69,7 @@ namespace Fixer.Tests
                     Id = "case-002", Origin = "synthetic", Scenario = "capture", MediaType = "image",
                     InputPath = Path.Combine(root, "lost-end.png")
                 });
-                var evidence = RealSampleRegression.Run(manifest, Path.Combine(root, "observation"), RealSampleRegression.DefaultWorker());
+                var evidence = SampleRegression.Run(manifest, Path.Combine(root, "observation"), SampleRegression.DefaultWorker());
                 True(!evidence.Single().Passed);
                 True(!evidence.Single().ExpectationDefined);
                 True(evidence.Single().OriginalsUnchanged);
@@ -77,12 +77,12 @@ namespace Fixer.Tests
 
             Test("regression manifest rejects traversal and empty case lists", delegate
             {
-                Throws<ArgumentException>(() => RealSampleRegression.Run(new SampleManifest(), root, RealSampleRegression.DefaultWorker()));
+                Throws<ArgumentException>(() => SampleRegression.Run(new SampleManifest(), root, SampleRegression.DefaultWorker()));
                 var bad = new SampleManifest();
                 // This case carries only a traversal Id; Run must throw ArgumentException instead
                 // of writing outside the results directory.
                 bad.Cases.Add(new SampleCase { Id = "../escape" });
-                Throws<ArgumentException>(() => RealSampleRegression.Run(bad, root, RealSampleRegression.DefaultWorker()));
+                Throws<ArgumentException>(() => SampleRegression.Run(bad, root, SampleRegression.DefaultWorker()));
             });
         }
     }

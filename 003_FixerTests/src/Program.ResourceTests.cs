@@ -133,7 +133,7 @@ namespace Fixer.Tests
                     // so the timeout must span the stages and not a single tool run.
                     if (progress.Stage == "decode") Thread.Sleep(5100);
                 });
-                Equal(RecoveryState.ProcessingFailed, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 True(!result.Verified);
                 Equal("", result.OutputPath);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "OPERATION_TIMEOUT"));
@@ -178,7 +178,7 @@ namespace Fixer.Tests
                 var output = Path.Combine(root, "memory-output");
                 var result = RepairEngine.Execute(new RepairRequest { InputPath = sample, OutputDirectory = output, Tools = tools },
                     delegate { throw new OutOfMemoryException("Test allocation failure"); });
-                Equal(RecoveryState.ProcessingFailed, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 True(!result.Verified);
                 Equal("", result.OutputPath);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "MEMORY_INSUFFICIENT"));
@@ -189,7 +189,7 @@ namespace Fixer.Tests
                 var output = Path.Combine(root, "disk-full-output");
                 var result = RepairEngine.Execute(new RepairRequest { InputPath = sample, OutputDirectory = output, Tools = tools },
                     delegate { throw new DiskFullWriteException(); });
-                Equal(RecoveryState.ProcessingFailed, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 True(!result.Verified);
                 Equal("", result.OutputPath);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "OUTPUT_SPACE_INSUFFICIENT"));

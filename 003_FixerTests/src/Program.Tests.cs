@@ -25,7 +25,7 @@ namespace Fixer.Tests
             Test("healthy diagnosis states scope and produces no output", delegate
             {
                 var result = diagnoseImage("sample.jpg");
-                Equal(RecoveryState.Undamaged, result.State);
+                Equal(RecoveryState.Healthy, result.State);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "INPUT_READABLE"));
                 True(!result.Diagnosis.CanAttemptRepair);
                 True(result.Diagnosis.ChecksScope.Length > 0);
@@ -42,7 +42,7 @@ namespace Fixer.Tests
                     // write to the original fails the test.
                     var original = Hash(source);
                     var result = diagnoseImage(pair[0]);
-                    Equal(RecoveryState.DamagedReadable, result.State);
+                    Equal(RecoveryState.Partial, result.State);
                     True(result.Diagnosis.Findings.Any(item => item.Code == pair[1]));
                     Equal("", result.OutputPath);
                     Equal(original, Hash(source));
@@ -71,7 +71,7 @@ namespace Fixer.Tests
                 // ProcessingFailed and not to a certain-damage state.
                 File.WriteAllText(Path.Combine(root, "bad-header.jpg"), "invalid image header bytes here");
                 var result = diagnoseImage("bad-header.jpg");
-                Equal(RecoveryState.ProcessingFailed, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 var finding = result.Diagnosis.Findings.Single(item => item.Code == "JPEG_HEADER_UNREADABLE");
                 Equal("observed", finding.Certainty);
                 // The evidence must contain the localized wording checked here.
@@ -113,7 +113,7 @@ namespace Fixer.Tests
             Test("missing index diagnosis is suspected and requests reference", delegate
             {
                 var result = RepairEngine.Execute(video("missing-index.mp4"));
-                Equal(RecoveryState.RequiresReference, result.State);
+                Equal(RecoveryState.NeedsReference, result.State);
                 Equal("", result.OutputPath);
                 var finding = result.Diagnosis.Findings.Single(item => item.Code == "VIDEO_INDEX_SUSPECTED_MISSING");
                 Equal("suspected", finding.Certainty);
@@ -126,7 +126,7 @@ namespace Fixer.Tests
                 var source = Path.Combine(root, "truncated.mp4");
                 var original = Hash(source);
                 var result = RepairEngine.Execute(video("truncated.mp4"));
-                Equal(RecoveryState.DamagedReadable, result.State);
+                Equal(RecoveryState.Partial, result.State);
                 Equal("", result.OutputPath);
                 Equal(original, Hash(source));
                 True(result.Diagnosis.Findings.Any(item => item.Code == "VIDEO_DECODE_ERRORS" || item.Code == "VIDEO_FRAME_COUNT_SHORT"));
@@ -139,7 +139,7 @@ namespace Fixer.Tests
                 // keeps an environment problem apart from media damage.
                 request.Tools = new ToolSettings();
                 var result = RepairEngine.Execute(request);
-                Equal(RecoveryState.ProcessingFailed, result.State);
+                Equal(RecoveryState.Failed, result.State);
                 True(result.Diagnosis.Findings.Any(item => item.Code == "VIDEO_TOOLS_MISSING"));
                 True(!result.Verified);
             });

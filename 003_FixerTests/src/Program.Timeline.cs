@@ -7,7 +7,7 @@ namespace Fixer.Tests
 {
     internal static partial class Program
     {
-        private static ToolSettings TestTools()
+        internal static ToolSettings TestTools()
         {
             string project = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
             string folder = Environment.GetEnvironmentVariable("FIXER_VIDEO_TOOLS") ?? Path.Combine(project, ".runtime", "media-tools");
@@ -108,18 +108,18 @@ namespace Fixer.Tests
             {
                 RepairRequest request = create();
                 request.TimelineSelection[0] = new TimelineRange { Kind = "unscanned", Start = 0, End = 10 };
-                Equal(RecoveryState.Unrecoverable, RepairEngine.Execute(request).State);
+                Equal(RecoveryState.Failed, RepairEngine.Execute(request).State);
                 request = create();
                 request.TimelineSelection.Add(request.TimelineSelection[0]);
-                Equal(RecoveryState.Unrecoverable, RepairEngine.Execute(request).State);
+                Equal(RecoveryState.Failed, RepairEngine.Execute(request).State);
                 request = create();
                 // Start 1 matches no scanned window bound, so the range counts as altered.
                 request.TimelineSelection[0] = new TimelineRange { Kind = "readable-window", Start = 1, End = 10 };
-                Equal(RecoveryState.Unrecoverable, RepairEngine.Execute(request).State);
+                Equal(RecoveryState.Failed, RepairEngine.Execute(request).State);
                 request = create();
                 // The scan used 10-second windows, so 30 does not match the stored checkpoints.
                 request.Timeline.WindowSeconds = 30;
-                Equal(RecoveryState.Unrecoverable, RepairEngine.Execute(request).State);
+                Equal(RecoveryState.Failed, RepairEngine.Execute(request).State);
                 byte[] bytes = File.ReadAllBytes(video);
                 try
                 {
@@ -129,7 +129,7 @@ namespace Fixer.Tests
                     bytes[bytes.Length - 1] ^= 0x01;
                     File.WriteAllBytes(video, bytes);
                     RepairRequest stale = create();
-                    Equal(RecoveryState.Unrecoverable, RepairEngine.Execute(stale).State);
+                    Equal(RecoveryState.Failed, RepairEngine.Execute(stale).State);
                 }
                 finally
                 {

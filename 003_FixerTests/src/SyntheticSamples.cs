@@ -50,7 +50,7 @@ namespace Fixer.Tests
             Action<string, string, string, string, bool, string> Add = (id, path, type, damage, verified, state) => manifest.Cases.Add(new SampleCase
             {
                 Id = id, Origin = "synthetic", Scenario = type == "video" ? "capture" : "copy", MediaType = type,
-                Damage = damage, InputPath = path, BaselineSha256 = RealSampleRegression.Hash(type == "image" ? (path.EndsWith(".png") ? png : jpeg) : Path.Combine(directory, "baseline.mp4")),
+                Damage = damage, InputPath = path, BaselineSha256 = SampleRegression.Hash(type == "image" ? (path.EndsWith(".png") ? png : jpeg) : Path.Combine(directory, "baseline.mp4")),
                 ExpectedStates = new[] { state }, ExpectedVerified = verified
             });
             Func<string, byte[], string> WriteBytes = (name, bytes) => { string path = Path.Combine(directory, name); File.WriteAllBytes(path, bytes); return path; };
@@ -99,11 +99,11 @@ namespace Fixer.Tests
             string silentBaseline = Path.Combine(directory, "baseline-silent.mp4");
             CreateVideo(ffmpeg, new[] { "-i", video, "-an", "-c:v", "copy", silentBaseline });
             Add("video-silent-normal", silentBaseline, "video", "none", true, "Healthy");
-            manifest.Cases.Last().BaselineSha256 = RealSampleRegression.Hash(silentBaseline);
+            manifest.Cases.Last().BaselineSha256 = SampleRegression.Hash(silentBaseline);
             string silentIndexPath = WriteBytes("video-silent-index.mp4", RemoveMoov(File.ReadAllBytes(silentBaseline)));
             Add("video-index-silent-reference", silentIndexPath, "video", "missing-index", true, "Partial");
             manifest.Cases.Last().ReferencePath = silentBaseline;
-            manifest.Cases.Last().BaselineSha256 = RealSampleRegression.Hash(silentBaseline);
+            manifest.Cases.Last().BaselineSha256 = SampleRegression.Hash(silentBaseline);
             AddImages(directory, manifest, png);
             string json = Path.Combine(directory, "cases.json");
             // UTF8Encoding(false) writes no byte-order mark.
@@ -121,7 +121,7 @@ namespace Fixer.Tests
             {
                 string path = Path.Combine(directory, id + extension);
                 File.WriteAllBytes(path, bytes);
-                manifest.Cases.Add(new SampleCase { Id = id, Origin = "synthetic", Scenario = "copy", MediaType = "image", Damage = damage, InputPath = path, BaselineSha256 = RealSampleRegression.Hash(baseline), ExpectedStates = new[] { state }, ExpectedVerified = verified });
+                manifest.Cases.Add(new SampleCase { Id = id, Origin = "synthetic", Scenario = "copy", MediaType = "image", Damage = damage, InputPath = path, BaselineSha256 = SampleRegression.Hash(baseline), ExpectedStates = new[] { state }, ExpectedVerified = verified });
             };
             byte[] b = File.ReadAllBytes(bmp);
             AddBytes("bmp-normal", bmp, ".bmp", b, "none", "Healthy", true);
