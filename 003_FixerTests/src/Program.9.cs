@@ -268,6 +268,7 @@ internal static partial class Program {
             RunHeifAssessmentTests();
             RunRawAssessmentTests();
             RunHtmlReportTests();
+            RunDisplaySettingsTests();
             Console.WriteLine("PASS " + passed + " tests");
             return 0;
         }
