@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -114,15 +115,17 @@ namespace Fixer.Core
         }
 
         /// <summary>
-        /// A copy of the first EXIF block of a JPEG (APP1) or PNG (eXIf chunk), or null when there
-        /// is none. Other formats are not supported.
+        /// A copy of the first EXIF block of a JPEG (an APP1 anywhere, also after a scan) or PNG
+        /// (eXIf chunk), or null when there is none. Other formats are not supported.
         /// </summary>
         static byte[] Exif(byte[] bytes)
         {
             if (bytes.Length >= 4 && bytes[0] == 0xff && bytes[1] == 0xd8)
             {
-                var reader = TiffDirectoryReader.FromJpeg(bytes).FirstOrDefault();
-                return reader == null ? null : bytes.Skip(reader.Start).Take(reader.Length).ToArray();
+                // The TIFF block starts 10 bytes into the segment, after marker, length and
+                // "Exif\0\0".
+                var segment = Segments(bytes).FirstOrDefault(item => IsExif(bytes, item));
+                return segment == null ? null : bytes.Skip(segment[0] + 10).Take(segment[1] - segment[0] - 10).ToArray();
             }
             if (bytes.Length < 8 || !bytes.Take(8).SequenceEqual(PngRecovery.Signature)) throw new NotSupportedException("仅支持读取JPEG、PNG与TIFF的拍摄信息。");
             // A chunk is 4 length bytes, 4 type bytes, the data and a 4-byte CRC. The walk stops
@@ -185,31 +188,43 @@ namespace Fixer.Core
                     output.Write(Encoding.ASCII.GetBytes("Exif\0\0"), 0, 6);
                     output.Write(exif, 0, exif.Length);
                 }
-                int offset = 2;
-                while (offset + 1 < target.Length)
+                foreach (var segment in Segments(target))
                 {
-                    if (target[offset] != 0xff) throw new InvalidDataException("JPEG段结构损坏。");
-                    byte marker = target[offset + 1];
-                    // Extra FF bytes before a marker are fill.
-                    if (marker == 0xff) { offset++; continue; }
-                    if (marker == 0xd9) { output.Write(target, offset, 2); return output.ToArray(); }
-                    if (offset + 4 > target.Length) break;
-                    int end = offset + 2 + ((target[offset + 2] << 8) | target[offset + 3]);
-                    if (end < offset + 4 || end > target.Length) throw new InvalidDataException("JPEG段长度越界。");
-                    if (marker == 0xda)
-                    {
-                        if (!removeLocation) { output.Write(target, offset, target.Length - offset); return output.ToArray(); }
-                        // Inside coded data FF is followed by 00 (stuffing) or a restart marker;
-                        // any other marker ends the scan.
-                        while (end + 1 < target.Length && !(target[end] == 0xff && target[end + 1] != 0 && (target[end + 1] < 0xd0 || target[end + 1] > 0xd7))) end++;
-                    }
-                    bool exifSegment = marker == 0xe1 && end - offset >= 10 && Encoding.ASCII.GetString(target, offset + 4, 6) == "Exif\0\0";
-                    if (!(exifSegment || (removeLocation && (marker == 0xe1 || marker == 0xed || marker == 0xfe)))) output.Write(target, offset, end - offset);
-                    offset = end;
+                    byte marker = target[segment[0] + 1];
+                    if (marker == 0xda && !removeLocation) { output.Write(target, segment[0], target.Length - segment[0]); return output.ToArray(); }
+                    if (!(IsExif(target, segment) || (removeLocation && (marker == 0xe1 || marker == 0xed || marker == 0xfe)))) output.Write(target, segment[0], segment[1] - segment[0]);
+                    if (marker == 0xd9) return output.ToArray();
                 }
-                throw new InvalidDataException("未找到JPEG结束标记，不能确认全部扫描。");
+                throw new InvalidDataException("JPEG结构在结束标记前中断，不能确认全部扫描。");
             }
         }
+
+        /// <summary>
+        /// Yields {start, end} of each segment after SOI up to and including EOI; a scan's segment
+        /// runs through its coded data. The walk stops quietly where the structure breaks, so a
+        /// caller that needs EOI sees it missing.
+        /// </summary>
+        static IEnumerable<int[]> Segments(byte[] jpeg)
+        {
+            int offset = 2;
+            while (offset + 1 < jpeg.Length && jpeg[offset] == 0xff)
+            {
+                byte marker = jpeg[offset + 1];
+                // Extra FF bytes before a marker are fill.
+                if (marker == 0xff) { offset++; continue; }
+                if (marker == 0xd9) { yield return new[] { offset, offset + 2 }; yield break; }
+                if (offset + 4 > jpeg.Length) yield break;
+                int end = offset + 2 + ((jpeg[offset + 2] << 8) | jpeg[offset + 3]);
+                if (end < offset + 4 || end > jpeg.Length) yield break;
+                // Inside coded data FF is followed by 00 (stuffing) or a restart marker; any other
+                // marker ends the scan.
+                if (marker == 0xda) while (end + 1 < jpeg.Length && !(jpeg[end] == 0xff && jpeg[end + 1] != 0 && (jpeg[end + 1] < 0xd0 || jpeg[end + 1] > 0xd7))) end++;
+                yield return new[] { offset, end };
+                offset = end;
+            }
+        }
+
+        static bool IsExif(byte[] jpeg, int[] segment) { return jpeg[segment[0] + 1] == 0xe1 && segment[1] - segment[0] >= 10 && Encoding.ASCII.GetString(jpeg, segment[0] + 4, 6) == "Exif\0\0"; }
 
         /// <summary>
         /// Copies the chunks up to IEND, putting the EXIF block in an eXIf chunk after IHDR in place
