@@ -22,12 +22,12 @@ namespace Fixer.Core
         /// without moving. Bytes 01 02 with size 2 give 258. A read past end throws
         /// InvalidDataException.
         /// </summary>
-        private static ulong Field(byte[] bytes, ref int p, int size, int end) { if (size < 0 || size > 8 || p < 0 || p + (long)size > end) throw new InvalidDataException(); ulong v = 0; for (int i = 0; i < size; i++) v = (v << 8) | bytes[p++]; return v; }
+        internal static ulong Field(byte[] bytes, ref int p, int size, int end) { if (size < 0 || size > 8 || p < 0 || p + (long)size > end) throw new InvalidDataException(); ulong v = 0; for (int i = 0; i < size; i++) v = (v << 8) | bytes[p++]; return v; }
         /// <summary>
         /// Child boxes must fill start..end exactly. Sizes 0 and 1 fall below the 8-byte minimum
         /// and are rejected, as are more than 4096 boxes.
         /// </summary>
-        private static List<IsoBox> Boxes(byte[] bytes, int start, int end) { var r = new List<IsoBox>(); for (int p = start; p < end; ) { if (p + 8L > end || r.Count >= 4096) throw new InvalidDataException(); int q = p; ulong s = Field(bytes, ref q, 4, end); string t = Encoding.ASCII.GetString(bytes, p + 4, 4); if (s < 8 || s > 2147483647UL || p + (long)s > end) throw new InvalidDataException(); r.Add(new IsoBox { Start = p, End = p + (int)s, Type = t }); p += (int)s; } return r; }
+        internal static List<IsoBox> Boxes(byte[] bytes, int start, int end) { var r = new List<IsoBox>(); for (int p = start; p < end; ) { if (p + 8L > end || r.Count >= 4096) throw new InvalidDataException(); int q = p; ulong s = Field(bytes, ref q, 4, end); string t = Encoding.ASCII.GetString(bytes, p + 4, 4); if (s < 8 || s > 2147483647UL || p + (long)s > end) throw new InvalidDataException(); r.Add(new IsoBox { Start = p, End = p + (int)s, Type = t }); p += (int)s; } return r; }
         /// <summary>
         /// Bad structure throws InvalidDataException, and Single throws InvalidOperationException
         /// for a missing or repeated box; both end as MetadataValid false. NotSupportedException

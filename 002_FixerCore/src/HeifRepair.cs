@@ -24,7 +24,7 @@ namespace Fixer.Core
             for(int a=0;a<count;a++) v=(v<<8)|b[p++];
             return v;
         }
-        private static List<IsoBox> Boxes(byte[] b,int start,int end,bool tail=false)
+        internal static List<IsoBox> Boxes(byte[] b,int start,int end,bool tail=false)
         {
             List<IsoBox> values=new List<IsoBox>(); int p=start;
             while(p<end)

@@ -58,6 +58,7 @@ namespace Fixer.Core
             case "copy-recover": case "copy-compare": return CopyRecovery.Run(request, progress);
             case "nal-salvage": return NoReferenceVideo.Recover(request, progress);
             case "heic-assess": return HeifAssessment.Run(request);
+            case "heic-grid": return HeifGrid.Recover(request, progress);
             case "raw-assess": case "raw-sensor": return RawAssessment.Run(request, progress);
             case "raw-preview": return RawPhotos.Recover(request, progress);
             case "thumbnail": return EmbeddedPhotos.Recover(request, progress);
