@@ -159,6 +159,7 @@ namespace Fixer.Tests
   }
   static void RunHeifGridTests()
   {
+   RunEncodedHeifGridTest();
    if (withoutExternalSamples) return;
    var tools = TestTools();
    string fixture = HeicFixture();
