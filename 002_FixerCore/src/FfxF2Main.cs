@@ -76,9 +76,9 @@ namespace Fixer.Core {
     ValidatePath(item.InputPath);if(!string.IsNullOrEmpty(item.ReferencePath))ValidatePath(item.ReferencePath);
     if((item.Notes??"").Length>1000||!System.Text.RegularExpressions.Regex.IsMatch(item.Damage??"","^[a-z-]{0,40}$")||!System.Text.RegularExpressions.Regex.IsMatch(item.BaselineSha256??"","^([a-f0-9]{64})?$"))throw new ArgumentException("备注、损坏类型或基线哈希无效。");}}
   static void ValidatePath(string path){if(string.IsNullOrWhiteSpace(path)||path.Length>240||!Path.IsPathRooted(path)||path.IndexOfAny(Path.GetInvalidPathChars())>=0)throw new ArgumentException("请提供可访问的完整文件路径，长度不超过240个字符。");
-   // A root shorter than 3 characters rejects the "C:x" and "\x" forms. A colon after the root
-   // would name an alternate data stream.
-   string root=Path.GetPathRoot(path);if(root.Length<3||path.Substring(root.Length).Contains(":"))throw new ArgumentException("需要完整文件路径，且不能包含附加数据流。");
+   // On Windows a root shorter than 3 characters rejects the "C:x" and "\x" forms; a Unix root is
+   // "/". A colon after the root would name an alternate data stream.
+   string root=Path.GetPathRoot(path);if(root.Length<(Path.DirectorySeparatorChar=='\\'?3:1)||path.Substring(root.Length).Contains(":"))throw new ArgumentException("需要完整文件路径，且不能包含附加数据流。");
    // The path is checked again after normalization, which also refuses \\?\ and \\.\ device paths.
    string full=Path.GetFullPath(path);if(full.StartsWith("\\\\?\\",StringComparison.Ordinal)||full.StartsWith("\\\\.\\",StringComparison.Ordinal)||full.Substring(Path.GetPathRoot(full).Length).Contains(":"))throw new ArgumentException("不接受设备路径或附加数据流。");}
   /// <summary>仅检查缺少来源覆盖；内建合成夹具不能冒充真实损坏证据。</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -10,7 +11,9 @@ namespace Fixer.Core
     /// <summary>
     /// Owns a started tool and every process it starts. On Windows the tool joins a job object that
     /// ends the whole tree (and holds the memory limit); on Linux a watcher records the tool's
-    /// descendants from /proc every 20 ms, so a child that outlives its parent is still ended.
+    /// descendants from /proc every 20 ms, so a child that outlives its parent is still ended; this
+    /// process adopts such orphans (a child subreaper) and reaps the ones it ends, so none is left as
+    /// a zombie when the machine's init does not reap.
     /// </summary>
     public sealed class OwnedProcessJob : IDisposable
     {
@@ -34,6 +37,7 @@ namespace Fixer.Core
                 // No per-tree memory limit is applied here, so a requested limit is reported as not
                 // assigned.
                 IsAssigned = memoryLimitBytes <= 0;
+                prctl(36, 1, 0, 0, 0);
                 Collect();
                 watcher = new Timer(delegate { Collect(); }, null, 20, 20);
             }
@@ -49,16 +53,8 @@ namespace Fixer.Core
                         found = false;
                         foreach (string directory in Directory.GetDirectories("/proc"))
                         {
-                            int id, parent;
-                            if (!int.TryParse(Path.GetFileName(directory), out id) || owned.Contains(id)) continue;
-                            try
-                            {
-                                string stat = File.ReadAllText(Path.Combine(directory, "stat"));
-                                string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
-                                if (int.TryParse(fields[1], out parent) && owned.Contains(parent)) { owned.Add(id); found = true; }
-                            }
-                            catch (IOException) { }
-                            catch (UnauthorizedAccessException) { }
+                            int id;
+                            if (int.TryParse(Path.GetFileName(directory), out id) && !owned.Contains(id) && owned.Contains(Parent(id))) { owned.Add(id); found = true; }
                         }
                     }
                 }
@@ -75,6 +71,20 @@ namespace Fixer.Core
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }
                 catch (System.ComponentModel.Win32Exception) { }
+            if (watcher == null) return;
+            // An ended orphan turns into this process's zombie once its own parent is gone.
+            int self = Process.GetCurrentProcess().Id;
+            for (int round = 0; round < 50 && ids.Any(id => id != process.Id && Parent(id) >= 0); round++)
+            {
+                foreach (int id in ids) if (id != process.Id && Parent(id) == self) waitpid(id, IntPtr.Zero, 1);
+                Thread.Sleep(20);
+            }
+        }
+
+        static int Parent(int id)
+        {
+            try { string stat = File.ReadAllText("/proc/" + id + "/stat"); return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]); }
+            catch (IOException) { return -1; }
         }
 
         public void Dispose()
@@ -92,5 +102,7 @@ namespace Fixer.Core
         [DllImport("kernel32.dll", SetLastError = true)] static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
         [DllImport("kernel32.dll", SetLastError = true)] static extern bool TerminateJobObject(IntPtr job, uint exitCode);
         [DllImport("kernel32.dll", SetLastError = true)] static extern bool CloseHandle(IntPtr handle);
+        [DllImport("libc")] static extern int prctl(int option, ulong value, ulong unused1, ulong unused2, ulong unused3);
+        [DllImport("libc")] static extern int waitpid(int id, IntPtr status, int options);
     }
 }

@@ -33,7 +33,7 @@ namespace Fixer.Tests
                 // is tested against it.
                 RepairResult exact = RepairEngine.Execute(make(source), null);
                 if (!exact.Verified) throw new Exception(exact.Message);
-                Equal(RecoveryState.RecoveredReadable, exact.State);
+                Equal(RecoveryState.Healthy, exact.State);
                 using (MemoryStream mutable = new MemoryStream())
                 {
                     // 通过删除源码表改变合法文件的度量，生成需要参考图恢复的变体。

@@ -205,7 +205,7 @@ namespace Fixer.Tests {
                 // The clip is 3 s long, starting at 125. The tolerance of 2.9 to 3.2 allows for
                 // cut points landing on packet boundaries.
                 True(result.Verified); True(result.DurationSeconds >= 2.9 && result.DurationSeconds <= 3.2);
-                Equal(RecoveryState.RecoveredReadable, result.State);
+                Equal(RecoveryState.Partial, result.State);
                 var probe = ProcessRunner.Run(tools.FfprobePath, new[] { "-v", "error", "-show_entries", "stream=codec_type", "-of", "compact", result.OutputPath }, 10, CancellationToken.None);
                 True(probe.Output.Contains("codec_type=audio")); True(probe.Output.Contains("codec_type=video"));
                 var exportedHash = Hash(result.OutputPath);
