@@ -15,9 +15,11 @@ namespace Fixer.Core {
         private const int MediaLimit = 20 * 1024 * 1024;
 
         /// <summary>
-        /// Null becomes empty. Every cell text and title passes through here.
+        /// Null becomes empty. Every cell text and title passes through here. Only the five markup
+        /// characters are replaced: Mono's HtmlEncode also turns every non-ASCII letter into an
+        /// entity, which .NET Framework leaves as UTF-8 text.
         /// </summary>
-        private static string Escape(string value) { return WebUtility.HtmlEncode(value ?? ""); }
+        private static string Escape(string value) { return (value ?? "").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&#39;"); }
         /// <summary>
         /// Uses invariant culture with up to three decimals: 1.23456 gives "1.235" and 2.0 gives
         /// "2". The output is also passed as ffmpeg arguments, so the decimal point must be "." in

@@ -26,14 +26,17 @@ namespace Fixer.Core
             var header = JpegRecovery.Parse(bytes);
             byte[] frame = header.Frame, scan = header.Scan;
             int width = frame[3] << 8 | frame[4], height = frame[1] << 8 | frame[2];
-            // Grayscale, or YCbCr with 1x1 chroma, which FFmpeg hands back as these planar formats.
-            string format = frame[5] == 1 ? "gray" : frame[5] != 3 || frame[10] != 0x11 || frame[13] != 0x11 ? ""
-                : frame[7] == 0x11 ? "yuvj444p" : frame[7] == 0x21 ? "yuvj422p" : frame[7] == 0x22 ? "yuvj420p" : frame[7] == 0x12 ? "yuvj440p" : frame[7] == 0x41 ? "yuvj411p" : "";
+            // Grayscale, or YCbCr whose two chroma components share factors that divide the luma
+            // ones; the ratio names the planar format FFmpeg hands back (1x2 everywhere is 4:4:4).
+            int luma = frame[5] == 1 ? 0x11 : frame[7], sampled = frame[5] == 3 ? frame[10] : 0x11;
+            int hr = (luma >> 4) / Math.Max(1, sampled >> 4), vr = (luma & 15) / Math.Max(1, sampled & 15);
+            var formats = new Dictionary<int, string> { [0x11] = "yuvj444p", [0x21] = "yuvj422p", [0x22] = "yuvj420p", [0x12] = "yuvj440p", [0x41] = "yuvj411p" };
+            string format = frame[5] == 1 ? "gray" : frame[5] != 3 || frame[13] != sampled || hr * (sampled >> 4) != luma >> 4 || vr * (sampled & 15) != (luma & 15) || !formats.ContainsKey(hr << 4 | vr) ? "" : formats[hr << 4 | vr];
             if (header.FrameMarker != 0xc0 || frame[0] != 8 || scan[0] != frame[5] || format.Length == 0 || width == 0 || height == 0 || (long)width * height > 40_000_000)
                 throw new NotSupportedException("仅支持 8 位基线 JPEG（灰度或 YCbCr，单次扫描）；渐进式等编码没有可独立读取的重启区间。");
             if (header.MissingTables) throw new InvalidDataException("JPEG 编码表缺失，无法逐区间读取。");
             // A single-component scan codes one block per MCU whatever its sampling factors.
-            int hmax = frame[5] == 1 ? 1 : frame[7] >> 4, vmax = frame[5] == 1 ? 1 : frame[7] & 15, mcuWidth = 8 * hmax, mcuHeight = 8 * vmax;
+            int mcuWidth = 8 * (luma >> 4), mcuHeight = 8 * (luma & 15);
             int columns = (width + mcuWidth - 1) / mcuWidth, total = columns * ((height + mcuHeight - 1) / mcuHeight);
             int interval = 0, frameOffset = 0, offset = 2;
             while (offset < header.ScanOffset)
@@ -106,7 +109,7 @@ namespace Fixer.Core
             foreach (var group in good.GroupBy(n => Math.Min(interval, total - n * interval)))
             {
                 int count = group.Key, across = Math.Max(1, Math.Min(group.Count(), 65535 / (count * mcuWidth))), rows = (group.Count() + across - 1) / across;
-                int stripWidth = across * count * mcuWidth, stripHeight = rows * mcuHeight, chroma = format == "gray" ? 0 : stripWidth / hmax * (stripHeight / vmax);
+                int stripWidth = across * count * mcuWidth, stripHeight = rows * mcuHeight, chroma = format == "gray" ? 0 : stripWidth / hr * (stripHeight / vr);
                 var members = group.Concat(Enumerable.Repeat(group.Last(), across * rows - group.Count())).ToList();
                 var strip = new MemoryStream(); strip.Write(bytes, 0, header.EntropyOffset);
                 for (var m = 0; m < members.Count; m++)
@@ -132,10 +135,10 @@ namespace Fixer.Core
                         for (var x = 0; x < mcuWidth && x0 + x < width; x++)
                         {
                             // Full-range YCbCr; chroma is repeated over its samples, not interpolated.
-                            double luma = planes[(sy + y) * stripWidth + sx + x], cb = 0, cr = 0;
-                            if (chroma > 0) { var c = (sy + y) / vmax * (stripWidth / hmax) + (sx + x) / hmax; cb = planes[stripWidth * stripHeight + c] - 128; cr = planes[stripWidth * stripHeight + chroma + c] - 128; }
+                            double value = planes[(sy + y) * stripWidth + sx + x], cb = 0, cr = 0;
+                            if (chroma > 0) { var c = (sy + y) / vr * (stripWidth / hr) + (sx + x) / hr; cb = planes[stripWidth * stripHeight + c] - 128; cr = planes[stripWidth * stripHeight + chroma + c] - 128; }
                             var pixel = ((y0 + y) * width + x0 + x) * 4;
-                            bgra[pixel] = Sample(luma + 1.772 * cb); bgra[pixel + 1] = Sample(luma - 0.344136 * cb - 0.714136 * cr); bgra[pixel + 2] = Sample(luma + 1.402 * cr); bgra[pixel + 3] = 255;
+                            bgra[pixel] = Sample(value + 1.772 * cb); bgra[pixel + 1] = Sample(value - 0.344136 * cb - 0.714136 * cr); bgra[pixel + 2] = Sample(value + 1.402 * cr); bgra[pixel + 3] = 255;
                         }
                 }
             }
