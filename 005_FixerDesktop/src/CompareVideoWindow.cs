@@ -41,6 +41,78 @@ namespace Fixer.Desktop
         internal Task Ready { get; private set; }
         private double alignment;
 
+        public CompareVideoWindow(RepairResult result, ToolSettings tools)
+        {
+            this.result = result;
+            this.tools = tools;
+            // Still frames and the timeline's files go to a private folder that Cleanup deletes.
+            folder = Path.Combine(Path.GetTempPath(), "Fixer-compare-" + Guid.NewGuid().ToString("N"));
+            Title = "Fixer · 原件与结果对比播放";
+            Width = 1200;
+            Height = 760;
+            MinWidth = 900;
+            MinHeight = 600;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            var root = new DockPanel { Margin = new Thickness(16) };
+            Content = root;
+            var sides = new Grid();
+            for (var side = 0; side < 2; side++)
+            {
+                sides.ColumnDefinitions.Add(new ColumnDefinition());
+                var panel = new DockPanel { Margin = new Thickness(side == 0 ? 0 : 6, 0, side == 0 ? 6 : 0, 0) };
+                var caption = new TextBlock { Text = side == 0 ? "原件" : "恢复结果", FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) };
+                DockPanel.SetDock(caption, Dock.Top);
+                panel.Children.Add(caption);
+                DockPanel.SetDock(notes[side], Dock.Bottom);
+                panel.Children.Add(notes[side]);
+                // The player lies over the still frame; it is shown only while playing.
+                var screen = new Grid { Background = Brushes.Black };
+                screen.Children.Add(images[side]);
+                screen.Children.Add(media[side]);
+                panel.Children.Add(screen);
+                Grid.SetColumn(panel, side);
+                sides.Children.Add(panel);
+                var events = new SideEvents { index = side, owner = this };
+                media[side].MediaOpened += events.MediaOpened;
+                media[side].MediaFailed += events.MediaFailed;
+                media[side].MediaEnded += events.MediaEnded;
+            }
+            var controls = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
+            controls.Children.Add(position);
+            var buttons = new WrapPanel();
+            var play = Button("播放");
+            var stop = Button("暂停");
+            var apply = Button("应用偏移");
+            var timeline = Button("时间线定位");
+            play.Click += Start;
+            stop.Click += Stop;
+            apply.Click += ApplyAlignment;
+            timeline.Click += OpenTimeline;
+            foreach (var title in new[] { "原件声音", "结果声音", "静音" }) sound.Items.Add(title);
+            sound.SelectedIndex = 2;
+            sound.Width = 110;
+            sound.Margin = new Thickness(5);
+            sound.SelectionChanged += SoundChanged;
+            offset.Width = 70;
+            offset.Margin = new Thickness(5);
+            offset.VerticalContentAlignment = VerticalAlignment.Center;
+            buttons.Children.Add(play);
+            buttons.Children.Add(stop);
+            buttons.Children.Add(sound);
+            buttons.Children.Add(new TextBlock { Text = "结果偏移（秒）", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) });
+            buttons.Children.Add(offset);
+            buttons.Children.Add(apply);
+            buttons.Children.Add(timeline);
+            controls.Children.Add(buttons);
+            controls.Children.Add(status);
+            DockPanel.SetDock(controls, Dock.Bottom);
+            root.Children.Add(controls);
+            root.Children.Add(sides);
+            timer.Tick += TimerTick;
+            Closing += WindowClosing;
+            Ready = InitializeAsync();
+        }
+
         private static MediaElement Player()
         {
             return new MediaElement

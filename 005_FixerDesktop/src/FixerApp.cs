@@ -18,7 +18,7 @@ namespace Fixer.Desktop {
   /// parse is shown unchanged, including null.
   /// </summary>
   public string StateLabel { get { return Enum.TryParse(State, out RecoveryState s) ? s switch {
-   RecoveryState.NoRepairNeeded=>"无需修复", RecoveryState.Recovered=>"结果可读取", RecoveryState.Partial=>"部分可读 / 待核对", RecoveryState.ReferenceRequired=>"需要参考媒体", RecoveryState.Unsupported=>"暂不支持", RecoveryState.Cancelled=>"已取消", _=>"未完成 / 异常" } : State; } }
+   RecoveryState.Healthy=>"无需修复", RecoveryState.RecoveredReadable=>"结果可读取", RecoveryState.Partial=>"部分可读 / 待核对", RecoveryState.NeedsReference=>"需要参考媒体", RecoveryState.Unsupported=>"暂不支持", RecoveryState.Cancelled=>"已取消", _=>"未完成 / 异常" } : State; } }
  }
  public partial class App:Application {
   /// <summary>

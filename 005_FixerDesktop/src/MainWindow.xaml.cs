@@ -220,13 +220,13 @@ namespace Fixer.Desktop
                 // While the selected item's strategy is being mirrored into the controls,
                 // StrategyChanged must not write those values back to the item.
                 selectingStrategy = true;
-                ModeBox.SelectedIndex = item.Entry.Mode == RepairMode.Salvage ? 1 : 0;
+                ModeBox.SelectedIndex = item.Entry.Mode == RepairMode.Balanced ? 1 : 0;
                 ForceBox.IsChecked = item.Entry.ForceRepair;
                 selectingStrategy = false;
             }
         }
 
-        private RepairMode CurrentMode { get { return ModeBox.SelectedIndex == 1 ? RepairMode.Salvage : RepairMode.Safe; } }
+        private RepairMode CurrentMode { get { return ModeBox.SelectedIndex == 1 ? RepairMode.Balanced : RepairMode.StructureOnly; } }
 
         private void StrategyChanged(object sender, RoutedEventArgs e)
         {
@@ -299,7 +299,7 @@ namespace Fixer.Desktop
             if (!SaveQueue()) return;
             busy = true; cancelRequested = false; cancellationFiles.Clear(); batchStarts.Clear(); batchPeak = 0; UpdateControls();
             string output = OutputBox.Text;
-            // Combo index 0–3 maps to 1–4 parallel files.
+            // Combo index 0–1 maps to 1–2 parallel files, the range QueuePersistence accepts.
             int concurrency = ConcurrencyBox.SelectedIndex + 1, completed = 0, next = 0, active = 0;
             bool persistenceFailed = false;
             int measured = 0; long finishedBytes = 0;
@@ -357,7 +357,7 @@ namespace Fixer.Desktop
                                 // A queued progress message can arrive after SetResult has moved
                                 // the item out of InProgress. Such late messages are dropped so
                                 // they cannot overwrite the final state.
-                                if (item.Entry.Stage != QueueStage.InProgress) return;
+                                if (item.Entry.Stage != QueueStage.Running) return;
                                 item.Progress(progress.Message);
                                 // Progress is clamped to 0–99 and never decreases. The value 100
                                 // is reserved for a returned result. For example, a report of 120
@@ -417,7 +417,7 @@ namespace Fixer.Desktop
                 // Items still InProgress after the loop ends, because of cancellation or an
                 // exception, are marked Cancelled and restored. Items that never reached Begin
                 // keep their previous stage and attempt count.
-                foreach (var item in jobs.Where(value => value.Entry.Stage == QueueStage.InProgress)) { item.Entry.Stage = QueueStage.Cancelled; item.Restore(); }
+                foreach (var item in jobs.Where(value => value.Entry.Stage == QueueStage.Running)) { item.Entry.Stage = QueueStage.Paused; item.Restore(); }
                 busy = false; cancellationFile = ""; cancellationFiles.Clear(); SaveQueue(); UpdateControls();
                 // Set by WindowClosing while busy. The window closes only after busy is cleared,
                 // so the second Closing takes the save path instead of cancelling again.
@@ -619,7 +619,7 @@ namespace Fixer.Desktop
                 // Loading the default strategy must not be written into whichever item happens to
                 // be selected.
                 selectingStrategy = true;
-                ModeBox.SelectedIndex = snapshot.DefaultMode == RepairMode.Salvage ? 1 : 0;
+                ModeBox.SelectedIndex = snapshot.DefaultMode == RepairMode.Balanced ? 1 : 0;
                 ForceBox.IsChecked = snapshot.DefaultForceRepair;
                 selectingStrategy = false;
                 foreach (var value in snapshot.Items)
@@ -715,7 +715,7 @@ namespace Fixer.Desktop
             await active;
             // Queue positions 5 and 6 are the two jobs that started and must be Cancelled. The
             // third video never began, so its attempt count must stay 0.
-            if (queue.Skip(5).Take(2).Any(item => item.Entry.Stage != QueueStage.Cancelled) || queue.Last().Entry.Attempts != 0)
+            if (queue.Skip(5).Take(2).Any(item => item.Entry.Stage != QueueStage.Paused) || queue.Last().Entry.Attempts != 0)
                 throw new InvalidOperationException("整组取消或未启动项保护失败。");
             if (files.Where((file, index) => FileIntegrity.Hash(file, CancellationToken.None).Sha256 != hashes[index]).Any() || queue.Take(4).Any(item => !File.Exists(item.Result.OutputPath)))
                 throw new InvalidOperationException("原件或已有结果变化。");
@@ -766,12 +766,12 @@ namespace Fixer.Desktop
             await ProcessQueue("repair");
             if (!outputs.SequenceEqual(queue.Select(item => item.Result.OutputPath)) || queue.Any(item => item.Entry.Attempts != 1))
                 throw new Exception("已完成文件被自动重复修复。");
-            queue[0].Entry.Mode = RepairMode.Salvage; queue[0].Entry.ReferencePath = healthy;
+            queue[0].Entry.Mode = RepairMode.Balanced; queue[0].Entry.ReferencePath = healthy;
             if (!SaveQueue()) throw new Exception("队列保存失败。");
             // Clears and reloads the queue from disk to prove that mode and reference survive a
             // restart.
             queue.Clear(); LoadQueue();
-            if (queue.Count != 3 || queue[0].Entry.Mode != RepairMode.Salvage || queue[0].ReferencePath != healthy || queue.Any(item => item.Entry.ShouldRun("repair", false)))
+            if (queue.Count != 3 || queue[0].Entry.Mode != RepairMode.Balanced || queue[0].ReferencePath != healthy || queue.Any(item => item.Entry.ShouldRun("repair", false)))
                 throw new Exception("队列重启状态或单项配置丢失。");
             FilterBox.SelectedIndex = 2;
             if (FileGrid.Items.Count != 3) throw new Exception("已完成筛选错误。");
@@ -783,7 +783,7 @@ namespace Fixer.Desktop
             var missingItem = new QueueItem { InputPath = missing };
             queue.Add(missingItem);
             await ProcessQueue("repair");
-            if (missingItem.Entry.Stage != QueueStage.Failed || missingItem.Result.Verified) throw new Exception("丢失文件状态错误。");
+            if (missingItem.Entry.Stage != QueueStage.Attention || missingItem.Result.Verified) throw new Exception("丢失文件状态错误。");
             await ProcessQueue("repair", true);
             if (missingItem.Entry.Attempts != 2 || !attempts.SequenceEqual(queue.Take(3).Select(item => item.Entry.Attempts)))
                 throw new Exception("失败重试重复处理了成功文件。");
@@ -823,7 +823,7 @@ namespace Fixer.Desktop
             }
             // Input and output are the same file, so the two panes must show identical pixels at
             // matching scroll offsets.
-            var comparison = new PreviewWindow(new RepairResult { InputPath = full, OutputPath = full, MediaType = "image", State = RecoveryState.Full, Verified = true }, tools) { Owner = this };
+            var comparison = new PreviewWindow(new RepairResult { InputPath = full, OutputPath = full, MediaType = "image", State = RecoveryState.RecoveredReadable, Verified = true }, tools) { Owner = this };
             comparison.Show(); await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded); await comparison.Ready;
             comparison.ZoomSlider.Value = 150; comparison.UpdateLayout();
             comparison.OriginalScroll.ScrollToHorizontalOffset(800); comparison.OriginalScroll.ScrollToVerticalOffset(400);
@@ -1035,10 +1035,10 @@ namespace Fixer.Desktop
             {
                 // Cancelled items appear both under unfinished and under failed or needing
                 // attention.
-                case 1: return stage == QueueStage.Pending || stage == QueueStage.InProgress || stage == QueueStage.Partial || stage == QueueStage.Cancelled;
+                case 1: return stage == QueueStage.Pending || stage == QueueStage.Running || stage == QueueStage.Diagnosed || stage == QueueStage.Paused;
                 case 2: return stage == QueueStage.Completed;
                 // A completed item whose result is Partial also counts as needing attention.
-                case 3: return stage == QueueStage.Failed || stage == QueueStage.Cancelled || ((QueueItem)value).Result?.State == RecoveryState.Partial;
+                case 3: return stage == QueueStage.Attention || stage == QueueStage.Paused || ((QueueItem)value).Result?.State == RecoveryState.Partial;
                 default: return true;
             }
         }

@@ -18,35 +18,37 @@ namespace Fixer.Desktop
         private readonly ToolSettings tools;
         private readonly string file;
         private readonly bool isVideo;
-        private readonly string previewRoot;
+        private readonly string previewRoot = Path.Combine(Path.GetTempPath(), "Fixer-preview-" + Guid.NewGuid().ToString("N"));
         private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
         private CancellationTokenSource frameCancellation;
         private PreviewMetadata originalMeta, outputMeta;
         private bool ready, closing;
         private bool synchronizing;
         private double canvasWidth, canvasHeight;
-        internal PreviewWindow(RepairResult result)
+        internal PreviewWindow(RepairResult result, ToolSettings settings)
         {
             // Without an output file, the input stands in everywhere `file` is used, and the media
             // kind is judged from that file.
-            this.result = result; tools = Program.Tools; file = File.Exists(result.OutputPath) ? result.OutputPath : result.InputPath;
-            isVideo = MediaPreview.Kind(file) == MediaPreview.MediaKind.Video;
-            ReportPresentation presentation = Program.ReportPresentation;
-            InitializeComponent(); FileTitle.Text = Path.GetFileName(result.InputPath); StatusBadge.Background = result.Status.Color;
-            StatusLabel.Text = result.Status.DisplayName;
+            this.result = result; tools = settings; file = File.Exists(result.OutputPath) ? result.OutputPath : result.InputPath;
+            // The queue's own row gives the media kind of `file` and the status label and colour.
+            var status = new QueueItem { InputPath = file }; status.SetResult(result);
+            isVideo = status.MediaSymbol == "▷";
+            ReportPresentation presentation = new ReportPresentation(result);
+            InitializeComponent(); FileTitle.Text = Path.GetFileName(result.InputPath); StatusBadge.Background = status.StatusInk;
+            StatusLabel.Text = status.Status;
             ErrorText.Text = presentation.Error == null
                 ? "原件未修改。"
                 : "原件未修改。 · " + presentation.Error;
             SummaryText.Text = presentation.Summary;
             DiagnosisText.Text = presentation.Diagnosis;
             StrategyText.Text = presentation.RepairMethod;
-            StepsText.Text = result.Report.Steps.Any()
+            StepsText.Text = result.Details.Steps.Any()
                 ? string.Join(Environment.NewLine,
-                    result.Report.Steps.Select(step => step.StartedSeconds.ToString("0.00") +
+                    result.Details.Steps.Select(step => step.StartedSeconds.ToString("0.00") +
                         " 秒 · " + ReportDetails.StepTitle(step.Code)))
                 : "暂无修复步骤。";
-            ToolsText.Text = result.Report.ExecutedTools.Any()
-                ? string.Join(" · ", result.Report.ExecutedTools.Select(
+            ToolsText.Text = result.Details.Tools.Any()
+                ? string.Join(" · ", result.Details.Tools.Select(
                     tool => tool.Name + " " + tool.Version))
                 : "内建修复";
             WarningsText.Text = presentation.Warnings + Environment.NewLine + "此预览不生成新的视频、图片、截图或转换文件。";
@@ -154,7 +156,7 @@ namespace Fixer.Desktop
                     {
                         ReadImage(result.InputPath),
                         ReadImage(File.Exists(result.OutputPath) ? result.OutputPath
-                            : result.State == RecoveryState.NoActionNeeded ? result.InputPath : "")
+                            : result.State == RecoveryState.Healthy ? result.InputPath : "")
                     });
                     // The window may have closed during decoding. Returning here leaves cleanup to
                     // the finally block.
@@ -172,7 +174,7 @@ namespace Fixer.Desktop
                     canvasHeight = Math.Max(1, Math.Max(images[0].Height, images[1].Height));
                     OriginalCanvas.Width = ResultCanvas.Width = canvasWidth;
                     OriginalCanvas.Height = ResultCanvas.Height = canvasHeight;
-                    if (result.State == RecoveryState.NoActionNeeded)
+                    if (result.State == RecoveryState.Healthy)
                     {
                         ResultCaption.Text = "当前原文件 · 无需修复";
                     }

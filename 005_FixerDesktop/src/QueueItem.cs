@@ -50,11 +50,11 @@ public sealed class QueueItem : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public System.Boolean CanPreview => Result is not null && (File.Exists(Result.OutputPath)
         || File.Exists(Result.PreviewPath)
-        || Result.State == RecoveryState.AlreadyIntact && File.Exists(InputPath));
+        || Result.State == RecoveryState.Healthy && File.Exists(InputPath));
     public System.Boolean CanInspect => Result is not null;
     public System.String ActionLabel => !CanPreview ? "诊断" : Result?.MediaType == "audio" ? "打开音频" : "预览";
     public System.Boolean CanRetry => Entry.Result is not null
-        || Entry.Stage == Fixer.Core.QueueStage.Interrupted;
+        || Entry.Stage == Fixer.Core.QueueStage.Paused;
     public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
     public void Progress(System.String message)
@@ -72,8 +72,8 @@ public sealed class QueueItem : System.ComponentModel.INotifyPropertyChanged
         Entry.Finish(result);
         Status = Label(result);
         Detail = (String.IsNullOrEmpty(result.Details.ErrorCode) ? "" : result.Details.ErrorCode + " · ") + result.Message;
-        var success = result.State is RecoveryState.Repaired or RecoveryState.AlreadyIntact;
-        var partial = result.State is RecoveryState.PartiallyRepaired or RecoveryState.NeedsReference;
+        var success = result.State is RecoveryState.RecoveredReadable or RecoveryState.Healthy;
+        var partial = result.State is RecoveryState.Partial or RecoveryState.NeedsReference;
         StatusBrush = Brush(success ? "#E4F4ED" : partial ? "#FFF1DC" : "#FAEAEA");
         StatusInk = Brush(success ? "#23855C" : partial ? "#B77B29" : "#B05B60");
         Notify();
@@ -101,14 +101,14 @@ public sealed class QueueItem : System.ComponentModel.INotifyPropertyChanged
         // pending, interrupted or diagnosed item keeps that stage and gets the waiting status
         // below.
         if (Result != null) { var s = Entry.Stage; SetResult(Result); Entry.Stage = s; }
-        if (Entry.Stage is Fixer.Core.QueueStage.Pending or Fixer.Core.QueueStage.Interrupted
+        if (Entry.Stage is Fixer.Core.QueueStage.Pending or Fixer.Core.QueueStage.Paused
             or Fixer.Core.QueueStage.Diagnosed)
         {
-            Status = Entry.Stage == Fixer.Core.QueueStage.Interrupted ? "等待继续"
+            Status = Entry.Stage == Fixer.Core.QueueStage.Paused ? "等待继续"
                 : Entry.Stage == Fixer.Core.QueueStage.Diagnosed ? "已诊断" : "等待处理";
             // A moved input is only reported here. The item stays queued and fails when processed.
             Detail = !File.Exists(InputPath) ? "原文件已移走或不存在，处理时将报告失败。"
-                : Entry.Stage == Fixer.Core.QueueStage.Interrupted ? "上次未完成，点击开始修复继续。"
+                : Entry.Stage == Fixer.Core.QueueStage.Paused ? "上次未完成，点击开始修复继续。"
                 : Result?.Message ?? "准备就绪";
             StatusBrush = Brush("#E9EDFB"); StatusInk = Brush("#68738D");
         }
@@ -117,12 +117,12 @@ public sealed class QueueItem : System.ComponentModel.INotifyPropertyChanged
 
     public static System.String Label(RepairResult result) => result.State switch
     {
-        RecoveryState.AlreadyIntact => "无需修复",
+        RecoveryState.Healthy => "无需修复",
         RecoveryState.NeedsReference => "需要参考媒体",
         RecoveryState.Cancelled => "已取消",
         RecoveryState.Unsupported => "暂不支持",
-        RecoveryState.PartiallyRepaired => result.Verified ? "部分恢复" : "检测到异常",
-        RecoveryState.Repaired => "已修复 · 可读",
+        RecoveryState.Partial => result.Verified ? "部分恢复" : "检测到异常",
+        RecoveryState.RecoveredReadable => "已修复 · 可读",
         _ => "无法恢复"
     };
 

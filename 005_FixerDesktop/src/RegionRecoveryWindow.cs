@@ -184,7 +184,7 @@ public sealed class RegionRecoveryWindow : Window
     /// </summary>
     public async Task RunSmokeAsync(String evidence)
     {
-        var original = FileIntegrity.Hash(input.Text).Sha256;
+        var original = FileIntegrity.Hash(input.Text, System.Threading.CancellationToken.None).Sha256;
         recover.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         while (busy) await Task.Delay(25);
         if (Result?.Verified != true || Result.Regions.UnknownPixels == 0 || picture.Source == null || !report.IsEnabled)
@@ -194,7 +194,7 @@ public sealed class RegionRecoveryWindow : Window
         // short delay lets them render.
         UpdateLayout(); Draw(); await Task.Delay(80);
         if (overlay.Children.Count == 0) throw new InvalidOperationException("未知区域标注未显示。");
-        if (original != FileIntegrity.Hash(input.Text).Sha256) throw new InvalidOperationException("原件发生变化。");
+        if (original != FileIntegrity.Hash(input.Text, System.Threading.CancellationToken.None).Sha256) throw new InvalidOperationException("原件发生变化。");
         AtomicJson.Save(Path.Combine(evidence, "regions.json"), Result);
         File.WriteAllText(Path.Combine(evidence, "regions.html"), HtmlRecoveryReport.Render(new[] { Result }));
         // The window is captured at 96 DPI from its layout size.
