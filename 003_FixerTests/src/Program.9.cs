@@ -269,6 +269,7 @@ internal static partial class Program {
             RunRawAssessmentTests();
             RunHtmlReportTests();
             RunDisplaySettingsTests();
+            RunTabletSettingsTests();
             Console.WriteLine("PASS " + passed + " tests");
             return 0;
         }

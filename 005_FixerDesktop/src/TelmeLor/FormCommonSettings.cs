@@ -531,6 +531,10 @@ namespace TelmeLor
                             mi.Ico = getExeIcon(path);
                             cboxProgram.Items[i] = mi;
                         }
+                        // The program's slot takes the path too: FileName, set first, added it with the old one.
+                        TabletConfigUtils.config.ctxEkeys[i - 1].path = new char[260];
+                        path.CopyTo(0, TabletConfigUtils.config.ctxEkeys[i - 1].path, 0, path.Length);
+                        saveConfig();
                         curFilePath = path;
                         return;
                     }
@@ -551,7 +555,7 @@ namespace TelmeLor
         /// <returns></returns>
         private Image GetImage(string ImgName)
         {
-            return Image.FromFile(Application.StartupPath + "\\res\\icon\\" + ImgName);
+            return Image.FromFile(Path.Combine(Application.StartupPath, "res", "icon", ImgName));
         }
 
         /// <summary>
