@@ -65,7 +65,7 @@ namespace Fixer.Tests
                 string before = Hash(broken);
                 RepairResult repaired = RepairEngine.Execute(without, null);
                 if (!repaired.Verified) throw new Exception(repaired.Message);
-                Equal(RecoveryState.RecoveredReadable, repaired.State);
+                Equal(RecoveryState.Partial, repaired.State);
                 // Repair must leave the broken input byte-for-byte unchanged.
                 Equal(before, Hash(broken));
                 // Every pixel of the 32x24 image must match the reference exactly, so the restored

@@ -194,11 +194,12 @@ namespace Fixer.Tests
                         // The worker writes this marker once it has started.
                         True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(
                             output, item.Id, "sample-worker-entered.txt")), 5000));
-                        // While the worker runs, the originals must refuse writes.
-                        Throws<IOException>(() => File.WriteAllText(
-                            item.InputPath, "must not replace"));
-                        Throws<IOException>(() => File.WriteAllText(
-                            item.ReferencePath, "must not replace"));
+                        // While the worker runs, the originals must refuse writes. The write opens
+                        // without truncating: Mono truncates before it checks the sharing.
+                        Throws<IOException>(() => File.Open(
+                            item.InputPath, FileMode.Open, FileAccess.Write).Dispose());
+                        Throws<IOException>(() => File.Open(
+                            item.ReferencePath, FileMode.Open, FileAccess.Write).Dispose());
                     }
                     finally { cancellation.Cancel(); }
                     True(task.Wait(6000));
