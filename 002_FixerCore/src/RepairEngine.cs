@@ -64,6 +64,7 @@ namespace Fixer.Core
             case "tiff-pages": return TiffPages.Process(request, progress);
             case "animation-frames": return ImageRepair.Repair(request, progress);
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
+            case "references": return ReferenceSearch.Find(request, progress);
             case "repair": case "diagnose":
                 if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
                 if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
