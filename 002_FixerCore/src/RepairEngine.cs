@@ -58,6 +58,7 @@ namespace Fixer.Core
             case "copy-recover": case "copy-compare": return CopyRecovery.Run(request, progress);
             case "nal-salvage": return NoReferenceVideo.Recover(request, progress);
             case "heic-assess": return HeifAssessment.Run(request);
+            case "heic-grid": return HeifGrid.Recover(request, progress);
             case "raw-assess": case "raw-sensor": return RawAssessment.Run(request, progress);
             case "raw-preview": return RawPhotos.Recover(request, progress);
             case "thumbnail": return EmbeddedPhotos.Recover(request, progress);
@@ -65,6 +66,8 @@ namespace Fixer.Core
             case "animation-frames": return ImageRepair.Repair(request, progress);
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
             case "references": return ReferenceSearch.Find(request, progress);
+            case "jpeg-regions": return JpegRegions.Recover(request, progress);
+            case "metadata-info": case "metadata-strip": case "metadata-organize": return PhotoMetadata.Run(request, progress);
             case "repair": case "diagnose":
                 if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
                 if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
