@@ -65,6 +65,7 @@ namespace Fixer.Core
             case "tiff-pages": return TiffPages.Process(request, progress);
             case "animation-frames": return ImageRepair.Repair(request, progress);
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
+            case "references": return ReferenceSearch.Find(request, progress);
             case "jpeg-regions": return JpegRegions.Recover(request, progress);
             case "metadata-info": case "metadata-strip": case "metadata-organize": return PhotoMetadata.Run(request, progress);
             case "repair": case "diagnose":
