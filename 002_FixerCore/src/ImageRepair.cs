@@ -40,6 +40,7 @@ public static class ImageRepair
         if (additional.Length > 0) return AdditionalImages.Repair(request, additional, bytes, progress);
         // From here on at least 8 bytes exist, which the fixed-index reads in RepairPng and
         // RepairJpeg rely on.
+        if (bytes.Length == 0) Diagnostics.Add(result, "FILE_EMPTY", "文件为零字节", "文件长度为 0 字节，没有可读取的图片数据。", "从原设备、下载来源或备份重新取得文件。", "confirmed", "error", "original");
         if (bytes.Length < 8) { result.Message = "文件为空或头部数据不足，无法恢复。"; Diagnostics.Add(result, "IMAGE_HEADER_TOO_SHORT", "图片头部数据不足", "实际文件长度不足以解析受支持的图片头部。", "从原设备、下载来源或备份重新取得文件。", "confirmed", "error", "original"); return result; }
         // A .png or .apng name counts as PNG even with a broken signature, so RepairPng can
         // rewrite it.
