@@ -64,6 +64,8 @@ namespace Fixer.Core
             case "tiff-pages": return TiffPages.Process(request, progress);
             case "animation-frames": return ImageRepair.Repair(request, progress);
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
+            case "extract-audio": case "extract-frames": return MediaExtraction.Extract(request, progress);
+            case "extract-clip": return MediaExtraction.Clip(request, progress);
             case "repair": case "diagnose":
                 if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
                 if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
