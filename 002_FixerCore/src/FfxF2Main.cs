@@ -49,6 +49,17 @@ namespace Fixer.Core {
    }
    return results;
   }
+  /// <summary>Fixer.Worker.exe beside the running program, where the build places it.</summary>
+  public static string DefaultWorker(){return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Fixer.Worker.exe");}
+  /// <summary>--real-cases/--synthetic-cases &lt;清单&gt; &lt;结果目录&gt;：逐案经工作进程执行并输出证据；全部通过才返回0。</summary>
+  public static int Command(string[] args){
+   try{if(args.Length!=3)throw new ArgumentException("用法："+args[0]+" <清单JSON> <结果目录>");var manifest=Json.Deserialize<SampleManifest>(File.ReadAllText(args[1],System.Text.Encoding.UTF8));
+    // Synthetic runs take only generated cases, real runs the others.
+    manifest.Cases=manifest.Cases.Where(item=>item!=null&&(item.Origin=="synthetic")==(args[0]=="--synthetic-cases")).ToList();
+    var evidence=Run(manifest,args[2],DefaultWorker(),CancellationToken.None,item=>Console.WriteLine(Json.Serialize(item)));
+    foreach(var gap in (args[0]=="--synthetic-cases"?SyntheticCoverageGaps(evidence):CoverageGaps(evidence)))Console.WriteLine("覆盖缺口："+gap);
+    return evidence.All(item=>item.Passed)?0:1;}
+   catch(Exception error) when(error is IOException||error is ArgumentException||error is InvalidOperationException||error is UnauthorizedAccessException){Console.Error.WriteLine("样本回归失败："+error.Message);return 2;}}
   /// <summary>由排序后的预期状态与案例属性生成稳定的SHA-256指纹。</summary>
   public static string Fingerprint(SampleCase item){return TextHash(Json.Serialize(new{Expected=item.ExpectedStates.OrderBy(x=>x).ToArray(),item.ExpectedVerified,item.Origin,item.Scenario,item.MediaType,item.TimeoutSeconds,item.Damage,item.BaselineSha256}));}
   public static string TextHash(string value){using(var sha=System.Security.Cryptography.SHA256.Create())return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant();}
@@ -65,9 +76,9 @@ namespace Fixer.Core {
     ValidatePath(item.InputPath);if(!string.IsNullOrEmpty(item.ReferencePath))ValidatePath(item.ReferencePath);
     if((item.Notes??"").Length>1000||!System.Text.RegularExpressions.Regex.IsMatch(item.Damage??"","^[a-z-]{0,40}$")||!System.Text.RegularExpressions.Regex.IsMatch(item.BaselineSha256??"","^([a-f0-9]{64})?$"))throw new ArgumentException("备注、损坏类型或基线哈希无效。");}}
   static void ValidatePath(string path){if(string.IsNullOrWhiteSpace(path)||path.Length>240||!Path.IsPathRooted(path)||path.IndexOfAny(Path.GetInvalidPathChars())>=0)throw new ArgumentException("请提供可访问的完整文件路径，长度不超过240个字符。");
-   // A root shorter than 3 characters rejects the "C:x" and "\x" forms. A colon after the root
-   // would name an alternate data stream.
-   string root=Path.GetPathRoot(path);if(root.Length<3||path.Substring(root.Length).Contains(":"))throw new ArgumentException("需要完整文件路径，且不能包含附加数据流。");
+   // On Windows a root shorter than 3 characters rejects the "C:x" and "\x" forms; a Unix root is
+   // "/". A colon after the root would name an alternate data stream.
+   string root=Path.GetPathRoot(path);if(root.Length<(Path.DirectorySeparatorChar=='\\'?3:1)||path.Substring(root.Length).Contains(":"))throw new ArgumentException("需要完整文件路径，且不能包含附加数据流。");
    // The path is checked again after normalization, which also refuses \\?\ and \\.\ device paths.
    string full=Path.GetFullPath(path);if(full.StartsWith("\\\\?\\",StringComparison.Ordinal)||full.StartsWith("\\\\.\\",StringComparison.Ordinal)||full.Substring(Path.GetPathRoot(full).Length).Contains(":"))throw new ArgumentException("不接受设备路径或附加数据流。");}
   /// <summary>仅检查缺少来源覆盖；内建合成夹具不能冒充真实损坏证据。</summary>

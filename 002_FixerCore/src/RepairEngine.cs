@@ -58,6 +58,7 @@ namespace Fixer.Core
             case "copy-recover": case "copy-compare": return CopyRecovery.Run(request, progress);
             case "nal-salvage": return NoReferenceVideo.Recover(request, progress);
             case "heic-assess": return HeifAssessment.Run(request);
+            case "heic-grid": return HeifGrid.Recover(request, progress);
             case "raw-assess": case "raw-sensor": return RawAssessment.Run(request, progress);
             case "raw-preview": return RawPhotos.Recover(request, progress);
             case "thumbnail": return EmbeddedPhotos.Recover(request, progress);
@@ -66,6 +67,8 @@ namespace Fixer.Core
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
             case "extract-audio": case "extract-frames": return MediaExtraction.Extract(request, progress);
             case "extract-clip": return MediaExtraction.Clip(request, progress);
+            case "jpeg-regions": return JpegRegions.Recover(request, progress);
+            case "metadata-info": case "metadata-strip": case "metadata-organize": return PhotoMetadata.Run(request, progress);
             case "repair": case "diagnose":
                 if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
                 if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
