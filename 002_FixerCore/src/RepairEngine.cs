@@ -66,6 +66,8 @@ namespace Fixer.Core
             case "animation-frames": return ImageRepair.Repair(request, progress);
             case "dng-rebuild": return DngRecovery.Recover(request, progress);
             case "references": return ReferenceSearch.Find(request, progress);
+            case "extract-audio": case "extract-frames": return MediaExtraction.Extract(request, progress);
+            case "extract-clip": return MediaExtraction.Clip(request, progress);
             case "jpeg-regions": return JpegRegions.Recover(request, progress);
             case "metadata-info": case "metadata-strip": case "metadata-organize": return PhotoMetadata.Run(request, progress);
             case "repair": case "diagnose":

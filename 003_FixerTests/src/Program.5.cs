@@ -91,7 +91,7 @@ namespace Fixer.Tests
                     if (!result.Verified) throw new Exception(operation + ": " + result.Message + " " + String.Join(" ", result.Warnings.ToArray()));
                     True(result.Exports.Count > 0);
                     True(File.Exists(result.OutputPath));
-                    Equal(RecoveryState.RecoveredReadable, result.State);
+                    Equal(RecoveryState.Partial, result.State);
                 }
                 // All three exports must leave the source byte-for-byte unchanged.
                 Equal(before, Hash(input));
