@@ -33,7 +33,7 @@ namespace Fixer.Core
                     {
                         token.ThrowIfCancellationRequested();
                         FileStream stream;
-                        try { stream = new FileStream(observation.Path, FileMode.Open, FileAccess.Read, FileShare.Read); }
+                        try { SafeFiles.AssertNotOpen(observation.Path); stream = new FileStream(observation.Path, FileMode.Open, FileAccess.Read, FileShare.Read); }
                         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { continue; }
                         using (stream)
                         {

@@ -339,6 +339,7 @@ namespace Fixer.Core
                 File.WriteAllText(temp, Json.Serialize(config), new UTF8Encoding(false));
                 if (File.Exists(full))
                 {
+                    SafeFiles.AssertNotOpen(full);
                     File.Replace(temp, full, null);
                 }
                 else

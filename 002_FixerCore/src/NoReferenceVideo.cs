@@ -144,7 +144,16 @@ namespace Fixer.Core
     public static class Json
     {
         public static string Serialize(object value) { return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 4194304 }.Serialize(value); }
-        public static T Deserialize<T>(string text) { return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 4194304 }.Deserialize<T>(text); }
+        // Mono's parser rejects a bare "null", which .NET reads as null, and throws
+        // InvalidOperationException for some malformed text, where .NET throws ArgumentException.
+        public static T Deserialize<T>(string text)
+        {
+            var serializer = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 4194304 };
+            if (text != null && text.Trim() == "null") return default(T);
+            try { return serializer.Deserialize<T>(text); }
+            catch (InvalidOperationException error) when (!Parses(serializer, text)) { throw new ArgumentException(error.Message, error); }
+        }
+        static bool Parses(System.Web.Script.Serialization.JavaScriptSerializer serializer, string text) { try { serializer.DeserializeObject(text); return true; } catch (ArgumentException) { return false; } catch (InvalidOperationException) { return false; } }
     }
     /// <summary>
     /// Offset is relative to the buffer of one range, and a Type of -1 marks a malformed unit.

@@ -140,7 +140,7 @@ namespace Fixer.Core
                 {
                     try
                     {
-                        if (File.Exists(file)) File.Replace(temp, file, backup);
+                        if (File.Exists(file)) { SafeFiles.AssertNotOpen(file); File.Replace(temp, file, backup); }
                         else File.Move(temp, file);
                         break;
                     }

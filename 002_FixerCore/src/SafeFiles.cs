@@ -99,6 +99,13 @@ namespace Fixer.Core
             throw new IOException("结果目录中同名文件过多。");
         }
         /// <summary>
+        /// Mono checks a new handle only against the sharing of handles already open, so it lets
+        /// File.Replace pass over a file this process holds open, and a shared read over a file it
+        /// writes, where Windows reports a sharing violation. On Mono an exclusive probe raises that
+        /// IOException (error 32) for any handle this process holds; on Windows this does nothing.
+        /// </summary>
+        public static void AssertNotOpen(string file) { if (Type.GetType("Mono.Runtime") != null) new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); }
+        /// <summary>
         /// Copies in 1 MiB blocks and checks cancellation, the deadline and space between blocks.
         /// </summary>
         public static void Copy(RepairRequest request, string source, string destination)
