@@ -103,7 +103,8 @@ namespace Fixer.Tests
 
     /// <summary>
     /// A pixel reader that shares no code with Fixer.Core: System.Drawing's frames as BGRA, or, for
-    /// 16-bit samples, FFmpeg's rgba64le.
+    /// 16-bit samples, FFmpeg's rgba64le. A GIF frame is its own rectangle and transparency, not the
+    /// canvas composited so far.
     /// </summary>
     internal sealed class IndependentDecoder
     {
@@ -111,13 +112,20 @@ namespace Fixer.Tests
         internal static IndependentDecoder Create(Stream stream, bool rgba64 = false)
         {
             var decoder = new IndependentDecoder();
-            using (var image = Image.FromStream(stream))
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            var single = GifFrames(copy.ToArray());
+            copy.Position = 0;
+            using (var image = Image.FromStream(copy))
             {
-                int count = image.FrameDimensionsList.Contains(FrameDimension.Time.Guid) ? image.GetFrameCount(FrameDimension.Time) : 1;
+                // libgdiplus lists the frames of a GIF without a loop extension under Page, not Time.
+                var dimension = new FrameDimension(image.FrameDimensionsList[0]);
+                int count = image.GetFrameCount(dimension);
                 for (int index = 0; index < count; index++)
                 {
-                    if (count > 1) image.SelectActiveFrame(FrameDimension.Time, index);
-                    using (var bitmap = new Bitmap(image))
+                    if (count > 1) image.SelectActiveFrame(dimension, index);
+                    using (var own = index < single.Count ? Image.FromStream(new MemoryStream(single[index])) : null)
+                    using (var bitmap = new Bitmap(own ?? image))
                     {
                         var frame = new IndependentFrame { PixelWidth = bitmap.Width, PixelHeight = bitmap.Height, Pixels = new byte[bitmap.Width * bitmap.Height * 4] };
                         var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
@@ -138,6 +146,34 @@ namespace Fixer.Tests
                 finally { File.Delete(raw); }
             }
             return decoder;
+        }
+
+        /// <summary>
+        /// Each frame of a GIF as a GIF of its own: the header with the frame's size as the screen,
+        /// the global palette, the frame's control extension, and the frame moved to (0, 0). Other
+        /// files give none.
+        /// </summary>
+        static List<byte[]> GifFrames(byte[] gif)
+        {
+            var frames = new List<byte[]>();
+            if (gif.Length < 13 || Encoding.ASCII.GetString(gif, 0, 3) != "GIF") return frames;
+            int head = 13 + ((gif[10] & 0x80) != 0 ? 3 << ((gif[10] & 7) + 1) : 0), position = head, control = -1;
+            while (gif[position] != 0x3b)
+            {
+                int start = position;
+                position += gif[start] == 0x21 ? 2 : 11 + ((gif[start + 9] & 0x80) != 0 ? 3 << ((gif[start + 9] & 7) + 1) : 0);
+                while (gif[position] != 0) position += gif[position] + 1;
+                position++;
+                if (gif[start] == 0x21 && gif[start + 1] == 0xf9) control = start;
+                if (gif[start] != 0x2c) continue;
+                var frame = gif.Take(head).Concat(control < 0 ? new byte[0] : gif.Skip(control).Take(8)).Concat(gif.Skip(start).Take(position - start)).Concat(new byte[] { 0x3b }).ToArray();
+                int descriptor = frame.Length - 1 - (position - start);
+                Array.Copy(gif, start + 5, frame, 6, 4);
+                Array.Clear(frame, descriptor + 1, 4);
+                frames.Add(frame);
+                control = -1;
+            }
+            return frames;
         }
     }
 
