@@ -400,7 +400,7 @@ namespace Fixer.Core
                 // Done needs the full chain read and every page extracted.
                 bool complete = reader.Complete && extracted.Count == reader.Pages.Count && extracted.Count > 0;
                 result.Verified = extracted.Count > 0;
-                result.State = complete ? RecoveryState.RecoveredReadable : result.Verified ? RecoveryState.Partial : RecoveryState.Failed;
+                result.State = complete ? RecoveryState.Healthy : result.Verified ? RecoveryState.Partial : RecoveryState.Failed;
                 var first = result.Sequence.Frames.FirstOrDefault(frame => frame.Verified);
                 if (first != null) { result.Width = first.Width; result.Height = first.Height; result.Sequence.CanvasWidth = first.Width; result.Sequence.CanvasHeight = first.Height; }
                 result.Message = "独立页面验证 " + extracted.Count + "/" + reader.Pages.Count + "；" + (reader.Complete ? "读取到目录结尾。" : "后续目录或页数未知。");

@@ -450,7 +450,8 @@ namespace Fixer.Tests
                     // This control call must succeed before anything is written. Otherwise the
                     // test stops, instead of writing past four gigabytes into a file that is not
                     // sparse.
-                    if (!DeviceIoControl(stream.SafeFileHandle, 0x000900C4,
+                    // Linux files are sparse already; kernel32 exists only on Windows.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT && !DeviceIoControl(stream.SafeFileHandle, 0x000900C4,
                         IntPtr.Zero, 0, IntPtr.Zero, 0, out returned,
                         IntPtr.Zero))
                         throw new IOException("稀疏测试文件初始化失败。");
@@ -512,13 +513,9 @@ namespace Fixer.Tests
             Test("TIFF valid resolution metadata is retained while damaged LZW payload is rejected", () =>
             {
                 var file = Path.Combine(root, "lzw-metadata.tif");
-                // Lets System.Drawing write a real TIFF with its own metadata and compression.
-                using (var bitmap = new Bitmap(24, 24))
-                {
-                    using (var graphics = Graphics.FromImage(bitmap))
-                        graphics.Clear(Color.OrangeRed);
-                    bitmap.Save(file, ImageFormat.Tiff);
-                }
+                // Lets FFmpeg write a real LZW TIFF with its own resolution metadata, as Windows'
+                // System.Drawing does by default; libgdiplus writes TIFF uncompressed.
+                Equal(0, ProcessRunner.Run(tools.FfmpegPath, new[] { "-v", "error", "-f", "lavfi", "-i", "color=c=orangered:s=24x24,format=rgb24", "-frames:v", "1", "-compression_algo", "lzw", file }, 20).ExitCode);
                 var request = requestFor(file);
                 request.Operation = "tiff-pages";
                 var result = RepairEngine.Execute(request);
