@@ -117,10 +117,9 @@ namespace Fixer.Core {
                         html.Append("<h3>用户选择加入的媒体</h3>");
                         try {
                             if (options.IncludeThumbnails && file.Length > 0 && (original.MediaType == "image" || original.MediaType == "video")) {
-                                // InvalidDataException is an IOException, so going over the budget
-                                // lands in the catch below and drops only this media. The total is
-                                // never reduced, so once it passes 20 MiB, every later item's
-                                // media is dropped too.
+                                // InvalidDataException is caught below, so going over the budget
+                                // drops only this media. The total is never reduced, so once it
+                                // passes 20 MiB, every later item's media is dropped too.
                                 var thumb = Thumbnail(file, original.MediaType, tools, work, token); mediaBytes = checked(mediaBytes + thumb.Length); if (mediaBytes > MediaLimit) throw new InvalidDataException();
                                 html.Append("<img class='media' alt='选定可读内容的缩略图，非完整性证据' src='data:image/png;base64,").Append(Convert.ToBase64String(thumb)).Append("'><p>缩略图仅表示这一画面；动画可能只显示一帧，位深和色彩可能因预览而改变。</p>");
                             }
@@ -132,7 +131,7 @@ namespace Fixer.Core {
                                 html.Append("<video class='media' controls preload='none' src='").Append(uri).Append("'>此浏览器不支持片段编码。</video><p>请求 ").Append(Number(options.ClipStartSeconds)).Append("秒起点，最多 ").Append(Number(options.ClipDurationSeconds)).Append("秒片段，画面与可用声音已重新编码，实际内容范围见播放器；不代表整个原件。<a download='verified-clip.mp4' href='").Append(uri).Append("'>另存本段</a></p>");
                             }
                             if (file.Length == 0) html.Append("<p>本项没有可选择的已验证媒体，未加入媒体。</p>");
-                        } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is ArgumentException || ex is InvalidOperationException || ex is System.Runtime.InteropServices.ExternalException) {
+                        } catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is NotSupportedException || ex is ArgumentException || ex is InvalidOperationException || ex is System.Runtime.InteropServices.ExternalException) {
                             html.Append("<p>选定媒体未能加入；诊断及验证记录仍保留，不据此改变结果。</p>");
                         }
                     }
@@ -209,8 +208,9 @@ namespace Fixer.Core {
                 var identity = new SourceIdentity(file);
                 // -n never overwrites, and the output name is a fresh GUID. The protocol whitelist
                 // limits ffmpeg to local files and pipes. -ss before -i seeks the input. "0:a?"
-                // makes audio optional. Dimensions are kept even because yuv420p needs them.
-                var result = VideoRepair.Run(request, tools.FfmpegPath, new[] { "-v", "error", "-nostdin", "-n", "-protocol_whitelist", "file,pipe", "-ss", Number(options.ClipStartSeconds), "-i", file, "-t", Number(options.ClipDurationSeconds), "-map", "0:v:0", "-map", "0:a?", "-vf", "scale=640:360:force_original_aspect_ratio=decrease:force_divisible_by=2", "-c:v", "libopenh264", "-pix_fmt", "yuv420p", "-b:v", "500k", "-c:a", "aac", "-b:a", "96k", "-movflags", "+faststart", output }, 0, "");
+                // makes audio optional. Dimensions are kept even because yuv420p needs them. "h264"
+                // takes the first H.264 encoder the build has (libopenh264 or libx264).
+                var result = VideoRepair.Run(request, tools.FfmpegPath, new[] { "-v", "error", "-nostdin", "-n", "-protocol_whitelist", "file,pipe", "-ss", Number(options.ClipStartSeconds), "-i", file, "-t", Number(options.ClipDurationSeconds), "-map", "0:v:0", "-map", "0:a?", "-vf", "scale=640:360:force_original_aspect_ratio=decrease:force_divisible_by=2", "-c:v", "h264", "-pix_fmt", "yuv420p", "-b:v", "500k", "-c:a", "aac", "-b:a", "96k", "-movflags", "+faststart", output }, 0, "");
                 // At -v error, any stderr text counts as failure. The 20 MiB cap matches
                 // MediaLimit. Audio is checked strictly only when the probe found audio tracks.
                 if (result.ExitCode != 0 || result.Error.Length > 0 || !File.Exists(output) || new FileInfo(output).Length > 20 * 1024 * 1024L || !MediaExtraction.StrictVideo(request, output) || (probe.AudioTracks > 0 && !MediaExtraction.StrictAudio(request, output))) throw new InvalidDataException();
