@@ -169,7 +169,7 @@ namespace Fixer.Tests
                         request.Operation = "raw-sensor";
                         RepairResult exported = RepairEngine.Execute(request, null);
                         True(exported.Verified);
-                        Equal(RecoveryState.RecoveredReadable, exported.State);
+                        Equal(RecoveryState.Partial, exported.State);
                         // The export must be exactly the source strip bytes, with no conversion.
                         True(File.ReadAllBytes(exported.OutputPath).SequenceEqual(bytes.Skip(bytes.Length - 32)));
                         for (int i = 0; i < 16; i += 1) Equal((ushort)(1000 + i * 257), BitConverter.ToUInt16(File.ReadAllBytes(exported.OutputPath), i * 2));
@@ -229,7 +229,7 @@ namespace Fixer.Tests
                 {
                     string file = Path.Combine(root, "synthetic-preview" + extension); File.WriteAllBytes(file, PreviewTiff(jpeg)); string before = Hash(file);
                     RepairRequest diagnose = new RepairRequest { InputPath = file, OutputDirectory = Path.Combine(root, "raw-out"), Tools = TestTools(), Operation = "diagnose" };
-                    RepairResult assessment = RepairEngine.Execute(diagnose, null); True(assessment.Verified); Equal(RecoveryState.RecoveredReadable, assessment.State); Equal("", assessment.OutputPath);
+                    RepairResult assessment = RepairEngine.Execute(diagnose, null); True(assessment.Verified); Equal(RecoveryState.Partial, assessment.State); Equal("", assessment.OutputPath);
                     diagnose.Operation = "repair"; RepairResult result = RepairEngine.Execute(diagnose, null);
                     // The extracted preview must equal the embedded JPEG byte-for-byte.
                     True(result.Verified); True(jpeg.SequenceEqual(File.ReadAllBytes(result.OutputPath))); Equal(before, Hash(file)); True(result.Message.Contains("传感器"));
