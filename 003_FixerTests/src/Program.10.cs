@@ -474,7 +474,6 @@ namespace Fixer.Tests
         /// </summary>
         static void Test(string name, Action action)
         {
-            if (Environment.GetEnvironmentVariable("FIXER_KEEP_GOING") == "1") { try { action(); passed++; Console.WriteLine("PASS " + name); } catch (Exception e) { Console.WriteLine("FAIL " + name + " :: " + e.GetType().Name + ": " + e.Message.Split('\n')[0] + " @ " + (e.StackTrace ?? "").Split('\n').FirstOrDefault(l => l.Contains("<Run") || l.Contains("b__")) ); } return; }
             action();
             passed++;
             Console.WriteLine("PASS " + name);
