@@ -47,7 +47,7 @@ namespace Fixer.Core
         {
             Result = result;
             // Cancellation wins first. A diagnose that did not end Unsupported stops at Diagnosed
-            // even when unverified. Otherwise only a verified result counts as Succeeded.
+            // even when unverified. Otherwise only a verified result counts as Completed.
             Stage = result.State == RecoveryState.Cancelled ? QueueStage.Paused
                 : LastOperation == "diagnose" && result.State != RecoveryState.Unsupported ? QueueStage.Diagnosed
                 : result.Verified ? QueueStage.Completed : QueueStage.Attention;
