@@ -177,11 +177,6 @@ public sealed class CopyRecoveryWindow : Window
         AtomicJson.Save(Path.Combine(evidence, "copy.json"), Result);
         File.WriteAllText(Path.Combine(evidence, "copy.html"), HtmlRecoveryReport.Render(new[] { Result }));
         UpdateLayout(); await Task.Delay(80);
-        var bitmapUi = new System.Windows.Media.Imaging.RenderTargetBitmap((Int32)ActualWidth, (Int32)ActualHeight, 96, 96,
-            System.Windows.Media.PixelFormats.Pbgra32);
-        bitmapUi.Render(this);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmapUi));
-        using var output = File.Create(Path.Combine(evidence, "copy-ui.png")); encoder.Save(output);
+        MainWindow.Capture(this, Path.Combine(evidence, "copy-ui.png"));
     }
 }

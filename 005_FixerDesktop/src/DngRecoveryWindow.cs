@@ -133,11 +133,6 @@ public sealed class DngRecoveryWindow : Window
         AtomicJson.Save(Path.Combine(evidence, "dng.json"), Result);
         File.WriteAllText(Path.Combine(evidence, "dng.html"), HtmlRecoveryReport.Render(new[] { Result }));
         UpdateLayout(); await Task.Delay(80);
-        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((Int32)ActualWidth, (Int32)ActualHeight, 96, 96,
-            System.Windows.Media.PixelFormats.Pbgra32);
-        bitmap.Render(this);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-        using var output = File.Create(Path.Combine(evidence, "dng-ui.png")); encoder.Save(output);
+        MainWindow.Capture(this, Path.Combine(evidence, "dng-ui.png"));
     }
 }

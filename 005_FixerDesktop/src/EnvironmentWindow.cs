@@ -100,11 +100,6 @@ public sealed class EnvironmentWindow : Window
             throw new InvalidOperationException("环境检查界面失败。");
         AtomicJson.Save(Path.Combine(destination, "environment.json"), Report);
         UpdateLayout(); await Task.Delay(80);
-        var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((Int32)ActualWidth, (Int32)ActualHeight, 96, 96,
-            System.Windows.Media.PixelFormats.Pbgra32);
-        bitmap.Render(this);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
-        using var output = File.Create(Path.Combine(destination, "environment-ui.png")); encoder.Save(output);
+        MainWindow.Capture(this, Path.Combine(destination, "environment-ui.png"));
     }
 }

@@ -976,7 +976,7 @@ namespace Fixer.Desktop
                 Images = queue.Select(item => item.Result).ToArray() }));
         }
 
-        private static void Capture(FrameworkElement element, string file)
+        internal static void Capture(FrameworkElement element, string file)
         {
             // Renders at 96 DPI using the element's current size truncated to whole pixels, so
             // layout must be complete first.

@@ -183,11 +183,6 @@ public sealed class RepairWizardWindow : Window
         if (original != FileIntegrity.Hash(damaged, System.Threading.CancellationToken.None).Sha256) throw new InvalidOperationException("原件发生变化。");
         AtomicJson.Save(Path.Combine(evidence, "wizard.json"), new { Result, Plan });
         UpdateLayout(); await Task.Delay(80);
-        var bitmapUi = new System.Windows.Media.Imaging.RenderTargetBitmap((Int32)ActualWidth, (Int32)ActualHeight, 96, 96,
-            System.Windows.Media.PixelFormats.Pbgra32);
-        bitmapUi.Render(this);
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmapUi));
-        using var stream = File.Create(Path.Combine(evidence, "wizard-ui.png")); encoder.Save(stream);
+        MainWindow.Capture(this, Path.Combine(evidence, "wizard-ui.png"));
     }
 }
