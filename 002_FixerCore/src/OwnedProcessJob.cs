@@ -12,8 +12,9 @@ namespace Fixer.Core
     /// Owns a started tool and every process it starts. On Windows the tool joins a job object that
     /// ends the whole tree (and holds the memory limit); on Linux a watcher records the tool's
     /// descendants from /proc every 20 ms, so a child that outlives its parent is still ended; this
-    /// process adopts such orphans (a child subreaper) and reaps the ones it ends, so none is left as
-    /// a zombie when the machine's init does not reap.
+    /// process adopts such orphans (a child subreaper), knows an orphan that the watcher missed by the
+    /// Marker variable that ProcessRunner gives the tool, and reaps the ones it ends, so none is left
+    /// as a zombie when the machine's init does not reap.
     /// </summary>
     public sealed class OwnedProcessJob : IDisposable
     {
@@ -21,6 +22,9 @@ namespace Fixer.Core
         readonly IntPtr job;
         readonly HashSet<int> owned = new HashSet<int>();
         readonly Timer watcher;
+        readonly int self = Process.GetCurrentProcess().Id;
+        readonly string marker;
+        public const string Marker = "FIXER_OWNED_JOB";
         public bool IsAssigned { get; }
 
         public OwnedProcessJob(Process started, long memoryLimitBytes)
@@ -38,6 +42,8 @@ namespace Fixer.Core
                 // assigned.
                 IsAssigned = memoryLimitBytes <= 0;
                 prctl(36, 1, 0, 0, 0);
+                string value = started.StartInfo.EnvironmentVariables[Marker];
+                if (value != Environment.GetEnvironmentVariable(Marker)) marker = Marker + "=" + value;
                 Collect();
                 watcher = new Timer(delegate { Collect(); }, null, 20, 20);
             }
@@ -54,7 +60,7 @@ namespace Fixer.Core
                         foreach (string directory in Directory.GetDirectories("/proc"))
                         {
                             int id;
-                            if (int.TryParse(Path.GetFileName(directory), out id) && !owned.Contains(id) && owned.Contains(Parent(id))) { owned.Add(id); found = true; }
+                            if (int.TryParse(Path.GetFileName(directory), out id) && !owned.Contains(id) && (owned.Contains(Parent(id)) || Adopted(id))) { owned.Add(id); found = true; }
                         }
                     }
                 }
@@ -73,12 +79,17 @@ namespace Fixer.Core
                 catch (System.ComponentModel.Win32Exception) { }
             if (watcher == null) return;
             // An ended orphan turns into this process's zombie once its own parent is gone.
-            int self = Process.GetCurrentProcess().Id;
             for (int round = 0; round < 50 && ids.Any(id => id != process.Id && Parent(id) >= 0); round++)
             {
                 foreach (int id in ids) if (id != process.Id && Parent(id) == self) waitpid(id, IntPtr.Zero, 1);
                 Thread.Sleep(20);
             }
+        }
+
+        bool Adopted(int id)
+        {
+            try { return marker != null && Parent(id) == self && File.ReadAllText("/proc/" + id + "/environ").Split('\0').Contains(marker); }
+            catch (IOException) { return false; }
         }
 
         static int Parent(int id)

@@ -69,6 +69,7 @@ namespace Fixer.Core
                     StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
                     WorkingDirectory = string.IsNullOrEmpty(workingDirectory) ? Path.GetDirectoryName(executable) : workingDirectory
                 };
+                process.StartInfo.EnvironmentVariables[OwnedProcessJob.Marker] = Guid.NewGuid().ToString("N");
                 process.OutputDataReceived += (object sender, DataReceivedEventArgs e) =>
                 {
                     append(stdout, e.Data);
