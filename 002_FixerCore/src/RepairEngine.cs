@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
@@ -47,36 +48,47 @@ namespace Fixer.Core
             return ReportDetails.Complete(request, result);
         }
 
+        /// <summary>
+        /// Every operation a request may name, with its routine; SafeFiles.IsKnownOperation reads
+        /// the same table.
+        /// </summary>
+        internal static readonly Dictionary<string, Func<RepairRequest, Action<RepairProgress>, RepairResult>> Operations = new Dictionary<string, Func<RepairRequest, Action<RepairProgress>, RepairResult>>
+        {
+            ["repair"] = Repair, ["diagnose"] = Repair,
+            ["trial"] = TrialRepair.Run,
+            ["timeline"] = DamageTimeline.Inspect,
+            ["timeline-export"] = DamageTimeline.Export,
+            ["timeline-export-many"] = DamageTimeline.ExportMany,
+            ["copy-recover"] = CopyRecovery.Run, ["copy-compare"] = CopyRecovery.Run,
+            ["nal-salvage"] = NoReferenceVideo.Recover,
+            ["heic-assess"] = (request, progress) => HeifAssessment.Run(request),
+            ["heic-grid"] = HeifGrid.Recover,
+            ["raw-assess"] = RawAssessment.Run, ["raw-sensor"] = RawAssessment.Run,
+            ["raw-preview"] = RawPhotos.Recover,
+            ["thumbnail"] = EmbeddedPhotos.Recover,
+            ["tiff-pages"] = TiffPages.Process,
+            ["animation-frames"] = ImageRepair.Repair,
+            ["dng-rebuild"] = DngRecovery.Recover,
+            ["references"] = ReferenceSearch.Find,
+            ["extract-audio"] = MediaExtraction.Extract, ["extract-frames"] = MediaExtraction.Extract,
+            ["extract-clip"] = MediaExtraction.Clip,
+            ["jpeg-regions"] = JpegRegions.Recover,
+            ["metadata-info"] = PhotoMetadata.Run, ["metadata-strip"] = PhotoMetadata.Run, ["metadata-organize"] = PhotoMetadata.Run
+        };
+
         static RepairResult Dispatch(RepairRequest request, Action<RepairProgress> progress)
         {
-            switch (request.Operation)
-            {
-            case "trial": return TrialRepair.Run(request, progress);
-            case "timeline": return DamageTimeline.Inspect(request, progress);
-            case "timeline-export": return DamageTimeline.Export(request, progress);
-            case "timeline-export-many": return DamageTimeline.ExportMany(request, progress);
-            case "copy-recover": case "copy-compare": return CopyRecovery.Run(request, progress);
-            case "nal-salvage": return NoReferenceVideo.Recover(request, progress);
-            case "heic-assess": return HeifAssessment.Run(request);
-            case "heic-grid": return HeifGrid.Recover(request, progress);
-            case "raw-assess": case "raw-sensor": return RawAssessment.Run(request, progress);
-            case "raw-preview": return RawPhotos.Recover(request, progress);
-            case "thumbnail": return EmbeddedPhotos.Recover(request, progress);
-            case "tiff-pages": return TiffPages.Process(request, progress);
-            case "animation-frames": return ImageRepair.Repair(request, progress);
-            case "dng-rebuild": return DngRecovery.Recover(request, progress);
-            case "references": return ReferenceSearch.Find(request, progress);
-            case "extract-audio": case "extract-frames": return MediaExtraction.Extract(request, progress);
-            case "extract-clip": return MediaExtraction.Clip(request, progress);
-            case "jpeg-regions": return JpegRegions.Recover(request, progress);
-            case "metadata-info": case "metadata-strip": case "metadata-organize": return PhotoMetadata.Run(request, progress);
-            case "repair": case "diagnose":
-                if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
-                if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
-                if (ImageRepair.IsImage(request.InputPath)) return ImageRepair.Repair(request, progress);
-                return VideoRepair.Repair(request, progress);
-            default: throw new NotSupportedException("此操作尚未支持。");
-            }
+            Func<RepairRequest, Action<RepairProgress>, RepairResult> routine;
+            if (!Operations.TryGetValue(request.Operation, out routine)) throw new NotSupportedException("此操作尚未支持。");
+            return routine(request, progress);
+        }
+
+        static RepairResult Repair(RepairRequest request, Action<RepairProgress> progress)
+        {
+            if (RawPhotos.IsRaw(request.InputPath)) return RawPhotos.Recover(request, progress);
+            if (AudioRepair.IsAudio(request.InputPath)) return AudioRepair.Repair(request, progress);
+            if (ImageRepair.IsImage(request.InputPath)) return ImageRepair.Repair(request, progress);
+            return VideoRepair.Repair(request, progress);
         }
 
         /// <summary>

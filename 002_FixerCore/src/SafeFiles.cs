@@ -10,8 +10,7 @@ namespace Fixer.Core
     /// </summary>
     public static class SafeFiles
     {
-        static readonly string[] Operations = { "repair", "diagnose", "trial", "timeline", "timeline-export", "timeline-export-many", "copy-compare", "copy-recover", "nal-salvage", "heic-assess", "heic-grid", "raw-assess", "raw-sensor", "raw-preview", "thumbnail", "tiff-pages", "animation-frames", "dng-rebuild", "jpeg-regions", "references", "metadata-info", "metadata-strip", "metadata-organize", "extract-audio", "extract-frames", "extract-clip" };
-        public static bool IsKnownOperation(string operation) { return Array.IndexOf(Operations, operation) >= 0; }
+        public static bool IsKnownOperation(string operation) { return operation != null && RepairEngine.Operations.ContainsKey(operation); }
         static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value); }
         /// <summary>
         /// Throws ArgumentException for settings that are not usable and FileNotFoundException for a
