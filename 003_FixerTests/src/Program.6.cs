@@ -142,7 +142,7 @@ namespace Fixer.Tests
    File.WriteAllBytes(Path.Combine(directory, "grid-damaged.heic"),
     GridHeic(broken: 1, idat: true));
   }
-  static byte[] BitmapBgra(Bitmap bitmap)
+  internal static byte[] BitmapBgra(Bitmap bitmap)
   {
    // Format32bppArgb lays out bytes in memory as B, G, R, A.
    byte[] data = new byte[bitmap.Width * bitmap.Height * 4];

@@ -476,7 +476,8 @@ internal static partial class Program {
             Equal(2, result.Height);
             using (var image = new System.Drawing.Bitmap(result.OutputPath))
                 Equal(System.Drawing.Color.FromArgb(255, 255, 0, 0), image.GetPixel(0, 0));
-            // Filling missing rows would invent pixels, so that mode must be refused outright.
+            // No mode fills missing rows, which would invent pixels; a mode the engine does not
+            // define is refused outright.
             var fill = Request(damaged);
             fill.Mode = (RepairMode)99;
             Equal(RecoveryState.Failed, RepairEngine.Execute(fill).State);

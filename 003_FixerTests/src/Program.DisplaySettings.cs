@@ -18,13 +18,7 @@ namespace Fixer.Tests
                 wrapper.GetMethod("PeldaliaGetVCPFeatureAndVCPFeatureReply").Invoke(null, values);
                 return (uint)values[1];
             }
-            void Drive(Action<Form> body)
-            {
-                var form = new global::DisplaySettings.DisplaySettings();
-                form.Show();
-                try { body(form); }
-                finally { form.Close(); }
-            }
+            void Drive(Action<Form> body) => WithForm(new global::DisplaySettings.DisplaySettings(), body);
             void Scroll(Control bar, int value)
             {
                 ((TrackBar)bar).Value = value;

@@ -24,6 +24,16 @@ namespace Fixer.Tests
         static T Single<T>(IEnumerable<T> items) { return items.Single(); }
 
         /// <summary>
+        /// Shows the form, runs the body on it and closes it, also when the body fails.
+        /// </summary>
+        static void WithForm<TForm>(TForm form, Action<TForm> body) where TForm : System.Windows.Forms.Form
+        {
+            form.Show();
+            try { body(form); }
+            finally { form.Close(); }
+        }
+
+        /// <summary>
         /// Base64 of the file's SHA-256.
         /// </summary>
         static string Hash(string path) { using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(File.ReadAllBytes(path))); }
@@ -126,13 +136,7 @@ namespace Fixer.Tests
                     if (count > 1) image.SelectActiveFrame(dimension, index);
                     using (var own = index < single.Count ? Image.FromStream(new MemoryStream(single[index])) : null)
                     using (var bitmap = new Bitmap(own ?? image))
-                    {
-                        var frame = new IndependentFrame { PixelWidth = bitmap.Width, PixelHeight = bitmap.Height, Pixels = new byte[bitmap.Width * bitmap.Height * 4] };
-                        var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-                        for (int y = 0; y < bitmap.Height; y++) System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, frame.Pixels, y * bitmap.Width * 4, bitmap.Width * 4);
-                        bitmap.UnlockBits(data);
-                        decoder.Frames.Add(frame);
-                    }
+                        decoder.Frames.Add(new IndependentFrame { PixelWidth = bitmap.Width, PixelHeight = bitmap.Height, Pixels = Program.BitmapBgra(bitmap) });
                 }
             }
             if (rgba64)

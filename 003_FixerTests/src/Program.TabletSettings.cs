@@ -20,13 +20,7 @@ namespace Fixer.Tests
             HNStruct.globalInfo.bOpenedTablet = true;
             File.WriteAllText(Path.Combine(Application.StartupPath, "res", "config_user.xml"), "");
             T Part<T>(Form form, string name) => (T)typeof(FormCommonSettings).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-            void Drive(Action<FormCommonSettings> body)
-            {
-                var form = new FormCommonSettings();
-                form.Show();
-                try { body(form); }
-                finally { form.Close(); }
-            }
+            void Drive(Action<FormCommonSettings> body) => WithForm(new FormCommonSettings(), body);
 
             Test("tablet settings start-up box flips the start-up setting", delegate
             {
@@ -40,29 +34,21 @@ namespace Fixer.Tests
                 });
             });
 
-            Test("tablet settings program box enables the program list and is kept", delegate
+            // Flipping the box enables or disables the control it governs, and a new dialog shows
+            // the saved state.
+            void Kept(string name, string box, string governed) => Test(name, delegate
             {
                 bool now = false;
                 Drive(form =>
                 {
-                    CheckBox box = Part<CheckBox>(form, "checkProcess");
-                    box.Checked = now = !box.Checked;
-                    Equal(now, Part<ComboBox>(form, "cboxProgram").Enabled);
+                    CheckBox check = Part<CheckBox>(form, box);
+                    check.Checked = now = !check.Checked;
+                    Equal(now, Part<Control>(form, governed).Enabled);
                 });
-                Drive(form => Equal(now, Part<CheckBox>(form, "checkProcess").Checked));
+                Drive(form => Equal(now, Part<CheckBox>(form, box).Checked));
             });
-
-            Test("tablet settings OSD box enables the OSD button and is kept", delegate
-            {
-                bool now = false;
-                Drive(form =>
-                {
-                    CheckBox box = Part<CheckBox>(form, "checkOSD");
-                    box.Checked = now = !box.Checked;
-                    Equal(now, Part<Button>(form, "buttonOSD").Enabled);
-                });
-                Drive(form => Equal(now, Part<CheckBox>(form, "checkOSD").Checked));
-            });
+            Kept("tablet settings program box enables the program list and is kept", "checkProcess", "cboxProgram");
+            Kept("tablet settings OSD box enables the OSD button and is kept", "checkOSD", "buttonOSD");
 
             Test("tablet settings adds a program through FormProcess and removes it from the saved profiles", delegate
             {
