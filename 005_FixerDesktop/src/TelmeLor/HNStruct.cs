@@ -153,7 +153,6 @@ namespace HNCommon
         /// </summary>
         public void SetConfig(HNStruct.HNConfigXML config, int index)
         {
-            TabletConfigUtils.config = config;
             applied = index;
         }
     }
