@@ -145,9 +145,9 @@ namespace Fixer.Core {
    var frames=doc.Animation?doc.Frames:new System.Collections.Generic.List<Frame>{doc.Default};
    result.Sequence=new ImageSequenceInfo{Format=doc.Animation?"APNG":"PNG",CanvasWidth=doc.Width,CanvasHeight=doc.Height,DeclaredFrames=doc.Animation?doc.Declared:1,OrderingKnown=doc.SequenceValid,ContainerComplete=doc.End&&!doc.Incomplete,Frames=frames.Select(frame=>frame.Info).ToList()};
    if(doc.Animation)foreach(var frame in frames)frame.Info.TimingKnown &= doc.SequenceValid;
-   foreach(var frame in frames){if(progress!=null)progress(new RepairProgress{Stage="image-frames",Message="验证原位深像素与帧 "+(frame.Info.Index+1),Percent=10+frame.Info.Index*60.0/Math.Max(1,frames.Count)});try{Validate(doc,frame,request);}catch(InvalidDataException){frame.Info.Error="pixels-unreadable";}}
+   foreach(var frame in frames){if(progress!=null)progress(new RepairProgress{Stage="image-frames",Message="验证原位深像素与帧 "+(frame.Info.Index+1),Percent=10+frame.Info.Index*60.0/Math.Max(1,frames.Count)});try{Validate(doc,frame,request);}catch(Exception e)when(e is InvalidDataException||e is IOException){frame.Info.Error="pixels-unreadable";}}
    // A complete animation also needs the default image to decode.
-   if(doc.Animation)try{Validate(doc,doc.Default,request);}catch(InvalidDataException){doc.Default.Info.Error="pixels-unreadable";}
+   if(doc.Animation)try{Validate(doc,doc.Default,request);}catch(Exception e)when(e is InvalidDataException||e is IOException){doc.Default.Info.Error="pixels-unreadable";}
    bool complete=frames.Count==result.Sequence.DeclaredFrames&&frames.All(frame=>frame.Info.Verified)&&doc.Default.Info.Verified&&doc.SequenceValid&&!doc.Incomplete;
    bool decodedAny=frames.Any(frame=>frame.Info.Verified);
    result.Verified=decodedAny;result.State=complete?(doc.Changed?RecoveryState.RecoveredReadable:RecoveryState.Healthy):decodedAny?RecoveryState.Partial:RecoveryState.Failed;

@@ -154,6 +154,29 @@ namespace Fixer.Tests
                     Equal(0, report.Sequence.DeclaredFrames);
                 }
             });
+            Test("APNG frame whose compressed data cannot inflate is marked unreadable beside verified frames", () =>
+            {
+                var valid = AdvancedPngBytes(animation: true);
+                var offset = 8;
+                Func<int> length = () => valid[offset] << 24 | valid[offset + 1] << 16 | valid[offset + 2] << 8 | valid[offset + 3];
+                while (System.Text.Encoding.ASCII.GetString(valid, offset + 4, 4) != "fdAT") offset += 12 + length();
+                // fdAT data is a 4-byte sequence number, the 2-byte zlib header, then deflate: block
+                // type 3 in its first byte is reserved, so inflating fails. The chunk CRC stays valid.
+                var data = valid.Skip(offset + 8).Take(length()).ToArray();
+                data[6] |= 6;
+                var damaged = new MemoryStream();
+                damaged.Write(valid, 0, offset);
+                WriteChunk(damaged, "fdAT", data);
+                damaged.Write(valid, offset + 12 + data.Length, valid.Length - offset - 12 - data.Length);
+                var path = Path.Combine(root, "inflate-broken.apng");
+                File.WriteAllBytes(path, damaged.ToArray());
+                var request = Request(path);
+                request.Operation = "animation-frames";
+                var report = RepairEngine.Execute(request, null);
+                Equal(RecoveryState.Partial, report.State);
+                True(report.Sequence.Frames[0].Verified && File.Exists(report.Sequence.Frames[0].Path));
+                Equal("pixels-unreadable", report.Sequence.Frames[1].Error);
+            });
             Test("animation unknown timing and container repair preserve compressed payload", () =>
             {
                 var unknown = Path.Combine(root, "no-delay.gif");
