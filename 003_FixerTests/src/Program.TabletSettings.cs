@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using HNCommon;
 using TelmeLor;
 using TelmeLor.Forms;
@@ -21,6 +25,7 @@ namespace Fixer.Tests
             File.WriteAllText(Path.Combine(Application.StartupPath, "res", "config_user.xml"), "");
             T Part<T>(Form form, string name) => (T)typeof(FormCommonSettings).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             void Drive(Action<FormCommonSettings> body) => WithForm(new FormCommonSettings(), body);
+            void Click(Control box) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
 
             Test("tablet settings start-up box flips the start-up setting", delegate
             {
@@ -28,9 +33,26 @@ namespace Fixer.Tests
                 {
                     CheckBox box = Part<CheckBox>(form, "checkAutorun");
                     bool was = box.Checked;
-                    typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
+                    Click(box);
                     Equal(!was, box.Checked);
                     Equal(!was, Utils.isWin10 ? SettingsUtil.isCommonStartup : SettingsUtil.isAutorun());
+                });
+            });
+
+            Test("tablet settings start-up box sets the TabletDriver Run value and clearing it removes it", delegate
+            {
+                // Windows always has the Run key; under Mono the host makes it, as the example does.
+                const string run = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run";
+                Registry.CurrentUser.CreateSubKey(run).Close();
+                object Value() { using (RegistryKey key = Registry.CurrentUser.OpenSubKey(run)) return key.GetValue("TabletDriver"); }
+                // The box starts clear.
+                SettingsUtil.setAutorun(false);
+                Drive(form =>
+                {
+                    Click(Part<CheckBox>(form, "checkAutorun"));
+                    True(((string)Value()).EndsWith("TabletDriverCore.exe"));
+                    Click(Part<CheckBox>(form, "checkAutorun"));
+                    Equal(null, Value());
                 });
             });
 
@@ -81,6 +103,25 @@ namespace Fixer.Tests
                     Equal(2, list.Items.Count);
                 });
                 Drive(form => Equal(2, Part<ComboBox>(form, "cboxProgram").Items.Count));
+            });
+
+            Test("tablet settings OSD button starts DisplaySettings from its folder", delegate
+            {
+                // Mono runs the managed exe as a mono process, known by the exe's path in its command
+                // line; through its exe.config it loads the monitor stand-in beside it.
+                string folder = Path.Combine(Application.StartupPath, "DisplaySettings");
+                string Read(int id, string file) { try { return File.ReadAllText("/proc/" + id + "/" + file); } catch (IOException) { return ""; } }
+                int[] Running() => Process.GetProcesses().Select(p => p.Id).Where(id => Read(id, "cmdline").Contains(Path.Combine(folder, "DisplaySettings.exe"))).ToArray();
+                int[] before = Running(), started = { };
+                Drive(form =>
+                {
+                    Part<CheckBox>(form, "checkOSD").Checked = true;
+                    Part<Button>(form, "buttonOSD").PerformClick();
+                });
+                bool loaded = SpinWait.SpinUntil(() => (started = Running().Except(before).ToArray()).Any(id => Read(id, "maps").Contains(Path.Combine(folder, "libmonitor.so"))), 30000);
+                foreach (int id in started) Process.GetProcessById(id).Kill();
+                True(loaded);
+                Equal(1, started.Length);
             });
 
             Test("tablet settings edit button brings the driver's window forward", delegate

@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 using HNCommon;
 using TelmeLor;
@@ -17,6 +18,9 @@ namespace TelmeLorExample
         {
             HNStruct.globalInfo.tabletInfo = new HNStruct.HNTabletInfo { sDevType = "PELDALIA_M19s", hbtnNum = 8, sbtnNum = 0, pbtnNum = 2 };
             HNStruct.globalInfo.bOpenedTablet = true;
+            // Windows always has the Run key that the autorun box writes to; Mono's registry
+            // starts without it, so the host makes it.
+            Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run").Close();
             Form main = new Form { Text = TelmeLor.utils.Utils.FormTitle() };
             main.Shown += delegate { new FormCommonSettings().Show(main); };
             Application.Run(main);

@@ -843,7 +843,7 @@ namespace TelmeLor
 
         private void buttonOSD_Click(object sender, EventArgs e)
         {
-            Process.Start(Application.StartupPath + "\\DisplaySettings\\DisplaySettings.exe");
+            Process.Start(Path.Combine(Application.StartupPath, "DisplaySettings", "DisplaySettings.exe"));
         }
 
 		private void buttonEdit_Click(object sender, EventArgs e)
