@@ -160,6 +160,7 @@ namespace Fixer.Tests
   static void RunHeifGridTests()
   {
    RunEncodedHeifGridTest();
+   RunEncodedHeicTest();
    if (withoutExternalSamples) return;
    var tools = TestTools();
    string fixture = HeicFixture();
