@@ -78,7 +78,7 @@ namespace Fixer.Core {
    // Each row is padded to 4 bytes. At width 3 and 24 bits, (72+31)/32×4 gives 12 bytes. A bad
    // pixel offset is replaced by 54 only when the file is exactly 54 + stride×height bytes long.
    // Only whole rows are counted.
-   int stride=checked((int)((((long)unchecked((int)widthValue)*bits+31)/32)*4));int offset=checked((int)Number(bytes,10));if(offset<54||offset>bytes.Length-stride){if(bytes.Length!=54L+(long)stride*height)throw new InvalidDataException();offset=54;}int rows=Math.Min(height,(bytes.Length-offset)/stride);if(rows<1)throw new InvalidDataException();bool partial=rows<height;byte[] output;
+   int stride=checked((int)((((long)unchecked((int)widthValue)*bits+31)/32)*4));int offset=unchecked((int)Number(bytes,10));if(offset<54||offset>bytes.Length-stride){if(bytes.Length!=54L+(long)stride*height)throw new InvalidDataException();offset=54;}int rows=Math.Min(height,(bytes.Length-offset)/stride);if(rows<1)throw new InvalidDataException();bool partial=rows<height;byte[] output;
    // The file is healthy only if every header field already matches. A zero image-size field is
    // allowed.
    if(!partial&&bytes[0]==66&&bytes[1]==77&&Number(bytes,2)==bytes.Length&&Number(bytes,10)==offset&&(Number(bytes,34)==0||Number(bytes,34)==(long)stride*height)){using(var check=ImageRepair.Decode(bytes)){result.Width=check.Width;result.Height=check.Height;}result.State=RecoveryState.Healthy;result.Verified=true;result.PreviewPath=request.InputPath;result.Message="BMP 结构与像素可读取，无需修复。";return;}

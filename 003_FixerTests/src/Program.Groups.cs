@@ -84,6 +84,10 @@ namespace Fixer.Tests
                 File.WriteAllBytes(cut, bytes.Take(54 + 24 * 3).ToArray());
                 result = RepairEngine.Execute(Request(cut));
                 True(result.Verified); Equal(RecoveryState.Partial, result.State); Equal(3, result.Height);
+                // A pixel offset with its high bit set is replaced like any other bad offset.
+                BitConverter.GetBytes(0x80000036u).CopyTo(bytes, 10);
+                File.WriteAllBytes(input, bytes);
+                Equal(RecoveryState.RecoveredReadable, RepairEngine.Execute(Request(input)).State);
             });
         }
     }
