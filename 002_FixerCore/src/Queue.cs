@@ -72,7 +72,7 @@ namespace Fixer.Core
             // items.
             if (!File.Exists(file) && !File.Exists(file + ".bak")) return new QueueSnapshot();
             try { return Read(file); }
-            catch (Exception error) when (error is IOException || error is ArgumentException || error is InvalidOperationException)
+            catch (Exception error) when (error is IOException || error is ArgumentException || error is InvalidOperationException || error is InvalidDataException)
             {
                 if (!File.Exists(file + ".bak")) throw;
                 // usedBackup is set only after the backup parses. A failing backup throws its own
@@ -114,7 +114,7 @@ namespace Fixer.Core
                 // The current file becomes the .bak only if it still reads as valid. This keeps a
                 // damaged file from replacing a good backup.
                 try { Read(file); hasPrevious = true; }
-                catch (Exception error) when (error is IOException || error is ArgumentException || error is InvalidOperationException) { }
+                catch (Exception error) when (error is IOException || error is ArgumentException || error is InvalidOperationException || error is InvalidDataException) { }
             }
             AtomicJson.WriteText(file, text, hasPrevious ? file + ".bak" : null);
         }

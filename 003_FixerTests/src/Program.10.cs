@@ -128,6 +128,12 @@ namespace Fixer.Tests
                 QueuePersistence.Save(file, restored);
                 // The backup is expected to be byte-for-byte unchanged after the save.
                 Equal(backup, File.ReadAllText(file + ".bak"));
+                // A main file of valid JSON that fails validation also falls back to the backup,
+                // and saving over it keeps the backup.
+                File.WriteAllText(file, "{\"Version\":2}");
+                True(QueuePersistence.Load(file, out recovered).OutputDirectory == "first" && recovered);
+                QueuePersistence.Save(file, restored);
+                Equal(backup, File.ReadAllText(file + ".bak"));
                 // Both files hold valid JSON that deserialises to null, so Load has nothing to
                 // fall back on and must throw rather than return null.
                 File.WriteAllText(file, "null");
