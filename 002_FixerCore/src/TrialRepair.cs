@@ -149,7 +149,7 @@ namespace Fixer.Core
                 TrialCandidate trial = new TrialCandidate { Code = code, Result = done }; attempts.Add(trial);
                 // Unverified attempts are listed but promote nothing.
                 if (!done.Verified) continue;
-                string[] files = new[] { done.OutputPath }.Concat(done.Segments.Select(segment => segment.OutputPath)).Concat(done.Exports.Where(export => export.Verified).Select(export => export.Path)).Where(path => !string.IsNullOrEmpty(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                string[] files = new[] { done.OutputPath }.Concat(done.Segments.Select(segment => segment.OutputPath)).Concat(done.Exports.Where(export => export.Verified).Select(export => export.Path)).Concat(done.Sequence.Frames.Where(frame => frame.Verified && frame.Path.Length > 0).Select(frame => frame.Path)).Where(path => !string.IsNullOrEmpty(path)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 // More than 128 files, or any path outside the candidate folder, missing or empty,
                 // fails the whole run.
                 if (files.Length > 128 || files.Any(path => !FolderScan.Within(path, directory) || !File.Exists(path) || new FileInfo(path).Length == 0)) throw new IOException("候选输出范围或读取验证无效。");
