@@ -589,7 +589,7 @@ namespace Fixer.Desktop
                 // null Result.
                 if (File.Exists(historyPath)) history.AddRange(Json.Deserialize<HistoryRecord[]>(File.ReadAllText(historyPath)).Where(item => item.Result != null));
             }
-            catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is InvalidOperationException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)
             {
                 StatusText.Text = "本机记录无法读取，已使用默认设置。";
             }
@@ -638,7 +638,7 @@ namespace Fixer.Desktop
                     StatusText.Text = recovered ? "队列主记录损坏，已从上一份备份恢复。" : "已恢复本机队列，点击开始修复继续未完成文件。";
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)
+            catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)
             {
                 // Blocks every later SaveQueue for this session, so an unreadable queue.json is
                 // never overwritten by a partial or empty queue.
