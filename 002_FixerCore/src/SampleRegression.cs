@@ -1,204 +1,153 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text;
-using System.Text.RegularExpressions;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Web.Script.Serialization;
 
-namespace Fixer.Core
-{
-    public sealed class SampleLibraryStore
-    {
-        public string Root { get; }
-        private string revision;
-        public string LibraryPath { get { return Path.Combine(Root, "samples.json"); } }
-        public SampleLibraryStore(string directory) { Root = Path.GetFullPath(directory); }
-        /// <summary>
-        /// The lock file is opened with FileShare.None, so a second store on the same root fails to
-        /// open it until the first handle is disposed. Every read and write of the library and
-        /// history goes through it.
-        /// </summary>
-        private FileStream Enter() { Directory.CreateDirectory(Root); return new FileStream(Path.Combine(Root, "library.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
-        public SampleManifest Load()
-        {
-            using (Enter())
-            {
-                if (!File.Exists(LibraryPath)) { revision = ""; return new SampleManifest(); }
-                var manifest = ReadManifest(LibraryPath);
-                // The hash is taken under the same lock as the read, so it describes exactly the
-                // content returned.
-                revision = SampleRegression.Hash(LibraryPath);
-                return manifest;
-            }
-        }
-        public static SampleManifest ReadManifest(string file)
-        {
-            // The 4 MB cap (4,194,304 bytes) is checked before any text is read into memory.
-            if (new FileInfo(file).Length > 4 * 1048576) throw new InvalidDataException("清单超过4MB限制。");
-            var decoded = Json.Deserialize<SampleManifest>(File.ReadAllText(file, Encoding.UTF8));
-            SampleRegression.Validate(decoded, true); return decoded;
-        }
-        public void Save(SampleManifest manifest)
-        {
-            SampleRegression.Validate(manifest, true); var json=Json.Serialize(manifest);
-            // The hash taken at Load must still match the file, or the save is refused. A store
-            // that never called Load has a null revision and always fails here. An empty revision
-            // only matches when the file is still absent. A backup is written only when a previous
-            // file existed.
-            using (Enter()) { var current = File.Exists(LibraryPath) ? SampleRegression.Hash(LibraryPath) : ""; if (revision == null || revision != current) throw new IOException("样本库已由其他窗口改变，请关闭并重新打开工作台。"); AtomicJson.WriteText(LibraryPath, json, current.Length>0?LibraryPath+".bak":null); revision = SampleRegression.Hash(LibraryPath); }
-        }
-        public SampleManifest Merge(SampleManifest current, SampleManifest imported)
-        {
-            SampleRegression.Validate(current, true); SampleRegression.Validate(imported, true);
-            // Serialising and deserialising gives a deep copy, so the caller's manifest is never
-            // modified.
-            var merged = Json.Deserialize<SampleManifest>(Json.Serialize(current));
-            // Imported cases always get fresh ids, so they cannot collide with existing ones.
-            // Duplicates of the same case end up as separate entries.
-            foreach (var imported1 in imported.Cases) { var copy = Json.Deserialize<SampleCase>(Json.Serialize(imported1)); copy.Id = "case-" + Guid.NewGuid().ToString("N"); merged.Cases.Add(copy); }
-            SampleRegression.Validate(merged, true); return merged;
-        }
-        public SampleRun Execute(SampleManifest manifest, string resultDirectory, string worker, CancellationToken token, Action<CaseEvidence> progress = null)
-        {
-            // The run works on a snapshot, so edits made to the manifest during the run do not
-            // affect it.
-            var snapshot = Json.Deserialize<SampleManifest>(Json.Serialize(manifest)); SampleRegression.Validate(snapshot, false);
-            var run = new SampleRun { RequestedCases = snapshot.Cases.Count }; var directory = Path.Combine(Path.GetFullPath(resultDirectory), "sample-run-" + run.Id);
-            run.LocalResultDirectory = directory;
-            if (Directory.Exists(directory)) throw new IOException("本次结果目录已存在。");
-            token.ThrowIfCancellationRequested();
-            // The fingerprint is computed before the result directory exists, so a failure here
-            // leaves no empty directory behind.
-            run.EngineSha256=EngineFingerprint(worker,token);
-            Directory.CreateDirectory(directory);
-            run.Cases = SampleRegression.Run(snapshot, directory, worker, token, progress);
-            // A cancelled run is still recorded, with the cases it reached.
-            run.Cancelled = token.IsCancellationRequested;
-            SaveRun(run); return run;
-        }
-        public void SaveRun(SampleRun run)
-        {
-            ValidateRun(run); using (Enter())
-            {
-                var historyDirectory = Path.Combine(Root, "history"); Directory.CreateDirectory(historyDirectory);
-                var path = Path.Combine(historyDirectory, run.Id + ".json");
-                // History entries are write-once. An existing id is an error, not an overwrite.
-                if (File.Exists(path)) throw new IOException("此次运行记录已存在。");
-                AtomicJson.Save(path, run);
-            }
-        }
-        public System.Collections.Generic.List<SampleRun> History()
-        {
-            var runs = new System.Collections.Generic.List<SampleRun>(); var directory = Path.Combine(Root,"history");
-            if (!Directory.Exists(directory)) return runs;
-            // Only the 100 most recently written files are read. Oversized, unreadable or invalid
-            // entries are skipped silently.
-            foreach (var file in Directory.EnumerateFiles(directory, "*.json").OrderByDescending(File.GetLastWriteTimeUtc).Take(100))
-                try { if (new FileInfo(file).Length > 4 * 1048576) continue; var decoded=Json.Deserialize<SampleRun>(File.ReadAllText(file,Encoding.UTF8)); ValidateRun(decoded); runs.Add(decoded); } catch(IOException){} catch(InvalidDataException){} catch(UnauthorizedAccessException){} catch(ArgumentException){} catch(InvalidOperationException){}
-            return runs.OrderByDescending(r=>r.StartedUtc,StringComparer.Ordinal).ToList();
-        }
-        static void ValidateRun(SampleRun run) {
-            Guid id; DateTime started;
-            // The id must be 32 hex digits (Guid "N" form). There may be at most 100 cases, with
-            // ids unique ignoring case, because Compare matches cases that way.
-            if(run==null||run.SchemaVersion!=1||!Guid.TryParseExact(run.Id,"N",out id)||!DateTime.TryParse(run.StartedUtc,out started)||run.Cases==null||run.Cases.Count>100||run.Cases.Any(c=>c==null||String.IsNullOrEmpty(c.Id))||run.Cases.Select(c=>c.Id).Distinct(StringComparer.OrdinalIgnoreCase).Count()!=run.Cases.Count) throw new InvalidDataException("运行记录无效。");
-        }
-        static string EngineFingerprint(string worker, CancellationToken token)
-        {
-            var folder = Path.GetDirectoryName(Path.GetFullPath(worker));
-            var files = new System.Collections.Generic.List<string> { worker, typeof(RepairEngine).Assembly.Location };
-            var core = Path.Combine(folder, "Fixer.Core.dll"); if (File.Exists(core) && !files.Contains(core, StringComparer.OrdinalIgnoreCase)) files.Add(core);
-            // The tools are sorted so the joined string is stable across enumeration order.
-            var tools = Path.Combine(folder, "tools"); if (Directory.Exists(tools)) files.AddRange(Directory.EnumerateFiles(tools).Where(f=>new[]{".exe",".dll"}.Contains(Path.GetExtension(f).ToLowerInvariant())).OrderBy(f=>f,StringComparer.OrdinalIgnoreCase));
-            // Each file hash is joined with "|" and hashed again. For example, "a…|b…" for two
-            // files. Any changed, added or removed file changes the result.
-            return SampleRegression.TextHash(String.Join("|",files.Select(f=>FileIntegrity.Hash(f,token).Sha256)));
-        }
-        public static System.Collections.Generic.List<SampleComparison> Compare(SampleRun previous, SampleRun current)
-        {
-            ValidateRun(current); if(previous!=null) ValidateRun(previous);
-            var comparisons=new System.Collections.Generic.List<SampleComparison>();
-            foreach (var item in current.Cases)
-            {
-                var old = previous==null ? null : previous.Cases.FirstOrDefault(c=>c.Id.Equals(item.Id,StringComparison.OrdinalIgnoreCase));
-                // The order of these checks matters. Missing hashes come first, then changed
-                // inputs, then incomplete or altered originals. Only after that are pass/fail or
-                // the observed state compared.
-                string change = old == null ? "新增案例" :
-                    String.IsNullOrEmpty(item.SourceSha256) || String.IsNullOrEmpty(old.SourceSha256) || String.IsNullOrEmpty(item.ExpectationFingerprint) || String.IsNullOrEmpty(old.ExpectationFingerprint) ? "证据不足" :
-                    item.SourceSha256 != old.SourceSha256 || item.ReferenceSha256 != old.ReferenceSha256 || item.ExpectationFingerprint != old.ExpectationFingerprint ? "条件变化" :
-                    !item.Completed || !old.Completed || !item.OriginalsUnchanged || !old.OriginalsUnchanged ? "未完成校验" :
-                    !item.ExpectationDefined ? (item.State == old.State && item.Verified == old.Verified ? "观察一致" : "观察变化") :
-                    old.Passed && !item.Passed ? "预期退步" : !old.Passed && item.Passed ? "预期改善" :
-                    item.State == old.State && item.Verified == old.Verified ? "结果一致" : "结果变化";
-                comparisons.Add(new SampleComparison { Id=item.Id, Change=change, PreviousState=old?.State ?? "", CurrentState=item.State, EngineChanged=previous!=null && previous.EngineSha256!=current.EngineSha256 });
-            }
-            // Cases only in the previous run are reported as not executed when the current run was
-            // cancelled, and as not included otherwise.
-            if (previous != null) foreach (var old in previous.Cases.Where(c=>!current.Cases.Any(n=>n.Id.Equals(c.Id,StringComparison.OrdinalIgnoreCase))))
-                comparisons.Add(new SampleComparison { Id=old.Id, Change=current.Cancelled?"本轮未执行":"本轮未包含", PreviousState=old.State, CurrentState="", EngineChanged=previous.EngineSha256!=current.EngineSha256 });
-            return comparisons;
-        }
-        public static object AnonymousReport(SampleRun run)
-        {
-            ValidateRun(run);
-            // Values outside these lists are reported as "unknown" rather than passed through.
-            var origins=new[]{"real","synthetic"}; var scenarios=new[]{"download","copy","capture"}; var media=new[]{"image","video"};
-            var states=Enum.GetNames(typeof(RecoveryState));
-            // Case ids are replaced by the first 24 hex characters of their hash. Numbers are
-            // clamped to zero or above, with NaN and infinity reported as 0. Coverage gaps count
-            // only completed cases with unchanged originals and a defined expectation.
-            return new { SchemaVersion=1, runId=run.Id, started=DateTime.Parse(run.StartedUtc).ToUniversalTime().ToString("o"), run.Cancelled, run.RequestedCases, realCases=run.Cases.Count(c=>c.Origin=="real"), syntheticCases=run.Cases.Count(c=>c.Origin=="synthetic"), unknownCases=run.Cases.Count(c=>c.Origin!="real"&&c.Origin!="synthetic"), passed=run.Cases.Count(c=>c.Passed), notDefined=run.Cases.Count(c=>!c.ExpectationDefined), coverageGaps=SampleRegression.CoverageGaps(run.Cases.Where(c=>c.Completed&&c.OriginalsUnchanged&&c.ExpectationDefined).ToList()), engineSha256=SafeHash(run.EngineSha256), cases=run.Cases.Select(c=>new { id="sample-"+SampleRegression.TextHash(c.Id).Substring(0,24), origin=origins.Contains(c.Origin)?c.Origin:"unknown", scenario=scenarios.Contains(c.Scenario)?c.Scenario:"unknown", mediaType=media.Contains(c.MediaType)?c.MediaType:"unknown", state=states.Contains(c.State)?c.State:"not-run", c.Completed, c.Verified, c.Passed, c.ExpectationDefined, c.OriginalsUnchanged, source=SafeHash(c.SourceSha256), reference=SafeHash(c.ReferenceSha256), expectation=SafeHash(c.ExpectationFingerprint), width=Math.Max(0,c.Width), height=Math.Max(0,c.Height), duration=Double.IsNaN(c.DurationSeconds)||Double.IsInfinity(c.DurationSeconds)?0:Math.Max(0,c.DurationSeconds) }).ToArray() };
-        }
-        /// <summary>
-        /// Anything other than exactly 64 lowercase hex characters is blanked, so free text cannot
-        /// leak through hash fields.
-        /// </summary>
-        static string SafeHash(string hash){ return Regex.IsMatch(hash??"","^[a-f0-9]{64}$")?hash:""; }
+namespace Fixer.Core {
+ /// <summary>手动样本库的确定性判据、覆盖取证与夹具审计。</summary>
+ public static class SampleRegression {
+  /// <summary>隔离执行并重新验证手动样本；取消、超时或进程失败均不计通过。</summary>
+  public static System.Collections.Generic.List<CaseEvidence> Run(SampleManifest manifest,string output,string worker,System.Threading.CancellationToken token=default(System.Threading.CancellationToken),Action<CaseEvidence> progress=null){
+   // A run needs at least one case, while a saved manifest may be empty.
+   Validate(manifest,false); if(!System.IO.File.Exists(worker))throw new IOException("工作进程缺失。");
+   var results=new System.Collections.Generic.List<CaseEvidence>();
+   foreach(var item in manifest.Cases){if(token.IsCancellationRequested)break;
+    // Evidence is added before the run, so a failed case still appears in the results.
+    var e=new CaseEvidence{Id=item.Id,Origin=item.Origin,Scenario=item.Scenario,MediaType=item.MediaType,Damage=item.Damage,BaselineSha256=item.BaselineSha256,ExpectationDefined=item.ExpectedStates.Length>0,ExpectationFingerprint=Fingerprint(item)};results.Add(e);
+    FileStream src=null,reference=null; string wid=Guid.NewGuid().ToString("N"),caseDir=Path.Combine(output,item.Id); bool safe=false;
+    try{
+     // Both files stay open with read-only sharing while the worker runs, so other handles cannot
+     // open them for writing.
+     src=new FileStream(item.InputPath,FileMode.Open,FileAccess.Read,FileShare.Read);
+     if(!string.IsNullOrWhiteSpace(item.ReferencePath))reference=new FileStream(item.ReferencePath,FileMode.Open,FileAccess.Read,FileShare.Read);
+     e.SourceSha256=FileIntegrity.Hash(item.InputPath,token).Sha256;e.ReferenceSha256=reference==null?"":FileIntegrity.Hash(item.ReferencePath,token).Sha256;
+     using(var workspace=new JobWorkspace(output,"")){
+      string requestFile=workspace.FilePath("request.json"),tools=Path.Combine(Path.GetDirectoryName(Path.GetFullPath(worker)),"tools");
+      var rq=new RepairRequest{InputPath=item.InputPath,ReferencePath=item.ReferencePath,WorkspaceId=wid,OutputDirectory=caseDir,TimeoutSeconds=item.TimeoutSeconds,Tools=new ToolSettings{FfmpegPath=Path.Combine(tools,"ffmpeg.exe"),FfprobePath=Path.Combine(tools,"ffprobe.exe"),UntruncPath=Path.Combine(tools,"untrunc.exe")}};File.WriteAllText(requestFile,Json.Serialize(rq),new System.Text.UTF8Encoding(false));
+      token.ThrowIfCancellationRequested();
+      // The worker gets 15 seconds beyond the case timeout, so a 60-second case is allowed 75.
+      var p=ProcessRunner.Run(worker,new[]{"--request",requestFile},item.TimeoutSeconds+15,token,"","",null,0,null);
+      if(p.Cancelled)throw new OperationCanceledException(token);
+      // Lines that are not valid JSON are skipped. If several result envelopes appear, the last
+      // one wins.
+      RepairResult result=null; foreach(string line in p.Output.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries)){try{var env=Json.Deserialize<CaseEnvelope>(line);if(env?.kind=="result")result=env.result;}catch(ArgumentException){}}
+      if(p.TimedOut||p.ExitCode!=0||result==null)e.Error="工作程序未完成或没有有效结果";
+      else{e.Completed=true;e.State=result.State.ToString();e.Verified=result.Verified;e.Width=result.Width;e.Height=result.Height;e.DurationSeconds=result.DurationSeconds;
+       // A result without an output path counts as safe. Otherwise the file must lie inside the
+       // case directory, be non-empty and be verified.
+       safe=string.IsNullOrEmpty(result.OutputPath)||(FolderScan.Within(result.OutputPath,caseDir)&&File.Exists(result.OutputPath)&&new FileInfo(result.OutputPath).Length>0&&result.Verified);}
+      }
+    }catch(OperationCanceledException){e.State="Cancelled";e.Error="已取消；未完成校验的案例不计通过";}catch(Exception ex) when(ex is IOException||ex is InvalidDataException||ex is UnauthorizedAccessException||ex is ArgumentException||ex is InvalidOperationException||ex is System.ComponentModel.Win32Exception||ex is NotSupportedException){e.Error="无法执行或验证此案例";}
+    finally{try{e.OriginalsUnchanged=e.SourceSha256.Length>0 && e.SourceSha256==FileIntegrity.Hash(item.InputPath,token).Sha256 && (reference==null || (e.ReferenceSha256.Length>0 && e.ReferenceSha256==FileIntegrity.Hash(item.ReferencePath,token).Sha256));}catch(Exception ex) when(ex is IOException||ex is UnauthorizedAccessException||ex is OperationCanceledException){e.OriginalsUnchanged=false;}finally{reference?.Dispose();src?.Dispose();JobWorkspace.Cleanup(caseDir,wid);} }
+    e.Passed=e.Completed&&e.ExpectationDefined&&e.OriginalsUnchanged&&safe&&Array.IndexOf(item.ExpectedStates,e.State)>=0&&item.ExpectedVerified==e.Verified;
+    if(e.Error.Length==0&&!e.Passed)e.Error=e.ExpectationDefined?"结果与预期不一致或原件校验未通过":"仅观察，尚未定义人工核对的预期";
+    // This check comes after reporting, so the case just finished is still delivered.
+    if(progress!=null)progress(e); if(token.IsCancellationRequested)break;
+   }
+   return results;
+  }
+  /// <summary>Fixer.Worker.exe beside the running program, where the build places it.</summary>
+  public static string DefaultWorker(){return Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"Fixer.Worker.exe");}
+  /// <summary>--real-cases/--synthetic-cases &lt;清单&gt; &lt;结果目录&gt;：逐案经工作进程执行并输出证据；全部通过才返回0。</summary>
+  public static int Command(string[] args){
+   try{if(args.Length!=3)throw new ArgumentException("用法："+args[0]+" <清单JSON> <结果目录>");var manifest=Json.Deserialize<SampleManifest>(File.ReadAllText(args[1],System.Text.Encoding.UTF8));
+    // Synthetic runs take only generated cases, real runs the others.
+    manifest.Cases=manifest.Cases.Where(item=>item!=null&&(item.Origin=="synthetic")==(args[0]=="--synthetic-cases")).ToList();
+    var evidence=Run(manifest,args[2],DefaultWorker(),CancellationToken.None,item=>Console.WriteLine(Json.Serialize(item)));
+    foreach(var gap in (args[0]=="--synthetic-cases"?SyntheticCoverageGaps(evidence):CoverageGaps(evidence)))Console.WriteLine("覆盖缺口："+gap);
+    return evidence.All(item=>item.Passed)?0:1;}
+   catch(Exception error) when(error is IOException||error is ArgumentException||error is InvalidOperationException||error is UnauthorizedAccessException){Console.Error.WriteLine("样本回归失败："+error.Message);return 2;}}
+  /// <summary>由排序后的预期状态与案例属性生成稳定的SHA-256指纹。</summary>
+  public static string Fingerprint(SampleCase item){return TextHash(Json.Serialize(new{Expected=item.ExpectedStates.OrderBy(x=>x).ToArray(),item.ExpectedVerified,item.Origin,item.Scenario,item.MediaType,item.TimeoutSeconds,item.Damage,item.BaselineSha256}));}
+  public static string TextHash(string value){using(var sha=System.Security.Cryptography.SHA256.Create())return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value))).Replace("-","").ToLowerInvariant();}
+  public static string Hash(string file){return FileIntegrity.Hash(file,System.Threading.CancellationToken.None).Sha256;}
+  public static void Validate(SampleManifest manifest,bool allowEmpty=true){if(manifest==null||manifest.SchemaVersion!=1||manifest.Cases==null||manifest.Cases.Count>100||(!allowEmpty&&manifest.Cases.Count==0))throw new ArgumentException("清单需要1至100个案例，空样本库可保存。");
+   var ids=new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+   // Ids become directory names. That is why they must be unique ignoring case and why reserved
+   // device names are refused.
+   foreach(var item in manifest.Cases){if(item==null||!System.Text.RegularExpressions.Regex.IsMatch(item.Id??"","^[A-Za-z0-9_-]{1,64}$")||!ids.Add(item.Id)||System.Text.RegularExpressions.Regex.IsMatch(item.Id,"^(?i:con|prn|aux|nul|com[0-9]|lpt[0-9])$"))throw new ArgumentException("案例编号无效或重复。");
+    if(Array.IndexOf(new[]{"real","synthetic","unknown"},item.Origin)<0||Array.IndexOf(new[]{"download","copy","capture","unknown"},item.Scenario)<0||Array.IndexOf(new[]{"image","video"},item.MediaType)<0)throw new ArgumentException("案例来源、场景或类型无效。");
+    // An empty expectation list is allowed, but such a case can never pass. State names must match
+    // RecoveryState exactly.
+    if(item.ExpectedStates==null||item.ExpectedStates.Length>7||Array.Exists(item.ExpectedStates,state=>Array.IndexOf(Enum.GetNames(typeof(RecoveryState)),state)<0)||item.TimeoutSeconds<5||item.TimeoutSeconds>1800)throw new ArgumentException("预期或超时无效。");
+    ValidatePath(item.InputPath);if(!string.IsNullOrEmpty(item.ReferencePath))ValidatePath(item.ReferencePath);
+    if((item.Notes??"").Length>1000||!System.Text.RegularExpressions.Regex.IsMatch(item.Damage??"","^[a-z-]{0,40}$")||!System.Text.RegularExpressions.Regex.IsMatch(item.BaselineSha256??"","^([a-f0-9]{64})?$"))throw new ArgumentException("备注、损坏类型或基线哈希无效。");}}
+  static void ValidatePath(string path){if(string.IsNullOrWhiteSpace(path)||path.Length>240||!Path.IsPathRooted(path)||path.IndexOfAny(Path.GetInvalidPathChars())>=0)throw new ArgumentException("请提供可访问的完整文件路径，长度不超过240个字符。");
+   // On Windows a root shorter than 3 characters rejects the "C:x" and "\x" forms; a Unix root is
+   // "/". A colon after the root would name an alternate data stream.
+   string root=Path.GetPathRoot(path);if(root.Length<(Path.DirectorySeparatorChar=='\\'?3:1)||path.Substring(root.Length).Contains(":"))throw new ArgumentException("需要完整文件路径，且不能包含附加数据流。");
+   // The path is checked again after normalization, which also refuses \\?\ and \\.\ device paths.
+   string full=Path.GetFullPath(path);if(full.StartsWith("\\\\?\\",StringComparison.Ordinal)||full.StartsWith("\\\\.\\",StringComparison.Ordinal)||full.Substring(Path.GetPathRoot(full).Length).Contains(":"))throw new ArgumentException("不接受设备路径或附加数据流。");}
+  /// <summary>仅检查缺少来源覆盖；内建合成夹具不能冒充真实损坏证据。</summary>
+  public static string[] CoverageGaps(System.Collections.Generic.List<CaseEvidence> cases){var real=cases.Where(item=>item.Origin=="real").ToList();var missing=new System.Collections.Generic.List<string>();
+   if(!real.Any(item=>item.MediaType=="image"))missing.Add("真实照片案例");
+   if(!real.Any(item=>item.MediaType=="video"))missing.Add("真实视频案例");
+   // Either download or copy damage fills this gap.
+   if(!real.Any(item=>item.Scenario=="download"||item.Scenario=="copy"))missing.Add("下载或拷贝损坏案例");
+   if(!real.Any(item=>item.Scenario=="capture"))missing.Add("拍摄中断案例");
+   return missing.ToArray();}
+
+ /// <summary>报告内建合成夹具的损坏与媒体类型缺口，不代表真实设备矩阵完整。</summary>
+ public static string[] SyntheticCoverageGaps(System.Collections.Generic.List<CaseEvidence> cases){var synthetic=cases.Where(item=>item.Origin=="synthetic").ToList();var missing=new System.Collections.Generic.List<string>();
+  // Each damage kind with no synthetic case is reported by its own name.
+  foreach(var damage in new[]{"none","tail-cut","bad-crc","bad-signature","missing-tables","missing-index","payload-cut","empty","random"}.Where(x=>!synthetic.Any(item=>item.Damage==x)))missing.Add(damage);
+  foreach(var type in new[]{"image","video"}.Where(x=>!synthetic.Any(item=>item.MediaType==x)))missing.Add(type);
+  return missing.ToArray();}
+ }
+
+
+
+ internal sealed class TiffTag { internal int Id,Type,Count,Entry,Value,Size; }
+ internal sealed class TiffDirectory { internal int Offset;internal bool Gps,Primary;internal readonly System.Collections.Generic.Dictionary<int,TiffTag> Tags=new System.Collections.Generic.Dictionary<int,TiffTag>(); }
+ /// <summary>只读取JPEG中的无图元数目录与整数/ASCII标签；拒绝越界、循环、过多目录、IFD标签残缺与重复标签。</summary>
+ internal sealed class TiffDirectoryReader {
+  internal readonly byte[] Bytes;internal readonly int Start,Length;internal readonly bool Little;
+  internal readonly System.Collections.Generic.List<TiffDirectory> Directories=new System.Collections.Generic.List<TiffDirectory>();
+  internal TiffDirectoryReader(byte[] bytes,int start,int length){Bytes=bytes;Start=start;Length=length;Bound(0,8);Little=bytes[start]==0x49&&bytes[start+1]==0x49;
+   if(!Little&&(bytes[start]!=0x4d||bytes[start+1]!=0x4d)||U16(2)!=42)throw new InvalidDataException("仅支持经典TIFF目录。");
+   var queue=new System.Collections.Generic.Queue<Tuple<int,bool,bool>>();queue.Enqueue(Tuple.Create(Checked(U32(4)),false,true));
+   var visited=new System.Collections.Generic.HashSet<int>();
+   while(queue.Count>0){var item=queue.Dequeue();int offset=item.Item1;if(offset==0)continue;if(!visited.Add(offset)||visited.Count>64)throw new InvalidDataException("目录循环或超过64页限制。");
+    // A directory is 2 count bytes, 12 bytes per entry and a 4-byte next offset. With the 2048
+    // cap, 6+2048*12 stays far from overflow.
+    int count=U16(offset);if(count>2048)throw new InvalidDataException("目录条目超过限制。");Bound(offset,6+count*12);var directory=new TiffDirectory{Offset=offset,Gps=item.Item2,Primary=item.Item3};Directories.Add(directory);
+    // Unknown field types give width 0, so the entry is neither stored nor counted by the
+    // duplicate check.
+    for(int i=0;i<count;i++){int entry=offset+2+i*12;int type=U16(entry+2),id=U16(entry);int declared=Checked(U32(entry+4));int width=(type==1||type==2||type==6||type==7)?1:(type==3||type==8)?2:(type==4||type==9||type==11)?4:(type==5||type==10||type==12)?8:0;
+     // Values of 4 bytes or fewer sit inline at entry+8, and larger ones are reached through the
+     // offset stored there. A SHORT count of 2 is 4 bytes inline; a count of 3 is 6 bytes at an
+     // offset.
+     if(width==0)continue;if(declared>1048576)throw new InvalidDataException("元数据数量超过限制。");long q=(long)width*declared;if(q>int.MaxValue)throw new InvalidDataException("元数据长度过大。");int size=checked((int)q),value=size<=4?entry+8:Checked(U32(entry+8));Bound(value,size);
+     var tag=new TiffTag{Id=id,Type=type,Count=declared,Entry=entry,Value=value,Size=size};if(directory.Tags.ContainsKey(id))throw new InvalidDataException("重复元数据标签。");directory.Tags.Add(id,tag);
+     // GPS, Exif and SubIFD pointers queue child directories. The GPS flag passes down to
+     // children. Primary survives only through an Exif pointer from a primary directory. Values
+     // throws unless the pointer is SHORT or LONG.
+     if(id==0x8825||id==0x8769||id==0x014a){foreach(uint child in Values(tag))queue.Enqueue(Tuple.Create(Checked(child),item.Item2||id==0x8825,item.Item3&&id==0x8769));}
     }
-    public sealed class SampleManifest
-    {
-        public int SchemaVersion { get; set; } = 1;
-        public System.Collections.Generic.List<SampleCase> Cases { get; set; } = new System.Collections.Generic.List<SampleCase>();
-    }
-    public sealed class SampleCase
-    {
-        public string Id { get; set; } = "";
-        public string Origin { get; set; } = "unknown";
-        public string Scenario { get; set; } = "unknown";
-        public string MediaType { get; set; } = "image";
-        public string Damage { get; set; } = "";
-        public string Notes { get; set; } = "";
-        public string BaselineSha256 { get; set; } = "";
-        public string InputPath { get; set; } = "";
-        public string ReferencePath { get; set; } = "";
-        public string[] ExpectedStates { get; set; } = new string[0];
-        public bool ExpectedVerified { get; set; }
-        public int TimeoutSeconds { get; set; } = 120;
-    }
-    public sealed class CaseEvidence
-    {
-        public string Id { get; set; }
-        public string Origin { get; set; }
-        public string Scenario { get; set; }
-        public string MediaType { get; set; }
-        public string Damage { get; set; }
-        public string State { get; set; } = "not-run";
-        public string SourceSha256 { get; set; } = "";
-        public string ReferenceSha256 { get; set; } = "";
-        public string ExpectationFingerprint { get; set; } = "";
-        public string BaselineSha256 { get; set; }
-        public bool Verified { get; set; }
-        public bool Passed { get; set; }
-        public bool ExpectationDefined { get; set; }
-        public bool OriginalsUnchanged { get; set; }
-        public bool Completed { get; set; }
-        public int Width { get; set; }
-        public int Height { get; set; }
-        public double DurationSeconds { get; set; }
-        public string Error { get; set; } = "";
-    }
-    sealed class CaseEnvelope { public string kind { get; set; } public RepairResult result { get; set; } }
+    // The next directory in the chain keeps the GPS flag but is never primary.
+    queue.Enqueue(Tuple.Create(Checked(U32(offset+2+count*12)),item.Item2,false));}
+  }
+  /// <summary>
+  /// Offsets are relative to Start, and the long arithmetic keeps offset plus amount from wrapping.
+  /// </summary>
+  internal void Bound(int offset,int amount){if(offset<0||amount<0||offset>(long)Length-amount||Start<0||(long)Start+Length>Bytes.Length)throw new InvalidDataException("元数据偏移越界。");}
+  internal static int Checked(uint value){if(value>int.MaxValue)throw new InvalidDataException("元数据偏移过大。");return(int)value;}
+  internal int U16(int offset){Bound(offset,2);int p=Start+offset;return Little?(Bytes[p]|(Bytes[p+1]<<8)):((Bytes[p]<<8)|Bytes[p+1]);}
+  internal uint U32(int offset){Bound(offset,4);int p=Start+offset;return Little?Bytes[p]|((uint)Bytes[p+1]<<8)|((uint)Bytes[p+2]<<16)|((uint)Bytes[p+3]<<24):((uint)Bytes[p]<<24)|((uint)Bytes[p+1]<<16)|((uint)Bytes[p+2]<<8)|Bytes[p+3];}
+  internal uint[] Values(TiffTag tag){if(tag.Type!=3&&tag.Type!=4)throw new InvalidDataException("整数元数据类型不支持。");var values=new uint[tag.Count];for(int i=0;i<values.Length;i++){values[i]=tag.Type==3?(uint)U16(tag.Value+i*2):U32(tag.Value+i*4);}return values;}
+  internal string Text(TiffTag tag){if(tag.Type!=2)return"";return System.Text.Encoding.ASCII.GetString(Bytes,Start+tag.Value,tag.Size).TrimEnd('\0');}
+  /// <summary>
+  /// Writes into the caller's byte array in the file's own byte order.
+  /// </summary>
+  internal void Set32(int offset,uint value){Bound(offset,4);for(int i=0;i<4;i++)Bytes[Start+offset+i]=(byte)(value>>(Little?i*8:(3-i)*8));}
+  internal static System.Collections.Generic.IEnumerable<TiffDirectoryReader> FromJpeg(byte[] bytes){if(bytes.Length<4||bytes[0]!=0xff||bytes[1]!=0xd8)throw new InvalidDataException("不是JPEG。");int offset=2;
+   while(offset+4<=bytes.Length){if(bytes[offset]!=0xff)throw new InvalidDataException("JPEG头部损坏。");byte marker=bytes[offset+1];if(marker==0xda||marker==0xd9)yield break;if(marker==0xff){offset++;continue;}int size=(bytes[offset+2]<<8)|bytes[offset+3];if(size<2||offset+2+size>bytes.Length)throw new InvalidDataException("JPEG元数据段越界。");
+    // The TIFF block starts 10 bytes into the segment (2 marker, 2 length and 6 identifier bytes).
+    // It spans size-8 bytes, because the length counts its own 2 bytes plus the 6 identifier
+    // bytes.
+    if(marker==0xe1&&size>=8&&System.Text.Encoding.ASCII.GetString(bytes,offset+4,6)=="Exif\0\0")yield return new TiffDirectoryReader(bytes,offset+10,size-8);offset+=2+size;}}
+ }
 }
