@@ -1,6 +1,6 @@
 /*
  * Stand-in replacing the monitor's vendor DDC/CI library (..\x64\ and ..\x86\PeldaliaDxva2.dll)
- * and user32's SetDisplayConfig for 001_DisplaySettings under Mono on Linux.
+ * and user32's SetDisplayConfig for DisplaySettings under Mono on Linux.
  * It keeps one monitor in memory: each VCP code's current and maximum value. A write past the
  * maximum is refused, and a write of 0x04 (reset) restores every code's default.
  * DisplaySettings.exe.config sends the DllImport names here with <dllmap>.

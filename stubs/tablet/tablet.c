@@ -1,7 +1,7 @@
 /*
  * Stand-in replacing the pen-tablet driver's library (PeldaliaDriver.dll: hnx_read_config,
  * hnx_save_config, hnx_free_PHNConfig) and the user32/shell32 calls of FormCommonSettings
- * (005_FixerDesktop/src/TelmeLor) under Mono on Linux.
+ * (TelmeLor/src) under Mono on Linux.
  * - The profile file: one <ctx .../> line for each of the 8 slots (slot 0 all programs, 1-7 one
  *   program each), holding the program name and path and the numbers of the keys. Windows paths
  *   (backslashes) are read as Linux ones.
@@ -9,7 +9,7 @@
  *   the window as a ClientMessage event.
  * - Icons: Mono's System.Drawing takes an HICON for a GDI+ bitmap, so a program's icon is a blank
  *   16x16 (small) or 32x32 (large) bitmap from libgdiplus, given for any file that exists.
- * TelmeLor.dll.config (005_FixerDesktop/TelmeLor) sends the DllImport names here with <dllmap>.
+ * TelmeLor.dll.config (TelmeLor) sends the DllImport names here with <dllmap>.
  */
 #include <X11/Xlib.h>
 #include <dlfcn.h>
