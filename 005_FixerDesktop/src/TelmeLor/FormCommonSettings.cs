@@ -427,7 +427,7 @@ namespace TelmeLor
 
                     // The native block is copied into a managed struct before hnx_free_PHNConfig
                     // releases it; that order must be kept.
-                    hnXML = (HNStruct.HNConfigXML)Marshal.PtrToStructure((IntPtr)proc, typeof(HNStruct.HNConfigXML));
+                    hnXML = (HNStruct.HNConfigXML)Marshal.PtrToStructure(proc, typeof(HNStruct.HNConfigXML));
 
                     PeldaliaDriverDLL.hnx_free_PHNConfig(proc);
                 }
