@@ -436,18 +436,16 @@ namespace DisplaySettings
         /// </summary>
         private void comboBoxColor_SelectedIndexChanged(object sender, EventArgs e)
         {
-            int tmp = comboBoxColor.SelectedIndex;
-            switch (tmp)
+            switch (comboBoxColor.SelectedIndex)
             {
                 case 0: {
-                        uint mode = COLORMODE_T6500;
                         if (isX64)
                         {
-                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_T6500);
                         }
                         else
                         {
-                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_T6500);
                         }
                         
                         takBarR.MyDisenable();
@@ -456,14 +454,13 @@ namespace DisplaySettings
                     }
                     break;
                 case 1: {
-                        uint mode = COLORMODE_T9300;
                         if (isX64)
                         {
-                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_T9300);
                         }
                         else
                         {
-                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_T9300);
                         }
 
                         takBarR.MyDisenable();
@@ -472,14 +469,13 @@ namespace DisplaySettings
                     }
                     break;
                 case 2:{
-                        uint mode = COLORMODE_RGB;
                         if (isX64)
                         {
-                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X64.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_RGB);
                         }
                         else
                         {
-                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, mode);
+                            PeldaliaDxva2_X86.PeldaliaSetVCPFeature(VCP_COLORMODE, COLORMODE_RGB);
                         }
                         
                         takBarR.MyEnable();

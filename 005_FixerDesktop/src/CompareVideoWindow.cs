@@ -195,8 +195,7 @@ namespace Fixer.Desktop
             // Only the repaired side is shifted. The original is the reference timeline.
             double offsetSeconds = side == 0 ? 0 : alignment;
             // Callers treat a null result as having no matching frame on this side.
-            double? time = ComparisonTime.Position(elapsed, offsetSeconds, metadata[side] == null ? 0 : metadata[side].DurationSeconds);
-            return time;
+            return ComparisonTime.Position(elapsed, offsetSeconds, metadata[side] == null ? 0 : metadata[side].DurationSeconds);
         }
 
         private void SeekPlayer(int side, double elapsed)
