@@ -573,10 +573,10 @@ namespace TelmeLor
             {
                 if (File.Exists(filename))
                 {
-                    IntPtr[] myIntPtr = { IntPtr.Zero };
-                    IntPtr[] icon_index = { IntPtr.Zero };
-                    ExtractIconEx(filename, 0, myIntPtr, icon_index, 1);
-                    icon = System.Drawing.Icon.FromHandle(icon_index[0]);
+                    IntPtr[] largeIcons = { IntPtr.Zero };
+                    IntPtr[] smallIcons = { IntPtr.Zero };
+                    ExtractIconEx(filename, 0, largeIcons, smallIcons, 1);
+                    icon = System.Drawing.Icon.FromHandle(smallIcons[0]);
                 }
             }
             catch (Exception e)
@@ -645,8 +645,8 @@ namespace TelmeLor
 
         private bool IsRegeditKeyExist(RegistryKey RegBoot, string RegKeyName)
         {
-            string[] subkeyNames = RegBoot.GetValueNames();
-            foreach (string valueName in subkeyNames)
+            string[] valueNames = RegBoot.GetValueNames();
+            foreach (string valueName in valueNames)
             {
                 // Exact, case-sensitive match on value names.
                 if (valueName == RegKeyName)
@@ -783,7 +783,7 @@ namespace TelmeLor
 
         private void cboxProgram_DropDownClosed(object sender, EventArgs e)
         {
-            Point screenPos = cboxProgram.PointToClient(System.Windows.Forms.Control.MousePosition);
+            Point mousePos = cboxProgram.PointToClient(System.Windows.Forms.Control.MousePosition);
 
             Point foColPos = new Point(220, 40);
             int deleteWideth = cboxProgram.Width / 20;//Icon绘制尺寸
@@ -793,7 +793,7 @@ namespace TelmeLor
             int ieWideth = cboxProgram.Width - deleteWideth - 5 + deleteWideth;
 
             //判断下拉选项按下的位置是否为删除键
-            if ((screenPos.X > isWideth && screenPos.X < ieWideth) && screenPos.Y > foColPos.Y && cboxProgram.SelectedIndex > 1)
+            if ((mousePos.X > isWideth && mousePos.X < ieWideth) && mousePos.Y > foColPos.Y && cboxProgram.SelectedIndex > 1)
             {
                 int index = cboxProgram.SelectedIndex;
                 // The config shift must happen before RemoveAt; see copyConfig.
