@@ -109,8 +109,7 @@ private async Task ScanAsync(bool continuing=false)
         // Old rows and chart are cleared before the run, so a failed run does not leave the
         // previous result on screen.
         Result=null;rows.ItemsSource=null;Draw();
-        var result=await Execute(new RepairRequest{InputPath=file,OutputDirectory=output,Operation="timeline",Timeline=options,TimelineStore=CheckpointStore,ResumeTimeline=continuing,TimeoutSeconds=(int)((ComboBoxItem)timeout.SelectedItem).Tag,Tools=tools});
-        Result=result;
+        Result=await Execute(new RepairRequest{InputPath=file,OutputDirectory=output,Operation="timeline",Timeline=options,TimelineStore=CheckpointStore,ResumeTimeline=continuing,TimeoutSeconds=(int)((ComboBoxItem)timeout.SelectedItem).Tag,Tools=tools});
         rows.ItemsSource=Result.Timeline.Ranges;
         var data=Result.Timeline;
         ShowSummary();
