@@ -851,8 +851,8 @@ namespace Fixer.Desktop
             // displays it.
             timing.Show(); timing.UpdateLayout(); if (timing.OffsetBox.Text != 0.5.ToString("0.###", System.Globalization.CultureInfo.CurrentCulture)) throw new Exception("声音设置显示错误。");
             Capture((FrameworkElement)timing.Content, Path.Combine(directory, "声音时间设置.png")); timing.Close();
-            bool repaired;
-            if (!SaveQueue() || QueuePersistence.Load(Path.Combine(storeRoot, "queue.json"), out repaired).Items.Last().AudioOffsetSeconds != 0.5)
+            bool recovered;
+            if (!SaveQueue() || QueuePersistence.Load(Path.Combine(storeRoot, "queue.json"), out recovered).Items.Last().AudioOffsetSeconds != 0.5)
                 throw new Exception("声音设置保存失败。");
             await ProcessQueue("repair", false, timedItem);
             if (!timedItem.Result.Verified || !timedItem.Result.Timing.Applied || Math.Abs(timedItem.Result.Timing.AfterStartDifferenceSeconds.Value - timedItem.Result.Timing.BeforeStartDifferenceSeconds.Value - 0.5) > 0.05)
