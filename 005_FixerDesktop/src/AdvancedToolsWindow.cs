@@ -104,7 +104,7 @@ namespace Fixer.Desktop {
             File.WriteAllBytes(damaged,new byte[0]);File.Copy(photo,Path.Combine(reference,"正常参考.jpg"));
             // The copy folder mirrors the sources, except that the damaged file becomes one byte.
             // The comparison therefore must yield both "变化" and "一致".
-            foreach(string source1 in Directory.GetFiles(source)) File.Copy(source1,Path.Combine(copy,Path.GetFileName(source1)));File.WriteAllBytes(Path.Combine(copy,"损坏文件.jpg"),new byte[]{1});
+            foreach(string sourceFile in Directory.GetFiles(source)) File.Copy(sourceFile,Path.Combine(copy,Path.GetFileName(sourceFile)));File.WriteAllBytes(Path.Combine(copy,"损坏文件.jpg"),new byte[]{1});
             output.Text=Path.Combine(evidence,"results");int ticks=0;var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(40)};timer.Tick+=(s,e)=>ticks++;timer.Start();
             try {
                 // Two valid images and one empty file give exactly 3 rows, with at least one
