@@ -51,7 +51,7 @@ namespace Fixer.Desktop {
             ActionButton("复查校验清单", async () => { string directory = input.Text, manifest = other.Text; var token = cancellation.Token; foreach (var item in await Task.Run(() => FileIntegrity.Verify(FileIntegrity.Load(manifest), directory, token), token)) Add(new ToolRow { File = item.RelativePath, State = item.State, Detail = item.Detail }); });
         }
 
-        void AddMetadataActions() { foreach (string operation in new[] { "metadata-info", "metadata-strip", "metadata-organize" }) { string captured = operation; string title = operation == "metadata-info" ? "查看拍摄信息" : operation == "metadata-strip" ? "另存移除定位" : "按拍摄日期另存"; ActionButton(title, async () => { RepairResult result = await Execute(input.Text, captured); Add(new ToolRow { File = input.Text, State = result.State.ToString(), Detail = result.Message, Output = result.OutputPath }); }); } }
+        void AddMetadataActions() { foreach (string operation in new[] { "metadata-info", "metadata-strip", "metadata-organize" }) { string title = operation == "metadata-info" ? "查看拍摄信息" : operation == "metadata-strip" ? "另存移除定位" : "按拍摄日期另存"; ActionButton(title, async () => { RepairResult result = await Execute(input.Text, operation); Add(new ToolRow { File = input.Text, State = result.State.ToString(), Detail = result.Message, Output = result.OutputPath }); }); } }
         void AddNalActions() {
             ComboBox codec = new ComboBox { Tag = 3, Width = 90, Margin = new Thickness(4), ItemsSource = new[] { "H.264", "H.265" }, SelectedIndex = 0 }; TextBox rate = new TextBox { Tag = 3, Width = 55, Text = "25", Margin = new Thickness(4) };
             actions.Children.Add(codec); actions.Children.Add(new TextBlock { Tag = 3, Text = "播放帧率", VerticalAlignment = VerticalAlignment.Center }); actions.Children.Add(rate);
@@ -104,7 +104,7 @@ namespace Fixer.Desktop {
             File.WriteAllBytes(damaged,new byte[0]);File.Copy(photo,Path.Combine(reference,"正常参考.jpg"));
             // The copy folder mirrors the sources, except that the damaged file becomes one byte.
             // The comparison therefore must yield both "变化" and "一致".
-            foreach(string source1 in Directory.GetFiles(source)) File.Copy(source1,Path.Combine(copy,Path.GetFileName(source1)));File.WriteAllBytes(Path.Combine(copy,"损坏文件.jpg"),new byte[]{1});
+            foreach(string sourceFile in Directory.GetFiles(source)) File.Copy(sourceFile,Path.Combine(copy,Path.GetFileName(sourceFile)));File.WriteAllBytes(Path.Combine(copy,"损坏文件.jpg"),new byte[]{1});
             output.Text=Path.Combine(evidence,"results");int ticks=0;var timer=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(40)};timer.Tick+=(s,e)=>ticks++;timer.Start();
             try {
                 // Two valid images and one empty file give exactly 3 rows, with at least one
