@@ -378,17 +378,17 @@ namespace Fixer.Core
                 {
                     Duration = Finite(timeline.Duration),
                     Origin = TimelineTime(timeline.Origin) ?? 0.0,
-                    Packets = Math.Max(0, Math.Min(1000000, timeline.Packets)),
+                    Packets = Math.Max(0, Math.Min(DamageTimeline.LongPacketLimit, timeline.Packets)),
                     Limited = timeline.Limited,
                     PacketScanFinished = timeline.PacketScanFinished,
-                    UnlocatedCount = Math.Max(0, Math.Min(1000000, timeline.UnlocatedCount)),
+                    UnlocatedCount = Math.Max(0, Math.Min(DamageTimeline.LongPacketLimit, timeline.UnlocatedCount)),
                     Mode = new[] { "quick", "full", "range" }.Contains(timeline.Mode) ? timeline.Mode : "unknown",
                     RequestedStart = Finite(timeline.RequestedStart),
                     RequestedEnd = Finite(timeline.RequestedEnd),
-                    WindowSeconds = Math.Max(0, Math.Min(300, timeline.WindowSeconds)),
-                    PlannedWindows = Math.Max(0, Math.Min(2048, timeline.PlannedWindows)),
-                    CompletedWindows = Math.Max(0, Math.Min(2048, timeline.CompletedWindows)),
-                    ResumedWindows = Math.Max(0, Math.Min(Math.Min(2048, timeline.CompletedWindows), timeline.ResumedWindows)),
+                    WindowSeconds = Math.Max(0, Math.Min(DamageTimeline.MaxWindowSeconds, timeline.WindowSeconds)),
+                    PlannedWindows = Math.Max(0, Math.Min(DamageTimeline.MaxWindows, timeline.PlannedWindows)),
+                    CompletedWindows = Math.Max(0, Math.Min(DamageTimeline.MaxWindows, timeline.CompletedWindows)),
+                    ResumedWindows = Math.Max(0, Math.Min(Math.Min(DamageTimeline.MaxWindows, timeline.CompletedWindows), timeline.ResumedWindows)),
                     ScannedSeconds = Finite(timeline.ScannedSeconds),
                     WindowScanFinished = timeline.WindowScanFinished,
                     PacketLimitReached = timeline.PacketLimitReached, AnomaliesTruncated = timeline.AnomaliesTruncated,
@@ -398,7 +398,7 @@ namespace Fixer.Core
                 // At most 2308 ranges are kept. A negative ByteOffset becomes null, and Stream is
                 // held to -1..1023, so -1 survives.
                 foreach (TimelineRange range in (timeline.Ranges ?? new List<TimelineRange>())
-                    .Where(range => range != null).Take(2308))
+                    .Where(range => range != null).Take(DamageTimeline.RangeLimit))
                 {
                     item.Timeline.Ranges.Add(new TimelineRange
                     {

@@ -34,7 +34,7 @@ namespace Fixer.Core
             try { value = Json.Deserialize<TimelineCheckpoint>(File.ReadAllText(file)); }
             catch (Exception ex) when (ex is ArgumentException || ex is InvalidOperationException) { throw new InvalidDataException("断点记录损坏；请重新扫描。", ex); }
             // Only version 1 with at most 2048 windows is accepted.
-            if (value == null || value.Version != 1 || value.Windows == null || value.Windows.Count > 2048) throw new InvalidDataException("断点版本或窗口记录无效；请重新扫描。");
+            if (value == null || value.Version != 1 || value.Windows == null || value.Windows.Count > DamageTimeline.MaxWindows) throw new InvalidDataException("断点版本或窗口记录无效；请重新扫描。");
             DamageTimeline.ValidateOptions(value.Options);
             return value;
         }
