@@ -119,7 +119,7 @@ namespace Fixer.Core {
             int[] color = { 50706, 50707, 50708, 50710, 50711, 50713, 50714, 50717, 50718, 50719, 50720, 50721, 50722, 50723, 50724,
                 50727, 50728, 50729, 50730, 50731, 50732, 50733, 50734, 50738, 50739, 50778, 50779, 50780, 50829, 50931, 50932,
                 50964, 50965 };
-            int[] abntColor = { 50709, 50735, 50736, 50740, 50741, 50781, 50827, 50828, 50966, 50967, 50968, 50969, 50970, 50971,
+            int[] nonColor = { 50709, 50735, 50736, 50740, 50741, 50781, 50827, 50828, 50966, 50967, 50968, 50969, 50970, 50971,
                 50972, 50973 };
             int[] named = { 50710, 50711, 50713, 50714, 50717, 50718, 50719, 50720, 50733, 50738, 50739, 50780, 50829 };
             // Distinct scans a shared root/sensor page only once.
@@ -127,7 +127,7 @@ namespace Fixer.Core {
                 foreach (int id in page.Tags.Keys) {
                     // Any tag at or above 50706 that is in neither list, and tag 34675, is
                     // rejected rather than dropped.
-                    if (((id >= 50706 && !color.Contains(id) && !abntColor.Contains(id)) || id == 34675))
+                    if (((id >= 50706 && !color.Contains(id) && !nonColor.Contains(id)) || id == 34675))
                         throw new NotSupportedException("DNG含当前无法保留的色彩、校正或扩展标签 " + id + "；未丢弃这些参数后强行重建。");
                     // When the sensor is a separate page, only the tags in named may sit there.
                     // Other colour tags must be in the root.

@@ -54,7 +54,7 @@ namespace Fixer.Core
                     uint id = (uint)Field(bytes, ref p, version < 2 ? 2 : 4, iloc.End);
                     // Only the low 4 bits of this 16-bit field are kept.
                     int method = version == 0 ? 0 : (int)Field(bytes, ref p, 2, iloc.End) & 15;
-                    ulong construction = Field(bytes, ref p, 2, iloc.End), baseOffset = Field(bytes, ref p, baseSize, iloc.End);
+                    ulong dataReference = Field(bytes, ref p, 2, iloc.End), baseOffset = Field(bytes, ref p, baseSize, iloc.End);
                     int extents = (int)Field(bytes, ref p, 2, iloc.End);
                     if (extents < 1 || extents > 64) throw new InvalidDataException();
                     var suffix = new List<Tuple<ulong, ulong>>();
@@ -65,7 +65,7 @@ namespace Fixer.Core
                         // An extent is in range only if method and the following 16-bit field are
                         // both 0, its length is nonzero, and it lies wholly inside one top-level
                         // mdat payload.
-                        bool inMdat = method == 0 && construction == 0 && length > 0 && location <= (ulong)bytes.Length && length <= (ulong)(bytes.Length - (long)location) && top.Any(box => box.Type == "mdat" && location >= (ulong)box.Data && !(location + length > (ulong)box.End));
+                        bool inMdat = method == 0 && dataReference == 0 && length > 0 && location <= (ulong)bytes.Length && length <= (ulong)(bytes.Length - (long)location) && top.Any(box => box.Type == "mdat" && location >= (ulong)box.Data && !(location + length > (ulong)box.End));
                         ranges &= inMdat;
                         suffix.Add(Tuple.Create(location, length));
                     }

@@ -88,7 +88,7 @@ namespace Fixer.Core
             int offSize=sizes>>4, lenSize=sizes&15, baseSize=bases>>4, indexSize=version==0?0:bases&15;
             count=(int)Field(b,ref p,version<2?2:4,iloc.End);
             if(count>1024||lenSize==0) throw new InvalidDataException("HEIF位置数量或长度不足。");
-            bool exact=false;
+            bool primaryRange=false;
             for(int i=0;i<count;i++)
             {
                 uint id=(uint)Field(b,ref p,version<2?2:4,iloc.End);
@@ -108,11 +108,11 @@ namespace Fixer.Core
                     // end.
                     if(length==0||position>(ulong)b.Length||length>(ulong)(b.Length-(long)position)||!top.Any(x=>x.Type=="mdat"&&position>=(ulong)x.Data&&position+length<=(ulong)x.End))
                         throw new InvalidDataException("HEIF压缩载荷不完整或不属于媒体块。");
-                    if(id==primary) exact=true;
+                    if(id==primary) primaryRange=true;
                 }
             }
             // The entry loop must consume iloc exactly; trailing bytes are rejected.
-            if(!exact||p!=iloc.End) throw new InvalidDataException("HEIF主图位置缺失或位置结构异常。");
+            if(!primaryRange||p!=iloc.End) throw new InvalidDataException("HEIF主图位置缺失或位置结构异常。");
             // iprp and ipco are plain boxes, so their children start at Data. ipma is a full box.
             HeifImage image=new HeifImage{Id=primary}; List<IsoBox> ip=Boxes(b,iprp.Data,iprp.End);
             // Single throws InvalidOperationException when either box is missing or duplicated,

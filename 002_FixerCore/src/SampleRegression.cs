@@ -57,7 +57,7 @@ namespace Fixer.Core
             var merged = Json.Deserialize<SampleManifest>(Json.Serialize(current));
             // Imported cases always get fresh ids, so they cannot collide with existing ones.
             // Duplicates of the same case end up as separate entries.
-            foreach (var imported1 in imported.Cases) { var copy = Json.Deserialize<SampleCase>(Json.Serialize(imported1)); copy.Id = "case-" + Guid.NewGuid().ToString("N"); merged.Cases.Add(copy); }
+            foreach (var importedCase in imported.Cases) { var copy = Json.Deserialize<SampleCase>(Json.Serialize(importedCase)); copy.Id = "case-" + Guid.NewGuid().ToString("N"); merged.Cases.Add(copy); }
             SampleRegression.Validate(merged, true); return merged;
         }
         public SampleRun Execute(SampleManifest manifest, string resultDirectory, string worker, CancellationToken token, Action<CaseEvidence> progress = null)
