@@ -45,8 +45,8 @@ namespace Fixer.Core
         /// </summary>
         public static RepairResult Run(RepairRequest request, Action<RepairProgress> progress)
         {
-            var compareOnly = request.Operation == "copy-recover";
-            if (compareOnly && !request.SameSourceConfirmed)
+            var recover = request.Operation == "copy-recover";
+            if (recover && !request.SameSourceConfirmed)
                 throw new ArgumentException("请先确认这些副本来自同一原文件；文件名或尺寸相同不能证明同源。");
             if (request.Copies == null || request.Copies.Count < 2 || request.Copies.Count > 8 ||
                 request.Copies.Any(string.IsNullOrWhiteSpace))
@@ -105,19 +105,19 @@ namespace Fixer.Core
                     streams[index].Position = 0;
                 }
                 // Byte-identical copies would vote twice in the majority.
-                if (compareOnly &&
+                if (recover &&
                     data.Sources.Select(source => source.Sha256).Distinct().Count() != data.Sources.Count)
                     throw new InvalidDataException("内容相同的副本不能重复投票；请移除重复内容后重新比较。");
                 using (var workspace = new JobWorkspace(request.OutputDirectory, request.WorkspaceId))
                 {
-                    if (compareOnly) SafeFiles.EnsureSpace(request, checked(data.Bytes + 64L * 1024 * 1024));
+                    if (recover) SafeFiles.EnsureSpace(request, checked(data.Bytes + 64L * 1024 * 1024));
                     var candidate = workspace.FilePath("complement" + extension);
                     var png = request.CopyMethod == "png-crc" ||
                               (request.CopyMethod == "auto" && extension == ".png");
                     data.Method = png ? "png-crc" : "majority";
                     // Without copy-recover the comparison writes into Stream.Null, so it only
                     // counts.
-                    using (var output = compareOnly
+                    using (var output = recover
                         ? new FileStream(candidate, FileMode.CreateNew, FileAccess.Write, FileShare.None)
                         : Stream.Null)
                     {
@@ -152,7 +152,7 @@ namespace Fixer.Core
                         result.Message = "副本差异超过1%（小文件至少容许64字节）；可能并非同源或错位，当前不自动合并。";
                         return result;
                     }
-                    if (!compareOnly)
+                    if (!recover)
                     {
                         result.Message = "比较完成：" + data.DifferentBytes + " 个位置不同，当前规则可形成候选；还需确认同源并执行严格读取验证。";
                         return result;

@@ -149,8 +149,8 @@ namespace Fixer.Core {
             Keep(reader, calibration, orientation);
             // A second matrix or second illuminant means dual-illuminant calibration, so both
             // illuminants and the second matrix become required.
-            bool conversion = Field(root, 50722) != null || Field(root, 50779) != null;
-            foreach (int id in conversion ? new[] { 50778, 50779 } : new[] { 50778 }) {
+            bool dualIlluminant = Field(root, 50722) != null || Field(root, 50779) != null;
+            foreach (int id in dualIlluminant ? new[] { 50778, 50779 } : new[] { 50778 }) {
                 TiffField64 illuminant = Field(root, id, true);
                 int code = (int)Numbers(reader, illuminant, 1, 3)[0];
                 if (!new[] { 1, 2, 3, 4, 9, 10, 11, 12, 13, 14, 15, 17, 18, 19, 20, 21, 22, 23, 24 }.Contains(code)) {
@@ -159,9 +159,9 @@ namespace Fixer.Core {
                 Keep(reader, calibration, illuminant);
             }
             Matrix(reader, calibration, Field(root, 50721, true));
-            if (conversion) Matrix(reader, calibration, Field(root, 50722, true));
+            if (dualIlluminant) Matrix(reader, calibration, Field(root, 50722, true));
             foreach (int id in new[] { 50723, 50724, 50964, 50965 }) {
-                if (!conversion && (id == 50724 || id == 50965) && Field(root, id) != null) {
+                if (!dualIlluminant && (id == 50724 || id == 50965) && Field(root, id) != null) {
                     throw new InvalidDataException("DNG第二组校准矩阵缺少对应光源。");
                 }
                 Matrix(reader, calibration, Field(root, id));
@@ -452,7 +452,7 @@ namespace Fixer.Core {
                     // Ceiling division keeps the last partial block.
                     int previewWidth = (width + previewScale - 1) / previewScale, previewHeight = (height + previewScale - 1) / previewScale;
                     int previewRow = 0; byte[] preview = new byte[previewWidth * previewHeight * 4];
-                    byte[] displayed = new byte[width * 2];
+                    byte[] stagedRow = new byte[width * 2];
                     using (FileStream output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                         foreach (RawDataRange range in region.Ranges) {
                             long processed = 0;
@@ -475,8 +475,8 @@ namespace Fixer.Core {
                                     // Samples are stored as 16-bit little-endian without
                                     // rescaling, so a 12-bit value stays at most 4095. That keeps
                                     // the kept White level valid.
-                                    displayed[x * 2] = (byte)sample;
-                                    displayed[x * 2 + 1] = (byte)(sample >> 8);
+                                    stagedRow[x * 2] = (byte)sample;
+                                    stagedRow[x * 2 + 1] = (byte)(sample >> 8);
                                     if (previewRow % previewScale == 0 && x % previewScale == 0) {
                                         // The black-level pattern is phased from the active area's
                                         // top-left corner. The double modulo keeps the index
@@ -495,7 +495,7 @@ namespace Fixer.Core {
                                         preview[pixelOffset] = preview[pixelOffset + 1] = preview[pixelOffset + 2] = value; preview[pixelOffset + 3] = 255;
                                     }
                                 }
-                                output.Write(displayed, 0, displayed.Length);
+                                output.Write(stagedRow, 0, stagedRow.Length);
                                 // Progress is reported every 64 rows, spanning 10% to 55%.
                                 if ((previewRow & 63) == 0 && progress != null) {
                                     progress(new RepairProgress { Stage = "dng-rebuild", Message = "逐行核对并保留原传感器采样", Percent = 10 + 45.0 * previewRow / height });
