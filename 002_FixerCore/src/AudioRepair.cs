@@ -68,7 +68,7 @@ namespace Fixer.Core
                     if (size > available)
                     {
                         // Round down to whole frames: 1003 bytes with blockAlign 4 keep 1000.
-                        var keep = (int)(available - available % blockAlign);
+                        var keep = available - available % blockAlign;
                         if (keep == 0) throw new InvalidDataException("没有完整声音样本。");
                         // Anything after the kept samples is dropped, so the chunk walk ends here.
                         bytes = bytes.Take(start + keep).ToArray();

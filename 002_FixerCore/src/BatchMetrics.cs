@@ -26,8 +26,7 @@ namespace Fixer.Core
             if (completed < 1 || completedBytes <= 0 || remainingBytes < 0 || elapsed <= 0 ||
                 double.IsNaN(elapsed) || double.IsInfinity(elapsed))
                 return result;
-            var throughput = completedBytes / elapsed / (1024.0 * 1024.0);
-            result.MegabytesPerSecond = throughput;
+            result.MegabytesPerSecond = completedBytes / elapsed / (1024.0 * 1024.0);
             // One small, possibly cold sample is not a trustworthy wall-clock
             // estimate; keep the current work in infinite/pending display.
             if (completed >= 2 && elapsed >= 1 && remainingBytes > 0)

@@ -86,9 +86,8 @@ namespace Fixer.Core
             // A classic entry is tag 2 + type 2 + count 4 + value 4 = 12 bytes. A BigTIFF entry is
             // 2 + 2 + 8 + 8 = 20 bytes.
             int countWidth = Big ? 8 : 2, entryWidth = Big ? 20 : 12, offsetWidth = Big ? 8 : 4;
-            ulong rawCount = Number(Read(address, countWidth), 0, countWidth);
-            if (rawCount > 2048) { Limited = true; throw new NotSupportedException("TIFF目录超过2048项限制。"); }
-            ulong count = rawCount;
+            ulong count = Number(Read(address, countWidth), 0, countWidth);
+            if (count > 2048) { Limited = true; throw new NotSupportedException("TIFF目录超过2048项限制。"); }
             // Size covers the count, the entries and the next pointer. For example, 10 classic
             // entries give 2 + 120 + 4 = 126 bytes.
             ulong size = checked((ulong)countWidth + count * (ulong)entryWidth + (ulong)offsetWidth);
@@ -105,7 +104,7 @@ namespace Fixer.Core
                 if (unit == 0) continue;
                 // A duplicate tag or an oversized count marks the page unreliable but keeps
                 // scanning, so later pages can still be recovered. The first copy of a tag wins.
-                if (page.Tags.ContainsKey(id) || recordCount > 1048576 || (ulong)recordCount * (ulong)unit > 8388608)
+                if (page.Tags.ContainsKey(id) || recordCount > 1048576 || recordCount * (ulong)unit > 8388608)
                 {
                     page.Valid = false; continue;
                 }
@@ -237,7 +236,7 @@ namespace Fixer.Core
                 ulong rows = reader.Scalar(page, 278, (ulong)height);
                 // The strip count must be ceil(height / rows). For example, height 100 with 32
                 // rows per strip needs 4 strips.
-                if (rows == 0 || rows > uint.MaxValue || (ulong)((ulong)height + rows - 1) / rows != (ulong)sizes.Length) throw new InvalidDataException("TIFF条带覆盖与行数不符。");
+                if (rows == 0 || rows > uint.MaxValue || ((ulong)height + rows - 1) / rows != (ulong)sizes.Length) throw new InvalidDataException("TIFF条带覆盖与行数不符。");
                 if (compression == 1)
                     for (int i = 0; i < sizes.Length; i++) if (sizes[i] != rowBytes * Math.Min(rows, (ulong)height - (ulong)i * rows)) throw new InvalidDataException("未压缩条带完整字节数量不符。");
             }
