@@ -128,7 +128,7 @@ public static class ImageRepair
                 // The rebuilt file must decode before it is written; the bitmap itself is
                 // discarded.
                 var clean = PngRecovery.Canonical(data); using (Decode(clean)) { }
-                SafeFiles.EnsureSpace(request, (long)clean.Length + 64L * 1024 * 1024); File.WriteAllBytes(candidate, clean);
+                SafeFiles.EnsureSpace(request, clean.Length + 64L * 1024 * 1024); File.WriteAllBytes(candidate, clean);
                 result.State = RecoveryState.RecoveredReadable; result.Method = "PNG structure"; result.Message = "PNG 结构已修复，完整像素行与压缩校验通过。"; if (data.BadCrc) result.Warnings.Add("重新计算了损坏的块校验值；输出已重新读取。"); return;
             }
             if (partial is not null && request.Mode == RepairMode.Balanced)
@@ -182,7 +182,7 @@ public static class ImageRepair
         if (request.Operation == "diagnose") { result.State = RecoveryState.Partial; result.Message = "JPEG 结构或编码异常，可尝试修复。"; return; }
         // Appends the FF D9 end-of-image marker only when it is absent.
         var repaired = hasEnd ? bytes : bytes.Concat(new byte[] { 0xff, 0xd9 }).ToArray();
-        try { using var b = Decode(repaired); SafeFiles.EnsureSpace(request, (long)repaired.Length + 64L * 1024 * 1024); File.WriteAllBytes(candidate, repaired);
+        try { using var b = Decode(repaired); SafeFiles.EnsureSpace(request, repaired.Length + 64L * 1024 * 1024); File.WriteAllBytes(candidate, repaired);
             result.State = RecoveryState.Partial; result.Method = changedTables ? "JPEG reference tables" : "JPEG ending and tolerant decode"; result.Message = "已生成可读取的 JPEG，请核对是否存在缺失区域。"; result.Warnings.Add("补齐结束标记或容错解码不能证明像素全部恢复；未知或缺失内容未补画。"); return; }
         catch (ArgumentException) { }
         // State keeps its default, and no candidate exists.
