@@ -113,17 +113,17 @@ public static class ImageRepair
         try
         {
             // True only when every declared row decoded and the compressed data verified.
-            var complexPartial = partial is not null && rows == data.Height && complete;
+            var fullyDecoded = partial is not null && rows == data.Height && complete;
             // Only ArgumentException counts as unreadable here; other exceptions propagate to the
             // caller.
             var decodedNormal = false; try { using var full = Decode(bytes); decodedNormal = true; result.Width = full.Width; result.Height = full.Height; } catch (ArgumentException) { }
             // Healthy needs no structural flags and a normal decode, plus either fully verified
             // rows or an image that is not 8-bit non-interlaced.
-            if (!repairedSignature && data.HasEnd && !data.BadCrc && !data.Incomplete && decodedNormal && (complexPartial || data.Depth != 8 || data.Interlace != 0))
+            if (!repairedSignature && data.HasEnd && !data.BadCrc && !data.Incomplete && decodedNormal && (fullyDecoded || data.Depth != 8 || data.Interlace != 0))
             { result.State = RecoveryState.Healthy; result.Verified = true; result.PreviewPath = request.InputPath; result.Message = "图片结构正常且可读取，无需修复。"; return; }
             // Diagnose mode stops before anything is written.
             if (request.Operation == "diagnose") { result.State = RecoveryState.Partial; result.Message = "图片结构或像素数据异常，可尝试修复。"; return; }
-            if (complexPartial)
+            if (fullyDecoded)
             {
                 // The rebuilt file must decode before it is written; the bitmap itself is
                 // discarded.

@@ -32,10 +32,10 @@ namespace Fixer.Core
         private long metadata;
         internal readonly List<TiffPage64> Pages = new List<TiffPage64>();
 
-        internal TiffStreamReader(FileStream stream, RepairRequest operation)
+        internal TiffStreamReader(FileStream stream, RepairRequest request)
         {
             Stream = stream;
-            request = operation;
+            this.request = request;
             var header = Read(0, 8);
             Little = header[0] == 0x49 && header[1] == 0x49;
             if (!Little && (header[0] != 0x4D || header[1] != 0x4D)) throw new NotSupportedException("TIFF字节序不支持。");
@@ -112,13 +112,13 @@ namespace Fixer.Core
                 var field = new TiffField64 { Id = id, Type = type, Unit = unit, Count = recordCount };
                 // The value field starts after tag, type and count: at byte 8 in classic entries
                 // and byte 12 in BigTIFF.
-                int widthSum = Big ? 12 : 8;
+                int valueStart = Big ? 12 : 8;
                 // Values that fit in the offset width are stored in the entry itself. Three SHORTs
                 // (6 bytes) are inline in BigTIFF but at an address in classic TIFF.
-                if (total <= (ulong)offsetWidth) { field.Inline = bytes.Skip(p + widthSum).Take((int)total).ToArray(); }
+                if (total <= (ulong)offsetWidth) { field.Inline = bytes.Skip(p + valueStart).Take((int)total).ToArray(); }
                 else
                 {
-                    field.Address = Number(bytes, p + widthSum, offsetWidth);
+                    field.Address = Number(bytes, p + valueStart, offsetWidth);
                     // An out-of-range value address spoils only this page, not the directory
                     // chain.
                     try { Bound(field.Address, total); } catch (InvalidDataException) { page.Valid = false; continue; }
