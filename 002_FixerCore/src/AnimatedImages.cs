@@ -264,12 +264,12 @@ namespace Fixer.Core
                 {
                     using (var workspace = new JobWorkspace(request.OutputDirectory, request.WorkspaceId))
                     {
-                        long pixels = document.Frames.Sum(frame => (long)frame.Info.Width * frame.Info.Height * 4);
+                        long bgraBytes = document.Frames.Sum(frame => (long)frame.Info.Width * frame.Info.Height * 4);
                         // The free-space estimate is three times the raw BGRA, plus three times
                         // the source, plus 64 MiB. Example: 10 frames of 100×100 give 400,000
                         // bytes each, so 12 MB plus the source term. checked throws on overflow
                         // instead of under-reserving.
-                        SafeFiles.EnsureSpace(request, checked(pixels * 3 + (long)bytes.Length * 3 + 64L * 1024 * 1024));
+                        SafeFiles.EnsureSpace(request, checked(bgraBytes * 3 + (long)bytes.Length * 3 + 64L * 1024 * 1024));
                         foreach (Frame frame in document.Frames)
                         {
                             var info = frame.Info;

@@ -418,14 +418,14 @@ namespace Fixer.Core
                     .Take(3))
                 {
                     RepairResult candidateResult = candidate.Result;
-                    string label = TrialRepair.KnownCode(candidate.Code);
+                    string code = TrialRepair.KnownCode(candidate.Code);
                     item.Trials.Add(new ReportTrial
                     {
-                        Code = label,
-                        Title = TrialRepair.Title(label),
+                        Code = code,
+                        Title = TrialRepair.Title(code),
                         DuplicateOf = string.IsNullOrEmpty(candidate.DuplicateOf) ? "" :
                             TrialRepair.KnownCode(candidate.DuplicateOf),
-                        Recommended = label == result.RecommendedTrialCode,
+                        Recommended = code == result.RecommendedTrialCode,
                         State = Enum.IsDefined(typeof(RecoveryState), candidateResult.State)
                             ? candidateResult.State : RecoveryState.Failed,
                         Verified = candidateResult.Verified,
