@@ -215,7 +215,7 @@ namespace Fixer.Core {
                 var result = VideoRepair.Run(request, tools.FfmpegPath, new[] { "-v", "error", "-nostdin", "-n", "-protocol_whitelist", "file,pipe", "-ss", Number(options.ClipStartSeconds), "-i", file, "-t", Number(options.ClipDurationSeconds), "-map", "0:v:0", "-map", "0:a?", "-vf", "scale=640:360:force_original_aspect_ratio=decrease:force_divisible_by=2", "-c:v", "h264", "-pix_fmt", "yuv420p", "-b:v", "500k", "-c:a", "aac", "-b:a", "96k", "-movflags", "+faststart", output }, 0, "");
                 // At -v error, any stderr text counts as failure. The 20 MiB cap matches
                 // MediaLimit. Audio is checked strictly only when the probe found audio tracks.
-                if (result.ExitCode != 0 || result.Error.Length > 0 || !File.Exists(output) || new FileInfo(output).Length > 20 * 1024 * 1024L || !MediaExtraction.StrictVideo(request, output) || (probe.AudioTracks > 0 && !MediaExtraction.StrictAudio(request, output))) throw new InvalidDataException();
+                if (result.ExitCode != 0 || result.Error.Length > 0 || !File.Exists(output) || new FileInfo(output).Length > MediaLimit || !MediaExtraction.StrictVideo(request, output) || (probe.AudioTracks > 0 && !MediaExtraction.StrictAudio(request, output))) throw new InvalidDataException();
                 identity.AssertUnchanged(); token.ThrowIfCancellationRequested(); return File.ReadAllBytes(output);
             }
         }
