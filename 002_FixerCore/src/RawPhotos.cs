@@ -144,10 +144,9 @@ namespace Fixer.Core
         }
         public static FormatAssessment Inspect(RepairRequest request)
         {
-            const FileShare share = FileShare.Read;
             // FileShare.Read refuses other writers while scanning. The identity is captured after
             // open and compared after the scan.
-            using (FileStream stream = new FileStream(request.InputPath, FileMode.Open, FileAccess.Read, share))
+            using (FileStream stream = new FileStream(request.InputPath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 SourceIdentity before = new SourceIdentity(request.InputPath);
                 FormatAssessment result = Inspect(new TiffStreamReader(stream, request), request);
