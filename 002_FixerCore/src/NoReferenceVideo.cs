@@ -254,10 +254,10 @@ namespace Fixer.Core
                 if (hevc && (b[offset + 1] & 7) == 0 || !hevc && (type < 1 || type > 23)) type = -1;
                 // Only IDR slices (type 5) or H.265 IRAP slices (types 16 to 21) can start a
                 // segment.
-                bool vcl = hevc ? type >= 16 && type <= 21 : type == 5;
+                bool keyframe = hevc ? type >= 16 && type <= 21 : type == 5;
                 // The top bit of the first slice-header byte is first_mb_in_slice == 0 in H.264
                 // and first_slice_segment_in_pic_flag in H.265, marking the picture's first slice.
-                units.Add(new NalUnit { Offset = offset, Length = length, Type = type, Key = vcl, First = vcl && (b[offset + (hevc ? 2 : 1)] & 0x80) != 0 });
+                units.Add(new NalUnit { Offset = offset, Length = length, Type = type, Key = keyframe, First = keyframe && (b[offset + (hevc ? 2 : 1)] & 0x80) != 0 });
             }
             return units;
         }
