@@ -264,8 +264,7 @@ namespace Fixer.Core
                         if (candidate >= free || ++hops > 4096) throw new InvalidDataException("GIF字典循环。");
                         candidate = dictionaryPrefix[candidate];
                     }
-                    byte first = (byte)candidate;
-                    stack[depth++] = first;
+                    stack[depth++] = (byte)candidate;
                     code = old;
                 }
                 while (code >= clear)
