@@ -107,10 +107,10 @@ namespace Fixer.Core {
     for(int i=0;i<fields[offsets].Length;i++)if(fields[lengths][i]==0||fields[offsets][i]+(long)fields[lengths][i]>bytes.Length)throw new InvalidDataException();previousLink=(int)link;next=Number(bytes,previousLink,little);}catch(InvalidDataException){truncated=true;pages--;break;}}
    // If even the first directory is bad, nothing is saved. Otherwise the chain is cut by zeroing
    // the last good next-pointer, and later bytes stay in the file unreferenced.
-   if(previousLink<0)throw new InvalidDataException();var decoded=(byte[])bytes.Clone();if(truncated)Put(decoded,previousLink,0,little);ReadTiff(decoded,result);
+   if(previousLink<0)throw new InvalidDataException();var repaired=(byte[])bytes.Clone();if(truncated)Put(repaired,previousLink,0,little);ReadTiff(repaired,result);
    if(!truncated){result.State=RecoveryState.Healthy;result.Verified=true;result.PreviewPath=request.InputPath;result.Message="TIFF 已检查 "+pages+" 个可读取页面，无需修复。";return;}
    Diagnostics.Add(result,"TIFF_DIRECTORY_INCOMPLETE","TIFF 后续目录不可读取","前 "+pages+" 页的目录与像素范围有效，后续目录或像素范围异常。","仅另存前面可验证的页面，其他页面和原始完整范围未知。","observed","warning","original");result.State=RecoveryState.Partial;result.Message="TIFF 可另存前 "+pages+" 页，后续页面不可读取。";if(request.Operation=="diagnose")return;
-   SafeFiles.EnsureSpace(request,decoded.Length+64L*1024*1024);File.WriteAllBytes(candidate,decoded);result.Method="TIFF readable pages";result.Warnings.Add("仅修复可读目录链的结束指针，保留前 "+pages+" 页；原页数和后续损失未知，不补造像素或页面。");
+   SafeFiles.EnsureSpace(request,repaired.Length+64L*1024*1024);File.WriteAllBytes(candidate,repaired);result.Method="TIFF readable pages";result.Warnings.Add("仅修复可读目录链的结束指针，保留前 "+pages+" 页；原页数和后续损失未知，不补造像素或页面。");
   }
   /// <summary>
   /// Each page is drawn into a 32-bit bitmap to force a real pixel decode. The 40,000,000-pixel cap
