@@ -140,8 +140,8 @@ namespace Fixer.Core
         /// </summary>
         public static byte[] WithReference(byte[] source, byte[] reference)
         {
-            ProgressiveStructure original = Read(source), better = Read(reference);
-            if (!original.Frame.SequenceEqual(better.Frame) || original.Scans.Count != better.Scans.Count || !better.Ending)
+            ProgressiveStructure original = Read(source), referenceStructure = Read(reference);
+            if (!original.Frame.SequenceEqual(referenceStructure.Frame) || original.Scans.Count != referenceStructure.Scans.Count || !referenceStructure.Ending)
                 throw new InvalidDataException("渐进参考的帧或扫描数量不匹配。");
             using (MemoryStream output = new MemoryStream())
             {
@@ -149,28 +149,28 @@ namespace Fixer.Core
                 Dictionary<int, byte[]> available = new Dictionary<int, byte[]>();
                 for (int index = 0; index < original.Scans.Count; index++)
                 {
-                    ProgressiveScan scan = original.Scans[index], reference_scan = better.Scans[index];
-                    if (!scan.Parameters.SequenceEqual(reference_scan.Parameters)) throw new InvalidDataException("渐进参考的扫描参数不匹配。");
+                    ProgressiveScan scan = original.Scans[index], referenceScan = referenceStructure.Scans[index];
+                    if (!scan.Parameters.SequenceEqual(referenceScan.Parameters)) throw new InvalidDataException("渐进参考的扫描参数不匹配。");
                     // Every table source still defines before this scan must equal the reference's
                     // table in force there, or the reference is rejected.
                     foreach (KeyValuePair<int, byte[]> definition in scan.Definitions)
                     {
                         byte[] table;
-                        if (!reference_scan.Active.TryGetValue(definition.Key, out table) || !table.SequenceEqual(definition.Value))
+                        if (!referenceScan.Active.TryGetValue(definition.Key, out table) || !table.SequenceEqual(definition.Value))
                             throw new InvalidDataException("渐进参考与仍存编码表不一致。");
                         available[definition.Key] = definition.Value;
                     }
                     // Source bytes up to this scan's SOS are copied unchanged. Missing definitions
                     // go just before SOS, ordered by key so DQT precedes DHT.
                     output.Write(source, copied, scan.Offset - copied); copied = scan.Offset;
-                    foreach (KeyValuePair<int, byte[]> table in reference_scan.Definitions.OrderBy(item => item.Key))
+                    foreach (KeyValuePair<int, byte[]> table in referenceScan.Definitions.OrderBy(item => item.Key))
                         if (!scan.Definitions.ContainsKey(table.Key)) { WriteTable(output, table.Key, table.Value); available[table.Key] = table.Value; }
                     // available accumulates across scans, so a table inserted earlier satisfies
                     // later scans only if it still matches the reference there.
                     foreach (int required in Required(original, scan))
                     {
                         byte[] embedded, expected;
-                        if (!available.TryGetValue(required, out embedded) || !reference_scan.Active.TryGetValue(required, out expected) || !embedded.SequenceEqual(expected))
+                        if (!available.TryGetValue(required, out embedded) || !referenceScan.Active.TryGetValue(required, out expected) || !embedded.SequenceEqual(expected))
                             throw new InvalidDataException("渐进参考没有可靠匹配的扫描表。");
                     }
                 }
