@@ -76,26 +76,26 @@ namespace Fixer.Core
                     string type = Encoding.ASCII.GetString(bytes, offset + 4, 4);
                     // Clipped to the bytes present, so a truncated last chunk still yields its
                     // partial IDAT, PLTE or tRNS data before the loop stops.
-                    int declared = Math.Min(length, bytes.Length - offset - 8);
+                    int available = Math.Min(length, bytes.Length - offset - 8);
                     // The long arithmetic keeps offset + length + 12 from overflowing.
                     bool complete = (long)offset + length + 12 <= bytes.Length;
-                    if (type == "IHDR" && length == 13 && declared == 13)
+                    if (type == "IHDR" && length == 13 && available == 13)
                     {
                         // With checked, a width or height above int.MaxValue throws
                         // OverflowException.
                         result.Width = checked((int)Number(bytes, offset + 8)); result.Height = checked((int)Number(bytes, offset + 12));
                         result.Depth = bytes[offset + 16]; result.Color = bytes[offset + 17]; result.Interlace = bytes[offset + 20];
                     }
-                    if (type == "IDAT") data.Write(bytes, offset + 8, declared);
+                    if (type == "IDAT") data.Write(bytes, offset + 8, available);
                     if (type == "PLTE")
                     {
-                        result.Palette = new byte[declared];
-                        Buffer.BlockCopy(bytes, offset + 8, result.Palette, 0, declared);
+                        result.Palette = new byte[available];
+                        Buffer.BlockCopy(bytes, offset + 8, result.Palette, 0, available);
                     }
                     if (type == "tRNS")
                     {
-                        result.Transparency = new byte[declared];
-                        Buffer.BlockCopy(bytes, offset + 8, result.Transparency, 0, declared);
+                        result.Transparency = new byte[available];
+                        Buffer.BlockCopy(bytes, offset + 8, result.Transparency, 0, available);
                     }
                     // A truncated chunk has no CRC to compare and is not kept in Chunks.
                     if (!complete) { result.Incomplete = true; break; }
@@ -132,9 +132,9 @@ namespace Fixer.Core
             if ((png.Compressed[0] & 0x0f) != 8 || (((png.Compressed[0] << 8) + png.Compressed[1]) % 31) != 0)
                 throw new InvalidDataException("PNG 压缩头部损坏。");
             int stride = checked(png.Width * bpp);
-            // previous receives the row being read and is unfiltered in place; current holds the
+            // row receives the row being read and is unfiltered in place; above holds the
             // row above, all zero for the first row.
-            byte[] current = new byte[stride], previous = new byte[stride];
+            byte[] above = new byte[stride], row = new byte[stride];
             byte[] pixels = new byte[checked(png.Width * png.Height * 4)];
             // A running Adler-32 covers every inflated byte, filter bytes included, and is
             // compared with the zlib trailer at the end.
@@ -154,18 +154,18 @@ namespace Fixer.Core
                         if (filter < 0 || filter > 4) break;
                         // Read may return fewer bytes than asked, so this loops until the row is
                         // full or the stream ends.
-                        int done = 0; while (done < stride) { int read = inflater.Read(previous, done, stride - done); if (read == 0) break; done += read; }
+                        int done = 0; while (done < stride) { int read = inflater.Read(row, done, stride - done); if (read == 0) break; done += read; }
                         if (done != stride) break;
                         low = (low + (uint)filter) % 65521; high = (high + low) % 65521;
-                        for (int b = 0; b < stride; b++) { low = (low + previous[b]) % 65521; high = (high + low) % 65521; }
+                        for (int b = 0; b < stride; b++) { low = (low + row[b]) % 65521; high = (high + low) % 65521; }
                         for (int x = 0; x < stride; x++)
                         {
                             // x advances upward, so left and corner are already reconstructed;
                             // below bpp they are 0 as the spec requires.
-                            int left = x >= bpp ? previous[x - bpp] : 0, up = current[x], corner = x >= bpp ? current[x - bpp] : 0;
+                            int left = x >= bpp ? row[x - bpp] : 0, up = above[x], corner = x >= bpp ? above[x - bpp] : 0;
                             // Average uses integer division (floor), and filter 0 adds nothing.
                             int value = filter == 1 ? left : filter == 2 ? up : filter == 3 ? (left + up) / 2 : filter == 4 ? Paeth(left, up, corner) : 0;
-                            previous[x] = (byte)(previous[x] + value);
+                            row[x] = (byte)(row[x] + value);
                         }
                         for (int x = 0; x < png.Width; x++)
                         {
@@ -174,16 +174,16 @@ namespace Fixer.Core
                             {
                                 // The exception is caught below, so an out-of-range index ends
                                 // salvage at the previous row.
-                                int index = previous[i]; if (index * 3 + 2 >= png.Palette.Length) throw new InvalidDataException("PNG 调色板数据不足。");
+                                int index = row[i]; if (index * 3 + 2 >= png.Palette.Length) throw new InvalidDataException("PNG 调色板数据不足。");
                                 red = png.Palette[index * 3]; green = png.Palette[index * 3 + 1]; blue = png.Palette[index * 3 + 2];
                                 if (index < png.Transparency.Length) alpha = png.Transparency[index];
                             }
                             else if (png.Color == 0 || png.Color == 4)
                             {
-                                byte gray = previous[i]; red = green = blue = gray;
-                                if (bpp == 2) alpha = previous[i + 1];
+                                byte gray = row[i]; red = green = blue = gray;
+                                if (bpp == 2) alpha = row[i + 1];
                             }
-                            else { red = previous[i]; green = previous[i + 1]; blue = previous[i + 2]; if (bpp == 4) alpha = previous[i + 3]; }
+                            else { red = row[i]; green = row[i + 1]; blue = row[i + 2]; if (bpp == 4) alpha = row[i + 3]; }
                             // Only depth 8 reaches here, so the 16-bit tRNS value matches only
                             // when its high byte is 0.
                             if (png.Color == 0 && png.Transparency.Length == 2 && ((png.Transparency[0] << 8) | png.Transparency[1]) == red) alpha = 0;
@@ -193,7 +193,7 @@ namespace Fixer.Core
                         }
                         // rows counts only fully converted rows; the swap makes this row the one
                         // above for the next.
-                        rows++; byte[] swap = current; current = previous; previous = swap;
+                        rows++; byte[] swap = above; above = row; row = swap;
                     }
                 }
                 catch (InvalidDataException) { }
