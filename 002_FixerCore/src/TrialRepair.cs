@@ -176,9 +176,8 @@ namespace Fixer.Core
             input.AssertUnchanged(); if (reference != null) reference.AssertUnchanged(); SafeFiles.CheckOperation(request);
             // A verified structure result wins; otherwise the first verified attempt in plan order
             // is recommended.
-            TrialCandidate recommendation = attempts.FirstOrDefault(item => item.Verified && item.Code == "structure");
-            if (recommendation == null) recommendation = attempts.FirstOrDefault(item => item.Verified);
-            TrialCandidate recommended = recommendation;
+            TrialCandidate recommended = attempts.FirstOrDefault(item => item.Verified && item.Code == "structure");
+            if (recommended == null) recommended = attempts.FirstOrDefault(item => item.Verified);
             // The copy keeps changes to the returned result out of the candidate's own Result.
             RepairResult result = Clone(recommended == null ? diagnostic : recommended.Result);
             result.Trials = attempts; result.RecommendedTrialCode = recommended == null ? "" : recommended.Code;
