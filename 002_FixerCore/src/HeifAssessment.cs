@@ -57,7 +57,7 @@ namespace Fixer.Core
                     ulong dataReference = Field(bytes, ref p, 2, iloc.End), baseOffset = Field(bytes, ref p, baseSize, iloc.End);
                     int extents = (int)Field(bytes, ref p, 2, iloc.End);
                     if (extents < 1 || extents > 64) throw new InvalidDataException();
-                    var suffix = new List<Tuple<ulong, ulong>>();
+                    var itemExtents = new List<Tuple<ulong, ulong>>();
                     for (int j = 0; j < extents; j++) {
                         if (indexSize > 0) Field(bytes, ref p, indexSize, iloc.End);
                         ulong location = checked(baseOffset + Field(bytes, ref p, offsetSize, iloc.End));
@@ -67,11 +67,11 @@ namespace Fixer.Core
                         // mdat payload.
                         bool inMdat = method == 0 && dataReference == 0 && length > 0 && location <= (ulong)bytes.Length && length <= (ulong)(bytes.Length - (long)location) && top.Any(box => box.Type == "mdat" && location >= (ulong)box.Data && !(location + length > (ulong)box.End));
                         ranges &= inMdat;
-                        suffix.Add(Tuple.Create(location, length));
+                        itemExtents.Add(Tuple.Create(location, length));
                     }
                     // Each item may have only one location entry.
                     if (payloads.ContainsKey(id)) throw new InvalidDataException();
-                    payloads[id] = suffix;
+                    payloads[id] = itemExtents;
                     if (id == a.PrimaryId) primaryRange = true;
                 }
                 // This needs every extent in range, a location for the primary item, and no bytes
