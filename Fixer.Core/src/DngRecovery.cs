@@ -119,7 +119,7 @@ namespace Fixer.Core {
             int[] color = { 50706, 50707, 50708, 50710, 50711, 50713, 50714, 50717, 50718, 50719, 50720, 50721, 50722, 50723, 50724,
                 50727, 50728, 50729, 50730, 50731, 50732, 50733, 50734, 50738, 50739, 50778, 50779, 50780, 50829, 50931, 50932,
                 50964, 50965 };
-            int[] abntColor = { 50709, 50735, 50736, 50740, 50741, 50781, 50827, 50828, 50966, 50967, 50968, 50969, 50970, 50971,
+            int[] nonColor = { 50709, 50735, 50736, 50740, 50741, 50781, 50827, 50828, 50966, 50967, 50968, 50969, 50970, 50971,
                 50972, 50973 };
             int[] named = { 50710, 50711, 50713, 50714, 50717, 50718, 50719, 50720, 50733, 50738, 50739, 50780, 50829 };
             // Distinct scans a shared root/sensor page only once.
@@ -127,7 +127,7 @@ namespace Fixer.Core {
                 foreach (int id in page.Tags.Keys) {
                     // Any tag at or above 50706 that is in neither list, and tag 34675, is
                     // rejected rather than dropped.
-                    if (((id >= 50706 && !color.Contains(id) && !abntColor.Contains(id)) || id == 34675))
+                    if (((id >= 50706 && !color.Contains(id) && !nonColor.Contains(id)) || id == 34675))
                         throw new NotSupportedException("DNG含当前无法保留的色彩、校正或扩展标签 " + id + "；未丢弃这些参数后强行重建。");
                     // When the sensor is a separate page, only the tags in named may sit there.
                     // Other colour tags must be in the root.
@@ -149,8 +149,8 @@ namespace Fixer.Core {
             Keep(reader, calibration, orientation);
             // A second matrix or second illuminant means dual-illuminant calibration, so both
             // illuminants and the second matrix become required.
-            bool conversion = Field(root, 50722) != null || Field(root, 50779) != null;
-            foreach (int id in conversion ? new[] { 50778, 50779 } : new[] { 50778 }) {
+            bool dualIlluminant = Field(root, 50722) != null || Field(root, 50779) != null;
+            foreach (int id in dualIlluminant ? new[] { 50778, 50779 } : new[] { 50778 }) {
                 TiffField64 illuminant = Field(root, id, true);
                 int code = (int)Numbers(reader, illuminant, 1, 3)[0];
                 if (!new[] { 1, 2, 3, 4, 9, 10, 11, 12, 13, 14, 15, 17, 18, 19, 20, 21, 22, 23, 24 }.Contains(code)) {
@@ -159,9 +159,9 @@ namespace Fixer.Core {
                 Keep(reader, calibration, illuminant);
             }
             Matrix(reader, calibration, Field(root, 50721, true));
-            if (conversion) Matrix(reader, calibration, Field(root, 50722, true));
+            if (dualIlluminant) Matrix(reader, calibration, Field(root, 50722, true));
             foreach (int id in new[] { 50723, 50724, 50964, 50965 }) {
-                if (!conversion && (id == 50724 || id == 50965) && Field(root, id) != null) {
+                if (!dualIlluminant && (id == 50724 || id == 50965) && Field(root, id) != null) {
                     throw new InvalidDataException("DNG第二组校准矩阵缺少对应光源。");
                 }
                 Matrix(reader, calibration, Field(root, id));
@@ -452,7 +452,7 @@ namespace Fixer.Core {
                     // Ceiling division keeps the last partial block.
                     int previewWidth = (width + previewScale - 1) / previewScale, previewHeight = (height + previewScale - 1) / previewScale;
                     int previewRow = 0; byte[] preview = new byte[previewWidth * previewHeight * 4];
-                    byte[] displayed = new byte[width * 2];
+                    byte[] stagedRow = new byte[width * 2];
                     using (FileStream output = new FileStream(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                         foreach (RawDataRange range in region.Ranges) {
                             long processed = 0;
@@ -475,8 +475,8 @@ namespace Fixer.Core {
                                     // Samples are stored as 16-bit little-endian without
                                     // rescaling, so a 12-bit value stays at most 4095. That keeps
                                     // the kept White level valid.
-                                    displayed[x * 2] = (byte)sample;
-                                    displayed[x * 2 + 1] = (byte)(sample >> 8);
+                                    stagedRow[x * 2] = (byte)sample;
+                                    stagedRow[x * 2 + 1] = (byte)(sample >> 8);
                                     if (previewRow % previewScale == 0 && x % previewScale == 0) {
                                         // The black-level pattern is phased from the active area's
                                         // top-left corner. The double modulo keeps the index
@@ -495,7 +495,7 @@ namespace Fixer.Core {
                                         preview[pixelOffset] = preview[pixelOffset + 1] = preview[pixelOffset + 2] = value; preview[pixelOffset + 3] = 255;
                                     }
                                 }
-                                output.Write(displayed, 0, displayed.Length);
+                                output.Write(stagedRow, 0, stagedRow.Length);
                                 // Progress is reported every 64 rows, spanning 10% to 55%.
                                 if ((previewRow & 63) == 0 && progress != null) {
                                     progress(new RepairProgress { Stage = "dng-rebuild", Message = "逐行核对并保留原传感器采样", Percent = 10 + 45.0 * previewRow / height });

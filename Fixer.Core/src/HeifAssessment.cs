@@ -54,10 +54,10 @@ namespace Fixer.Core
                     uint id = (uint)Field(bytes, ref p, version < 2 ? 2 : 4, iloc.End);
                     // Only the low 4 bits of this 16-bit field are kept.
                     int method = version == 0 ? 0 : (int)Field(bytes, ref p, 2, iloc.End) & 15;
-                    ulong construction = Field(bytes, ref p, 2, iloc.End), baseOffset = Field(bytes, ref p, baseSize, iloc.End);
+                    ulong dataReference = Field(bytes, ref p, 2, iloc.End), baseOffset = Field(bytes, ref p, baseSize, iloc.End);
                     int extents = (int)Field(bytes, ref p, 2, iloc.End);
                     if (extents < 1 || extents > 64) throw new InvalidDataException();
-                    var suffix = new List<Tuple<ulong, ulong>>();
+                    var itemExtents = new List<Tuple<ulong, ulong>>();
                     for (int j = 0; j < extents; j++) {
                         if (indexSize > 0) Field(bytes, ref p, indexSize, iloc.End);
                         ulong location = checked(baseOffset + Field(bytes, ref p, offsetSize, iloc.End));
@@ -65,13 +65,13 @@ namespace Fixer.Core
                         // An extent is in range only if method and the following 16-bit field are
                         // both 0, its length is nonzero, and it lies wholly inside one top-level
                         // mdat payload.
-                        bool inMdat = method == 0 && construction == 0 && length > 0 && location <= (ulong)bytes.Length && length <= (ulong)(bytes.Length - (long)location) && top.Any(box => box.Type == "mdat" && location >= (ulong)box.Data && !(location + length > (ulong)box.End));
+                        bool inMdat = method == 0 && dataReference == 0 && length > 0 && location <= (ulong)bytes.Length && length <= (ulong)(bytes.Length - (long)location) && top.Any(box => box.Type == "mdat" && location >= (ulong)box.Data && !(location + length > (ulong)box.End));
                         ranges &= inMdat;
-                        suffix.Add(Tuple.Create(location, length));
+                        itemExtents.Add(Tuple.Create(location, length));
                     }
                     // Each item may have only one location entry.
                     if (payloads.ContainsKey(id)) throw new InvalidDataException();
-                    payloads[id] = suffix;
+                    payloads[id] = itemExtents;
                     if (id == a.PrimaryId) primaryRange = true;
                 }
                 // This needs every extent in range, a location for the primary item, and no bytes

@@ -32,10 +32,10 @@ namespace Fixer.Core
         private long metadata;
         internal readonly List<TiffPage64> Pages = new List<TiffPage64>();
 
-        internal TiffStreamReader(FileStream stream, RepairRequest operation)
+        internal TiffStreamReader(FileStream stream, RepairRequest request)
         {
             Stream = stream;
-            request = operation;
+            this.request = request;
             var header = Read(0, 8);
             Little = header[0] == 0x49 && header[1] == 0x49;
             if (!Little && (header[0] != 0x4D || header[1] != 0x4D)) throw new NotSupportedException("TIFF字节序不支持。");
@@ -86,9 +86,8 @@ namespace Fixer.Core
             // A classic entry is tag 2 + type 2 + count 4 + value 4 = 12 bytes. A BigTIFF entry is
             // 2 + 2 + 8 + 8 = 20 bytes.
             int countWidth = Big ? 8 : 2, entryWidth = Big ? 20 : 12, offsetWidth = Big ? 8 : 4;
-            ulong rawCount = Number(Read(address, countWidth), 0, countWidth);
-            if (rawCount > 2048) { Limited = true; throw new NotSupportedException("TIFF目录超过2048项限制。"); }
-            ulong count = rawCount;
+            ulong count = Number(Read(address, countWidth), 0, countWidth);
+            if (count > 2048) { Limited = true; throw new NotSupportedException("TIFF目录超过2048项限制。"); }
             // Size covers the count, the entries and the next pointer. For example, 10 classic
             // entries give 2 + 120 + 4 = 126 bytes.
             ulong size = checked((ulong)countWidth + count * (ulong)entryWidth + (ulong)offsetWidth);
@@ -105,7 +104,7 @@ namespace Fixer.Core
                 if (unit == 0) continue;
                 // A duplicate tag or an oversized count marks the page unreliable but keeps
                 // scanning, so later pages can still be recovered. The first copy of a tag wins.
-                if (page.Tags.ContainsKey(id) || recordCount > 1048576 || (ulong)recordCount * (ulong)unit > 8388608)
+                if (page.Tags.ContainsKey(id) || recordCount > 1048576 || recordCount * (ulong)unit > 8388608)
                 {
                     page.Valid = false; continue;
                 }
@@ -113,13 +112,13 @@ namespace Fixer.Core
                 var field = new TiffField64 { Id = id, Type = type, Unit = unit, Count = recordCount };
                 // The value field starts after tag, type and count: at byte 8 in classic entries
                 // and byte 12 in BigTIFF.
-                int widthSum = Big ? 12 : 8;
+                int valueStart = Big ? 12 : 8;
                 // Values that fit in the offset width are stored in the entry itself. Three SHORTs
                 // (6 bytes) are inline in BigTIFF but at an address in classic TIFF.
-                if (total <= (ulong)offsetWidth) { field.Inline = bytes.Skip(p + widthSum).Take((int)total).ToArray(); }
+                if (total <= (ulong)offsetWidth) { field.Inline = bytes.Skip(p + valueStart).Take((int)total).ToArray(); }
                 else
                 {
-                    field.Address = Number(bytes, p + widthSum, offsetWidth);
+                    field.Address = Number(bytes, p + valueStart, offsetWidth);
                     // An out-of-range value address spoils only this page, not the directory
                     // chain.
                     try { Bound(field.Address, total); } catch (InvalidDataException) { page.Valid = false; continue; }
@@ -237,7 +236,7 @@ namespace Fixer.Core
                 ulong rows = reader.Scalar(page, 278, (ulong)height);
                 // The strip count must be ceil(height / rows). For example, height 100 with 32
                 // rows per strip needs 4 strips.
-                if (rows == 0 || rows > uint.MaxValue || (ulong)((ulong)height + rows - 1) / rows != (ulong)sizes.Length) throw new InvalidDataException("TIFF条带覆盖与行数不符。");
+                if (rows == 0 || rows > uint.MaxValue || ((ulong)height + rows - 1) / rows != (ulong)sizes.Length) throw new InvalidDataException("TIFF条带覆盖与行数不符。");
                 if (compression == 1)
                     for (int i = 0; i < sizes.Length; i++) if (sizes[i] != rowBytes * Math.Min(rows, (ulong)height - (ulong)i * rows)) throw new InvalidDataException("未压缩条带完整字节数量不符。");
             }
