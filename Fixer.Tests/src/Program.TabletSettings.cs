@@ -94,7 +94,7 @@ namespace Fixer.Tests
                     pick.Start();
                     list.SelectedIndex = 1;
                     Equal("tablet-tool.exe", list.Text);
-                    // A dialog lists a saved program only when its saved path exists.
+                    // A new dialog lists the saved program.
                     Drive(again => Equal(3, Part<ComboBox>(again, "cboxProgram").Items.Count));
                     // The list closes with the pointer on the selected program's delete mark.
                     Cursor.Position = list.PointToScreen(new Point(list.Width - list.Width / 40 - 5, 50));
@@ -103,6 +103,22 @@ namespace Fixer.Tests
                     Equal(2, list.Items.Count);
                 });
                 Drive(form => Equal(2, Part<ComboBox>(form, "cboxProgram").Items.Count));
+            });
+
+            Test("tablet settings lists a saved program whose exe is gone, so later programs keep their profiles", delegate
+            {
+                string config = Path.Combine(Application.StartupPath, "res", "config_user.xml");
+                File.WriteAllText(Path.Combine(root, "tablet-tool.exe"), "");
+                File.WriteAllText(config, "<config>\n  <ctx pid=\"\"/>\n  <ctx pid=\"gone.exe\" path=\"" + Path.Combine(root, "gone", "gone.exe")
+                    + "\"/>\n  <ctx pid=\"tablet-tool.exe\" path=\"" + Path.Combine(root, "tablet-tool.exe") + "\"/>\n</config>\n");
+                Drive(form =>
+                {
+                    ComboBox list = Part<ComboBox>(form, "cboxProgram");
+                    Equal("tablet-tool.exe", list.GetItemText(list.Items[3]));
+                    list.SelectedIndex = 3;
+                    Equal(2, TabletConfigUtils.applied);
+                });
+                File.WriteAllText(config, "");
             });
 
             Test("tablet settings OSD button starts DisplaySettings from its folder", delegate

@@ -458,13 +458,11 @@ namespace TelmeLor
                         icon = null;
                         PeldaliaLog.saveLog("找不到程序路径：", text);
                     }
-                    // Programs whose exe is missing are logged and not listed.
-                    if (icon != null)
-                    {
-                        MyItem mi = new MyItem(text, icon, GetImage("delete.png"));
+                    // Programs whose exe is missing are logged and listed without an icon, so
+                    // list index i stays slot i - 1.
+                    MyItem mi = new MyItem(text, icon, GetImage("delete.png"));
 
-                        cboxProgram.Items.Add(mi);
-                    }
+                    cboxProgram.Items.Add(mi);
                 }
             }
         }
