@@ -22,7 +22,8 @@ namespace Fixer.Tests
             // saves res/config_user.xml and settings.ini beside the test program.
             HNStruct.globalInfo.tabletInfo = new HNStruct.HNTabletInfo { sDevType = "PELDALIA_M19s", hbtnNum = 8, pbtnNum = 2 };
             HNStruct.globalInfo.bOpenedTablet = true;
-            File.WriteAllText(Path.Combine(Application.StartupPath, "res", "config_user.xml"), "");
+            string config = Path.Combine(Application.StartupPath, "res", "config_user.xml");
+            File.WriteAllText(config, "");
             T Part<T>(Form form, string name) => (T)typeof(FormCommonSettings).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             void Drive(Action<FormCommonSettings> body) => WithForm(new FormCommonSettings(), body);
             void Click(Control box) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty });
@@ -107,10 +108,10 @@ namespace Fixer.Tests
 
             Test("tablet settings lists a saved program whose exe is gone, so later programs keep their profiles", delegate
             {
-                string config = Path.Combine(Application.StartupPath, "res", "config_user.xml");
-                File.WriteAllText(Path.Combine(root, "tablet-tool.exe"), "");
+                string tool = Path.Combine(root, "tablet-tool.exe");
+                File.WriteAllText(tool, "");
                 File.WriteAllText(config, "<config>\n  <ctx pid=\"\"/>\n  <ctx pid=\"gone.exe\" path=\"" + Path.Combine(root, "gone", "gone.exe")
-                    + "\"/>\n  <ctx pid=\"tablet-tool.exe\" path=\"" + Path.Combine(root, "tablet-tool.exe") + "\"/>\n</config>\n");
+                    + "\"/>\n  <ctx pid=\"tablet-tool.exe\" path=\"" + tool + "\"/>\n</config>\n");
                 Drive(form =>
                 {
                     ComboBox list = Part<ComboBox>(form, "cboxProgram");
